@@ -1,0 +1,54 @@
+using HarmonyLib;
+using Il2CppScheduleOne.ItemFramework;
+using Il2CppScheduleOne.ObjectScripts;
+using Il2CppScheduleOne.Storage;
+using Il2CppScheduleOne.UI;
+
+namespace MixingStationMkIII;
+
+[HarmonyPatch(typeof(PlaceableStorageEntity), nameof(PlaceableStorageEntity.InitializeGridItem))]
+internal static class DealerStationInitPatch
+{
+    private static void Postfix(PlaceableStorageEntity __instance, ItemInstance instance)
+    {
+        // Only storage placed from this item ID gets the dealer-station setup.
+        if (instance?.ID == "dealersupplystation")
+        {
+            DealerStation.Setup(__instance);
+        }
+    }
+}
+
+[HarmonyPatch(typeof(StorageMenu), nameof(StorageMenu.CloseMenu))]
+internal static class DealerStationMenuClosePatch
+{
+    private static void Postfix() => DealerStation.CloseUi();
+}
+
+/// <summary>
+/// Open has overloads, so the parameter types pick this one.
+/// </summary>
+[HarmonyPatch(typeof(StorageMenu), nameof(StorageMenu.Open), new Type[] { typeof(StorageEntity), typeof(Il2CppSystem.Action) })]
+internal static class DealerStationMenuOpenPatch
+{
+    private static void Postfix(StorageMenu __instance, StorageEntity entity) => DealerStation.OnMenuOpened(__instance, entity);
+}
+
+/// <summary>A MkIII going away drops its visual and its record, and warns
+/// if its extra slots still held something.</summary>
+[HarmonyPatch(typeof(MixingStation), nameof(MixingStation.Destroy))]
+internal static class DestroyPatch
+{
+    private static void Prefix(MixingStation __instance)
+    {
+        var machine = Machines.Get(__instance);
+        // Only stations tracked as MkIII are handled. Any other mixing station is left alone.
+        if (machine == null)
+            return;
+        // This only warns. The prefix returns nothing, so the destroy always goes ahead.
+        if (!machine.ExtraSlotsEmpty)
+            Mod.Log.Warning("MkIII " + machine.Guid + " destroyed while holding items.");
+        machine.Visual?.Detach();
+        Machines.Remove(__instance);
+    }
+}

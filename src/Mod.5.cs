@@ -1,0 +1,15 @@
+using MelonLoader;
+using UnityEngine;
+
+namespace MixingStationMkIII
+{
+    internal enum FxStyle { Prism, Helios }
+
+    internal static class SaveKeys
+    {
+        /// <summary>
+        /// Renaming this key means data stored under the old name no longer matches.
+        /// </summary>
+        public const string AdditionalDataName = "MixingStationMkIII";
+    }
+}
