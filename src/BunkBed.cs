@@ -531,6 +531,17 @@ internal static class BunkBed
         Mod.Log.Msg($"Bunk Bed {bunk.Guid}: {upper.FirstName} sleeps on the upper bunk.");
     }
 
+    /// <summary>
+    /// After any home's assignment: a bunk's upper briefcase shows while
+    /// the upper bunk has someone. Other homes are left alone.
+    /// </summary>
+    public static void HomeAssigned(EmployeeHome home, Employee? employee)
+    {
+        if (home == null || !ByHome.TryGetValue(home.Pointer, out var bunk)) return;
+        if (bunk.Upper == null || bunk.Upper.Pointer != home.Pointer || bunk.UpperCase == null) return;
+        bunk.UpperCase.SetActive(employee != null);
+    }
+
     /// <summary>Sets the home on whichever job configuration the config is.</summary>
     private static void SetConfigHome(EntityConfiguration config, EmployeeHome home)
     {

@@ -105,7 +105,7 @@ namespace MixingStationMkIII
 					Directory.CreateDirectory(Path.GetDirectoryName(StageFile));
 					// The whole file is rewritten on each change, holding the entries of every
 					// save.
-					File.WriteAllLines(StageFile, Stages().Select(kv => $"{kv.Key}={kv.Value}"));
+					File.WriteAllLines(StageFile, Stages().Select(kv => $"{kv.Key}={(int)kv.Value}"));
 				}
 				catch (Exception e) { Mod.Log.Warning($"Couldn't save {StageFile}: {e.Message}"); }
 				Mod.Log.Msg($"Cap'n Cook: stage {value}.");
@@ -901,9 +901,9 @@ namespace MixingStationMkIII
 			try
 			{
 				if (inv == null || inv.WasCollected) return;
-				NPC npc = null;
+				Il2CppScheduleOne.NPCs.NPC npc = null;
 				try { npc = inv._npc; } catch { }
-				if (npc == null) { try { npc = inv.GetComponentInParent<NPC>(); } catch { } }
+				if (npc == null) { try { npc = inv.GetComponentInParent<Il2CppScheduleOne.NPCs.NPC>(); } catch { } }
 				string id = null;
 				try { id = npc != null ? npc.ID : null; } catch { }
 				// Only his inventory is enlarged.

@@ -85,7 +85,7 @@ internal static partial class Heisenberg
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StageFile)!);
-                File.WriteAllLines(StageFile, Stages().Select(kv => $"{kv.Key}={kv.Value}"));
+                File.WriteAllLines(StageFile, Stages().Select(kv => $"{kv.Key}={(int)kv.Value}"));
             }
             catch (Exception e) { Mod.Log.Warning("Couldn't save " + StageFile + ": " + e.Message); }
             Mod.Log.Msg($"Heisenberg: stage {value}.");

@@ -15,6 +15,7 @@ using Il2CppScheduleOne.Persistence;
     null
 )]
 [assembly: MelonGame(null, null)]
+[assembly: HarmonyDontPatchAll]
 
 namespace MixingStationMkIII
 {

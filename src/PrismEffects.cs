@@ -278,7 +278,7 @@ internal static class PrismEffects
 
             bool helios = style == FxStyle.Helios;
             // A random phase offsets each lamp's hue so that lamps do not cycle in step.
-            var f = new Fx { Style = style, Light = light, Phase = UnityEngine.Random.value };
+            var f = new Fx { Style = style, Light = light, Phase = UnityEngine.Random.value, On = true };
             var spot = light.transform.Find("Spot Light");
             f.Spot = spot != null ? spot.GetComponent<UnityEngine.Light>() : null;
             // Build non-fatally: a failed beam must not cost the lamp its glare.

@@ -220,7 +220,7 @@ internal static class SecretStock
             Conv.DialogueNodeData.Add(n);
             return n;
         }
-        public void Reply(Il2CppScheduleOne.Dialogue.DialogueNodeData from, string text, Il2CppScheduleOne.Dialogue.DialogueNodeData? to, string label = "")
+        public void Reply(Il2CppScheduleOne.Dialogue.DialogueNodeData from, string text, Il2CppScheduleOne.Dialogue.DialogueNodeData? to = null, string label = "")
         {
             var c = new Il2CppScheduleOne.Dialogue.DialogueChoiceData { Guid = System.Guid.NewGuid().ToString(), ChoiceText = text, ChoiceLabel = label };
             // Throws if the from node wasn't created by this builder.

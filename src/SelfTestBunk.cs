@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using Il2CppInterop.Runtime;
 using Il2CppScheduleOne.Employees;

@@ -32,6 +32,7 @@ namespace MixingStationMkIII
             StorageRacks.AddShopListings(__instance);
             TrashBins.AddShopListings(__instance);
             TrashGrabbers.AddShopListings(__instance);
+            BunkBed.AddShopListing(__instance);
             // Bulk items go in as delivery listings, not through the shop listing path the others
             // use.
             BulkItems.AddDeliveryListings(__instance);

@@ -35,7 +35,7 @@ namespace MixingStationMkIII
         /// existingChoices already holds what vanilla built for this dialogueLabel; it is taken by
         /// ref to match the original parameter.
         /// </summary>
-        private static void Postfix(DialogueController_SkateboardSeller __instance, string dialogueLabel, ref List<DialogueChoiceData> existingChoices)
+        private static void Postfix(DialogueController_SkateboardSeller __instance, string dialogueLabel, ref Il2CppSystem.Collections.Generic.List<DialogueChoiceData> existingChoices)
         {
             SecretStock.AfterChoices(__instance, dialogueLabel, existingChoices);
         }

@@ -284,7 +284,7 @@ internal static class StorageRacks
                     UnityEngine.Object.DestroyImmediate(tile.gameObject);   // no stale back-references on the clone
                     tiles.Remove(tile);
                 }
-                var t00 = Tile(0, 0), t10 = Tile(1, 0), t01 = Tile(0, 1);
+                StorageTile? t00 = Tile(0, 0), t10 = Tile(1, 0), t01 = Tile(0, 1);
                 // Tiles [1,0] and [0,1] must survive the trim, so a shelf needs at least two
                 // columns. Otherwise that shelf is skipped and no grid is added.
                 if (t00 == null || t10 == null || t01 == null) continue;

@@ -1,0 +1,3 @@
+// Stand-in for the game's Il2CppScheduleOne.Noise: src imports it (Mod.cs) but names none of its types,
+// so only the namespace has to exist.
+namespace Il2CppScheduleOne.Noise { internal static class NamespaceMarker { } }
