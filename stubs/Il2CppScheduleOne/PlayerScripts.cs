@@ -15,7 +15,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 
         public static bool GetButton(ButtonCode button) => button switch
         {
-            ButtonCode.SecondaryClick => Input.GetKey((KeyCode)324), // KeyCode.Mouse1
+            ButtonCode.SecondaryClick => Input.GetKey(KeyCode.Mouse1),
             _ => false,
         };
     }

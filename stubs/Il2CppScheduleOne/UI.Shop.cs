@@ -70,6 +70,7 @@ namespace Il2CppScheduleOne.UI.Shop
         public Il2CppSystem.Collections.Generic.List<ListingUI> listingUI = new();
         public ScrollRect ListingScrollRect;
         public ShopDetailPanel DetailPanel;
+        public ListingUI ListingUIPrefab;
         public bool IsOpen { get; private set; }
 
         // The counter buttons are made for the listings the shop has when it wakes.
@@ -88,8 +89,11 @@ namespace Il2CppScheduleOne.UI.Shop
         public void CreateListingUI(ShopListing listing)
         {
             if (listing == null) return;
-            var ui = new GameObject(listing.name ?? "Listing").AddComponent<ListingUI>();
-            ui.transform.SetParent(transform, false);
+            var parent = ListingScrollRect != null && ListingScrollRect.content != null ? ListingScrollRect.content : transform;
+            var ui = ListingUIPrefab != null ? Object.Instantiate(ListingUIPrefab, parent) : new GameObject().AddComponent<ListingUI>();
+            ui.name = listing.name ?? "Listing";
+            ui.transform.SetParent(parent, false);
+            ui.gameObject.SetActive(true);
             ui.Initialize(listing);
             listingUI.Add(ui);
         }

@@ -68,8 +68,6 @@ namespace Il2CppSystem.Collections.Generic
         public T Find(Predicate<T> match) => _l.Find(match);
         public int FindIndex(Predicate<T> match) => _l.FindIndex(match);
         public bool Exists(Predicate<T> match) => _l.Exists(match);
-        public void ForEach(System.Action<T> a) => _l.ForEach(a);
-        public void Sort(Comparison<T> c) => _l.Sort(c);
         public T[] ToArray() => _l.ToArray();
         public void CopyTo(T[] a, int i) => _l.CopyTo(a, i);
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _l.GetEnumerator();

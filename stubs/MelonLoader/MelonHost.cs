@@ -34,13 +34,10 @@ namespace MelonLoader
             return melon;
         }
 
-        // Loads a scene of the stand-in game, then tells every melon.
+        // Loads a scene of the stand-in game; every melon hears of it through SceneManager.sceneLoaded.
         public static void LoadScene(string name)
         {
             UnityEngine.SceneManagement.SceneManager.LoadScene(name);
-            var scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene();
-            foreach (var m in MelonBase.RegisteredMelons.ToArray())
-                Call(m, "OnSceneWasLoaded", () => m.OnSceneWasLoaded(scene.buildIndex, scene.name));
         }
 
         // One frame of the engine; MelonLoader's part of it (every melon's OnUpdate, then the coroutines) runs inside,
@@ -52,6 +49,12 @@ namespace MelonLoader
         {
             if (_hooked) return;
             _hooked = true;
+            // The game loads scenes itself too (LoadManager.StartGame), so every scene load reaches the melons.
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) =>
+            {
+                foreach (var m in MelonBase.RegisteredMelons.ToArray())
+                    Call(m, "OnSceneWasLoaded", () => m.OnSceneWasLoaded(scene.buildIndex, scene.name));
+            };
             UnityEngine.Engine.OnUpdate += () =>
             {
                 foreach (var m in MelonBase.RegisteredMelons.ToArray())

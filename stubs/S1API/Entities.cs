@@ -44,6 +44,7 @@ namespace S1API.Entities
             global::Il2CppScheduleOne.NPCs.NPC native = IsDealer
                 ? go.AddComponent<global::Il2CppScheduleOne.Economy.Dealer>()
                 : go.AddComponent<global::Il2CppScheduleOne.NPCs.NPC>();
+            global::Il2CppScheduleOne.StandIn.Npcs.Body(go);
             native.ID = b.Id;
             native.FirstName = b.FirstName;
             native.LastName = b.LastName;

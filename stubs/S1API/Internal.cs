@@ -44,6 +44,7 @@ namespace S1API.Internal.Utils
                 Type[] types;
                 try { types = asm.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(x => x != null).ToArray(); }
+                catch (Exception) { continue; }
                 foreach (var t in types)
                     if (t.IsClass && !t.IsAbstract && typeof(NPC).IsAssignableFrom(t)
                         && t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)

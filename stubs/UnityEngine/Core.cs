@@ -243,7 +243,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : class { foreach (var c in _components) if (c is T t && !c._destroyed) return t; return null; }
         public Component GetComponent(System.Type type) => _components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c._destroyed);
-        public bool TryGetComponent<T>(out T component) where T : class => (component = GetComponent<T>()) != null;
         public Il2CppReferenceArray<T> GetComponents<T>() where T : class => new(_components.Where(c => !c._destroyed).OfType<T>().ToArray());
         public T GetComponentInChildren<T>() where T : class => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : class => Walk(includeInactive).SelectMany(g => g._components).Where(c => !c._destroyed).OfType<T>().FirstOrDefault();
@@ -257,13 +256,6 @@ namespace UnityEngine
                 if (includeInactive || t.gameObject.activeInHierarchy) { var c = t.gameObject.GetComponent<T>(); if (c != null) return c; }
             return null;
         }
-        public Il2CppReferenceArray<T> GetComponentsInParent<T>(bool includeInactive = false) where T : class
-        {
-            var r = new List<T>();
-            for (var t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents<T>());
-            return new(r.ToArray());
-        }
         // Depth-first, this object first; inactive subtrees skipped unless asked.
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
@@ -273,7 +265,6 @@ namespace UnityEngine
                 foreach (var g in ch.gameObject.Walk(includeInactive)) yield return g;
         }
 
-        public bool CompareTag(string t) => tag == t;
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var g = new GameObject(type.ToString());
@@ -347,10 +338,7 @@ namespace UnityEngine
         public Transform transform => gameObject?.transform;
         public override string name { get => gameObject?.name ?? base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
-        public Component GetComponent(System.Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) where T : class => gameObject.TryGetComponent(out component);
         public Il2CppReferenceArray<T> GetComponents<T>() where T : class => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : class => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -358,7 +346,6 @@ namespace UnityEngine
         public Il2CppReferenceArray<T> GetComponentsInChildren<T>(bool includeInactive) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) where T : class => gameObject.GetComponentInParent<T>(includeInactive);
-        public Il2CppReferenceArray<T> GetComponentsInParent<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInParent<T>(includeInactive);
         internal void DestroyComponent()
         {
             if (this is Behaviour b) { if (b.isActiveAndEnabled) b.Deactivated(); b.Destroyed(); }
@@ -394,8 +381,5 @@ namespace UnityEngine
         internal void Destroyed() { if (_awoken) Engine.Invoke(this, "OnDestroy"); }
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public bool useGUILayout { get; set; } = true;
-    }
+    public class MonoBehaviour : Behaviour { }
 }

@@ -91,7 +91,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine("[Exception] " + e);
     }
 
@@ -121,7 +120,6 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width => 1920;
         public static int height => 1080;
     }
 
@@ -129,7 +127,6 @@ namespace UnityEngine
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
     }
 }
 
@@ -143,9 +140,6 @@ namespace UnityEngine.SceneManagement
         public int handle { get; }
         public string name => SceneManager.NameOf(handle);
         public int buildIndex => SceneManager.IndexOf(handle);
-        public bool isLoaded => handle == SceneManager.ActiveHandle || handle == SceneManager.DontDestroyHandle;
-        public bool IsValid() => handle != 0;
-        public GameObject[] GetRootGameObjects() { var h = handle; return Object.AllLive().OfType<GameObject>().Where(g => g.transform.parent == null && g._sceneHandle == h).ToArray(); }
         public override string ToString() => name;
     }
 

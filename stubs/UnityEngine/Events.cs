@@ -21,7 +21,6 @@ namespace UnityEngine.Events
     {
         List<UnityAction> _l = new();
         public void AddListener(UnityAction call) { if (call != null) _l.Add(call); }
-        public void RemoveListener(UnityAction call) => _l.Remove(call);
         public void RemoveAllListeners() => _l.Clear();
         public void Invoke() { foreach (var a in _l.ToList()) a.Invoke(); }
         internal override void CopyListeners() => _l = new(_l);

@@ -31,6 +31,5 @@ namespace UnityEngine.InputSystem.Controls
         }
         public bool isPressed => _code != KeyCode.None && Input.GetKey(_code);
         public bool wasPressedThisFrame => _code != KeyCode.None && Input.GetKeyDown(_code);
-        public bool wasReleasedThisFrame => _code != KeyCode.None && Input.GetKeyUp(_code);
     }
 }

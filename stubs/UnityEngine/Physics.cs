@@ -55,7 +55,6 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         public override Bounds bounds => sharedMesh == null ? base.bounds : Mesh.WorldBounds(transform, sharedMesh.bounds);
     }
     public class TerrainCollider : Collider { }
@@ -111,7 +110,6 @@ namespace UnityEngine
     public struct TreeInstance
     {
         public Vector3 position;
-        public int prototypeIndex;
     }
     public class TreePrototype : Il2CppSystem.Object
     {

@@ -51,7 +51,6 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 value) => _values[name + "_ST.offset"] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
         public void CopyPropertiesFromMaterial(Material mat) { _values = new(mat._values); _keywords = new(mat._keywords); }
         internal override void OnCloned(Object from) { base.OnCloned(from); _values = new(_values); _keywords = new(_keywords); }
     }
@@ -87,7 +86,6 @@ namespace UnityEngine
         }
         public override bool isReadable => true;
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public Il2CppStructArray<Color> GetPixels() => new((Color[])Pixels.Clone());
         public void SetPixels(Il2CppStructArray<Color> colors) { var a = (Color[])colors; Array.Copy(a, Pixels, Math.Min(a.Length, Pixels.Length)); }
         public Il2CppStructArray<Color32> GetPixels32() => new(Pixels.Select(c => (Color32)c).ToArray());
@@ -280,24 +278,12 @@ namespace UnityEngine
             if (submesh < 0 || submesh >= _subs.Count) throw new IndexOutOfRangeException("submesh");
             _subs[submesh] = ((int[])triangles).ToArray();
         }
-        public Il2CppStructArray<int> GetTriangles(int submesh) => new(_subs[submesh].ToArray());
         public void RecalculateBounds()
         {
             if (_v.Length == 0) { bounds = default; return; }
             var b = new Bounds(_v[0], Vector3.zero);
             foreach (var p in _v) b.Encapsulate(p);
             bounds = b;
-        }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_v.Length];
-            foreach (var s in _subs)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    var f = Vector3.Cross(_v[s[i + 1]] - _v[s[i]], _v[s[i + 2]] - _v[s[i]]);
-                    n[s[i]] += f; n[s[i + 1]] += f; n[s[i + 2]] += f;
-                }
-            _n = n.Select(v => v.normalized).ToArray();
         }
         public void RecalculateTangents() { }
         internal static Bounds WorldBounds(Transform t, Bounds local)
@@ -367,7 +353,6 @@ namespace UnityEngine
         Vector3[] _p = Array.Empty<Vector3>();
         public int positionCount { get => _p.Length; set => Array.Resize(ref _p, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => _p[index] = position;
-        public Vector3 GetPosition(int index) => _p[index];
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float startWidth { get; set; } = 1;
@@ -406,12 +391,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) => new(constant);
         }
-        public struct MinMaxGradient
-        {
-            public Color color;
-            public MinMaxGradient(Color color) { this.color = color; }
-            public static implicit operator MinMaxGradient(Color color) => new(color);
-        }
         public struct EmissionModule
         {
             internal ParticleSystem _ps;
@@ -421,13 +400,8 @@ namespace UnityEngine
         internal bool _emissionEnabled = true, _playing = true;
         internal MinMaxCurve _rate = new(10);
         public EmissionModule emission => new() { _ps = this };
-        public bool isPlaying => _playing;
         public void Play() => _playing = true;
-        public void Play(bool withChildren) => _playing = true;
-        public void Stop() => _playing = false;
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => _playing = false;
-        public void Clear() { }
-        public void Emit(int count) { }
         public void Emit(Vector3 position, Vector3 velocity, float size, float lifetime, Color32 color) { }
     }
 
@@ -444,10 +418,9 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.tag == "MainCamera");
         public float fieldOfView { get; set; } = 60;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000;
         public RenderTexture targetTexture { get; set; }
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }

@@ -41,11 +41,9 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { _lp = localPosition; this.localRotation = localRotation; }
 
         public Vector3 TransformPoint(Vector3 p) { var q = _lr * Vector3.Scale(_ls, p) + _lp; return _parent == null ? q : _parent.TransformPoint(q); }
         public Vector3 InverseTransformPoint(Vector3 p) { var q = _parent == null ? p : _parent.InverseTransformPoint(p); return Div(Quaternion.Inverse(_lr) * (q - _lp), _ls); }
-        public Vector3 TransformVector(Vector3 v) { var q = _lr * Vector3.Scale(_ls, v); return _parent == null ? q : _parent.TransformVector(q); }
         public Vector3 InverseTransformVector(Vector3 v) { var q = _parent == null ? v : _parent.InverseTransformVector(v); return Div(Quaternion.Inverse(_lr) * q, _ls); }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
@@ -109,8 +107,6 @@ namespace UnityEngine
             if (_parent == null) return;
             var l = _parent._children; l.Remove(this); l.Insert(Math.Clamp(index, 0, l.Count), this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
     }
 }
 

@@ -34,11 +34,12 @@ public class SceneTests
         MelonHost.Frame();
         Engine.Release(KeyCode.F8);
         Assert.Equal(1, Count());
-        foreach (var s in inv.hotbarSlots) if (s.ItemInstance == null) s.SetStoredItem(Registry.GetItem("cuke").GetDefaultInstance(1), false);
+        var cuke = Registry.GetItem("cuke");
+        foreach (var s in inv.hotbarSlots) s.SetStoredItem(cuke.GetDefaultInstance(cuke.StackLimit), false);
         Engine.Press(KeyCode.F8);
         MelonHost.Frame();
         Engine.Release(KeyCode.F8);
-        Assert.Equal(1, Count());
+        Assert.Equal(0, Count());
         Assert.True(Host.Logged("Debug spawn: inventory full."));
     }
 }
