@@ -127,6 +127,8 @@ namespace Il2CppScheduleOne.Dialogue
     {
         public NPC npc;
         public DialogueHandler handler;
+        // What the character says when talked to (stand-in only), entered at its "ENTRY" line.
+        public Conversation DialogueConversation;
         readonly List<Il2CppSystem.Action<string>> _onChoice = new List<Il2CppSystem.Action<string>>();
 
         protected virtual void Awake()
@@ -140,8 +142,12 @@ namespace Il2CppScheduleOne.Dialogue
 
         public void ChoiceCallback(string choiceLabel) { foreach (var a in _onChoice.ToArray()) a.Invoke(choiceLabel); }
 
+        // The player talks to the character.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Interacted() { }
+        public void Interacted()
+        {
+            if (handler != null && DialogueConversation != null) handler.StartDialogue(DialogueConversation, true, "ENTRY");
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void ModifyChoiceList(string dialogueLabel, ref IList existingChoices) { }
@@ -161,7 +167,14 @@ namespace Il2CppScheduleOne.Dialogue
 
         public Il2CppSystem.Collections.Generic.List<Option> Options = new Il2CppSystem.Collections.Generic.List<Option>();
 
+        // The entry line lists one choice per board on sale, in the order of Options.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void ModifyChoiceList(string dialogueLabel, ref IList existingChoices) { }
+        public override void ModifyChoiceList(string dialogueLabel, ref IList existingChoices)
+        {
+            if (dialogueLabel != "ENTRY" || existingChoices == null) return;
+            foreach (var o in Options)
+                if (o?.Item != null)
+                    existingChoices.Add(new DialogueChoiceData { Guid = System.Guid.NewGuid().ToString(), ChoiceText = $"{o.Name} (${o.Price:N0})", ChoiceLabel = o.Item.ID });
+        }
     }
 }

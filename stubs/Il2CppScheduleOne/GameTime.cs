@@ -32,6 +32,16 @@ namespace Il2CppScheduleOne.GameTime
 
         public void SetTime(int time) { CurrentTime = time; }
 
+        // The player sleeps (stand-in only entry): the clock jumps to wakeTime (a new day when that passes midnight)
+        // and every client hears of the skip.
+        public void Sleep(int wakeTime = 700)
+        {
+            int oldTime = CurrentTime;
+            if (wakeTime < oldTime) ElapsedDays++;
+            CurrentTime = wakeTime;
+            RpcLogic___OnTimeSkip_Client(oldTime, wakeTime);
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RpcLogic___OnTimeSkip_Client(int oldTime, int newTime) { }
     }

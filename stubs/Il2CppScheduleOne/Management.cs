@@ -54,7 +54,8 @@ namespace Il2CppScheduleOne.Management
     {
         public ObjectField Home = new();
         public EmployeeHome assignedHome;
-        public ObjectListField Stations = new();
+        // A chemist looks after up to four stations.
+        public ObjectListField Stations = new() { MaxItems = 4 };
         public ChemistConfiguration(Employee employee) : base(employee) { Home.onObjectChanged = HomeChanged; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

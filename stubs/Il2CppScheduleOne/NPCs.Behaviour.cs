@@ -56,8 +56,20 @@ namespace Il2CppScheduleOne.NPCs.Behaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StartCook() => RpcLogic___StartCook_2166136261();
 
+        // The cook: the station's product and mixer go into a mix operation, as the station screen's Begin does.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void RpcLogic___StartCook_2166136261() { }
+        public void RpcLogic___StartCook_2166136261()
+        {
+            var st = targetStation;
+            if (st == null || !st.CanStartMix()) return;
+            int quantity = st.GetMixQuantity();
+            var product = st.ProductSlot.ItemInstance;
+            var quality = product is Il2CppScheduleOne.ItemFramework.QualityItemInstance q ? q.Quality : default;
+            var op = new MixOperation(product.ID, quality, st.MixerSlot.ItemInstance.ID, quantity);
+            st.ProductSlot.ChangeQuantity(-quantity, false);
+            st.MixerSlot.ChangeQuantity(-quantity, false);
+            st.SendMixingOperation(op, 0);
+        }
 
         public void StopCook() { }
     }

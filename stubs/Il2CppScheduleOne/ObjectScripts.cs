@@ -80,6 +80,7 @@ namespace Il2CppScheduleOne.ObjectScripts
         public StationClock Clock;
         public NetworkObject PlayerUserObject, NPCUserObject;
         public System.Action onMixStart, onMixDone;
+        public AudioSource StartSound, DoneSound;
 
         public bool IsMixingDone => CurrentMixOperation != null && CurrentMixTime >= GetMixTimeForCurrentOperation();
 
@@ -138,10 +139,10 @@ namespace Il2CppScheduleOne.ObjectScripts
         public int GetMixTimeForCurrentOperation() => CurrentMixOperation == null ? 0 : MixTimePerItem * CurrentMixOperation.Quantity;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void MixingStart() => onMixStart?.Invoke();
+        public void MixingStart() { if (StartSound != null) StartSound.Play(); onMixStart?.Invoke(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void MixingDone() => onMixDone?.Invoke();
+        public void MixingDone() { if (DoneSound != null) DoneSound.Play(); onMixDone?.Invoke(); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnTimePass(int minutes)

@@ -150,10 +150,18 @@ namespace Il2CppScheduleOne.Persistence.Loaders
 {
     public class Loader : Il2CppSystem.Object { }
 
-    // Loads a saved mixing station (saving and loading are not emulated).
+    // Loads a saved mixing station: the saved item's built prefab is copied and initialised under the saved GUID.
     public class MixingStationLoader : Loader
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Load(DynamicSaveData data) { }
+        public void Load(DynamicSaveData data)
+        {
+            if (string.IsNullOrEmpty(data?.BaseData)) return;
+            var saved = JObject.Parse(data.BaseData);
+            var def = Registry.GetItem((string)saved["ItemID"]) as BuildableItemDefinition;
+            if (def?.BuiltItem == null) return;
+            var station = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject).GetComponent<Il2CppScheduleOne.EntityFramework.GridItem>();
+            station?.InitializeGridItem(def.GetDefaultInstance(1), (string)saved["GUID"]);
+        }
     }
 }

@@ -14,8 +14,13 @@ namespace S1API.Interaction
         public InteractionPromptState State { get; private set; } = InteractionPromptState.Active;
         readonly Action _onStarted;
 
+        static readonly List<InteractionPrompt> _built = new List<InteractionPrompt>();
+
         internal InteractionPrompt(GameObject target, string message, float range, int priority, Action onStarted)
-        { Target = target; Message = message; Range = range; Priority = priority; _onStarted = onStarted; }
+        { Target = target; Message = message; Range = range; Priority = priority; _onStarted = onStarted; _built.RemoveAll(p => p.Target == null); _built.Add(this); }
+
+        // The prompt last built on target, or null (stand-in only: how the host and tests find what the player looks at).
+        public static InteractionPrompt On(GameObject target) => target == null ? null : _built.LastOrDefault(p => p.Target == target);
 
         public static InteractionPromptBuilder CreateBuilder(GameObject target) => new InteractionPromptBuilder(target);
         public void SetMessage(string message) => Message = message;

@@ -11,6 +11,7 @@ namespace UnityEngine
         public static event Action OnUpdate;
 
         static readonly List<MonoBehaviour> _behaviours = new();
+        static float _fixedDue;
         static readonly List<(float at, Action act)> _later = new();
         static readonly Dictionary<(System.Type, string), MethodInfo> _methods = new();
 
@@ -19,6 +20,9 @@ namespace UnityEngine
             Time.Advance(dt);
             foreach (var b in Snapshot())
                 if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = true; Invoke(b, "Start"); }
+            // Physics steps of Time.fixedDeltaTime that fit in the time passed: FixedUpdate of every started behaviour.
+            for (_fixedDue += dt; _fixedDue >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f; _fixedDue -= Time.fixedDeltaTime)
+                foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "FixedUpdate");
             foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "Update");
             try { OnUpdate?.Invoke(); } catch (Exception e) { Report(e); }
             foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "LateUpdate");
@@ -43,6 +47,7 @@ namespace UnityEngine
             lock (_behaviours) _behaviours.Clear();
             lock (_later) _later.Clear();
             Exceptions.Clear();
+            _fixedDue = 0f;
             Input.ResetAll();
             Time.ResetAll();
             SceneManagement.SceneManager.ResetAll();

@@ -51,6 +51,10 @@ namespace Il2CppScheduleOne.StandIn
             Node(root.transform, "Mixing Station/Output");
             st.Clock = Add<StationClock>(root.transform, "Mixing Station/Clock");
             st.IntObj = root.AddComponent<InteractableObject>();
+            st.StartSound = Add<AudioSource>(root.transform, "Mixing Station/StartSound");
+            st.StartSound.clip = AudioClip.Create("mixing start", 4410, 1, 44100, false);
+            st.DoneSound = Add<AudioSource>(root.transform, "Mixing Station/DoneSound");
+            st.DoneSound.clip = AudioClip.Create("mixing done", 4410, 1, 44100, false);
             Box(root.transform, "Mixing Station", new Vector3(2f, 1.2f, 1f));
             if (st is MixingStationMk2 m2) m2.ProgressLabel = Add<TextMeshPro>(canvas, "Progress");
             return d;

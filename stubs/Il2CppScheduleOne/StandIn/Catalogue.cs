@@ -113,6 +113,7 @@ namespace Il2CppScheduleOne.StandIn
             // Litter, and the game's see-through and glowing materials.
             TrashPrefabs.Add(Goods.Trash("cup", 1));
             TrashPrefabs.Add(Goods.Trash("bottle", 1));
+            TrashPrefabs.Add(Goods.Trash("trashbag", 1, bag: true));
             TransparentMat("glass");
             AdditiveParticleMat("particle additive");
         }

@@ -97,6 +97,9 @@ namespace Il2CppScheduleOne.StandIn
             board.PushForceMultiplier = 1f;
             board.TurnForce = 1f;
             board.LateralFrictionForceMultiplier = 1f;
+            board.HoverHeight = 0.1f;
+            board.HoverRayLength = 0.3f;
+            board.GroundDetectionMask = 1 << MainScene.GroundLayer;
             board.Rb = board.gameObject.AddComponent<Rigidbody>();
             Mesh(board.transform, "Model/Plane", new Vector3(0.25f, 0.02f, 0.8f), deck);
             var eq = Prefab(prefabName + "_Equippable").AddComponent<Skateboard_Equippable>();
@@ -142,9 +145,10 @@ namespace Il2CppScheduleOne.StandIn
         static readonly Vector3 Small = new(0.05f, 0.05f, 0.1f);
 
         // A piece of litter the trash manager can spawn.
-        public static TrashItem Trash(string id, int size)
+        public static TrashItem Trash(string id, int size, bool bag = false)
         {
-            var t = Prefab("Trash_" + id).AddComponent<TrashItem>();
+            var go = Prefab("Trash_" + id);
+            var t = bag ? go.AddComponent<TrashBag>() : go.AddComponent<TrashItem>();
             t.ID = id;
             t.Size = size;
             t.gameObject.AddComponent<Rigidbody>();

@@ -1,6 +1,6 @@
 // Stand-in for the game's "Main" scene (stand-in only): the world the mod plays in. The catalogue (Registry + vanilla
 // items), the managers it reads, the player with hotbar, cash and camera, the shops with their listings and delivery
-// pages, the skateboard seller, the HUD screens and the game clock.
+// pages, the skateboard seller, the dealers, the story world (StandIn/Story.cs), the HUD screens and the game clock.
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Employees;
@@ -42,6 +42,9 @@ namespace Il2CppScheduleOne.StandIn
 
         public static readonly string[] SkateboardSellerStock = { "skateboard", "offroadskateboard", "goldenskateboard" };
 
+        // The flat ground the world stands on (top at y = 0), on the layer skateboards detect ground on.
+        public const int GroundLayer = 0;
+
         public static void Build()
         {
             Catalogue.Ensure();
@@ -71,9 +74,15 @@ namespace Il2CppScheduleOne.StandIn
             Npcs.Employees(managers.AddComponent<EmployeeManager>());
             managers.SetActive(true);
 
+            var ground = new GameObject("Ground") { layer = GroundLayer };
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
+
             BuildPlayer();
             BuildProperty();
             BuildShops();
+            Dealers.Build();
+            Story.Build();
             Screens.Build();
         }
 
@@ -91,6 +100,7 @@ namespace Il2CppScheduleOne.StandIn
             cam.AddComponent<Camera>();
             cam.AddComponent<PlayerCamera>();
             player.SetActive(true);
+            Cursor.lockState = CursorLockMode.Locked;   // first-person play: the cursor is locked while no menu is open
         }
 
         // The player's own property, where employees work, and the console command that hires them there.
@@ -153,6 +163,10 @@ namespace Il2CppScheduleOne.StandIn
             npc.LastName = "Seller";
             Npcs.Body(seller);
             var options = seller.GetComponentInChildren<DialogueHandler>(true).gameObject.AddComponent<DialogueController_SkateboardSeller>();
+            var talk = ScriptableObject.CreateInstance<Conversation>();
+            talk.name = "Skateboard Seller";
+            talk.DialogueNodeData.Add(new DialogueNodeData { Guid = Guid.NewGuid().ToString(), DialogueNodeLabel = "ENTRY", DialogueText = "Need a board?" });
+            options.DialogueConversation = talk;
             foreach (var id in SkateboardSellerStock)
             {
                 var def = (StorableItemDefinition)Registry.GetItem(id);

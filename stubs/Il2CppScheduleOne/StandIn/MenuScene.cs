@@ -19,6 +19,7 @@ namespace Il2CppScheduleOne.StandIn
         {
             EnsureLoadManager();
             LoadManager.SaveGames = Saves.ToArray();
+            LoadManager.LastPlayedGame = Saves.OrderByDescending(s => s.DateLastPlayed).FirstOrDefault();
         }
 
         public static void EnsureLoadManager()

@@ -15,6 +15,7 @@ namespace Il2CppScheduleOne.StandIn
         {
             var t = npc.transform;
             if (npc.GetComponentInChildren<AvatarFramework.Avatar>(true) == null) Kit.Add<AvatarFramework.Avatar>(t, "Avatar");
+            if (npc.GetComponentInChildren<global::Il2CppScheduleOne.Avatar.AvatarAppearance>(true) == null) Kit.Add<global::Il2CppScheduleOne.Avatar.AvatarAppearance>(t, "Avatar");
             if (npc.GetComponentInChildren<NPCMovement>(true) == null)
             {
                 Kit.Add<NPCMovement>(t, "Movement");
@@ -34,6 +35,10 @@ namespace Il2CppScheduleOne.StandIn
             var go = Kit.Prefab(name);
             var e = go.AddComponent<T>();
             Body(go);
+            // Employees can be talked to: the player's interaction goes to their dialogue controller.
+            Kit.Add<DialogueController>(go.transform, "Dialogue");
+            // Hired employees are networked objects: stations record their user by it.
+            go.AddComponent<Il2CppFishNet.Object.NetworkObject>();
             return e;
         }
 
@@ -45,6 +50,7 @@ namespace Il2CppScheduleOne.StandIn
             if (_botanist == null)
             {
                 _botanist = Employee<Botanist>("Botanist");
+                Kit.Add<AddSoilToGrowContainerBehaviour>(_botanist.transform, "Behaviour/Add Soil");
                 _packager = Employee<Packager>("Packager");
                 _chemist = Employee<Chemist>("Chemist");
                 _cleaner = Employee<Cleaner>("Cleaner");

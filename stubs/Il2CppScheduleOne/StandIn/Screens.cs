@@ -111,6 +111,7 @@ namespace Il2CppScheduleOne.StandIn
             mix.PreviewPropertiesLabel = Label(c, "PreviewPropertiesLabel", "", new Vector2(320f, 140f));
             mix.InstructionLabel = Label(c, "InstructionLabel", "", new Vector2(0f, -100f), 400f);
             mix.BeginButton = Button(c, "BeginButton", "Begin", new Vector2(0f, -170f));
+            mix.BeginButton.onClick.AddListener((System.Action)mix.BeginButtonPressed);
             Rect(mix.BeginButton.transform, "EmbeddedInputPrompt", new Vector2(-60f, 0f), new Vector2(30f, 30f));
 
             var press = Screen<BrickPressCanvas>(canvas, "BrickPressCanvas", out c);
