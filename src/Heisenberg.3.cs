@@ -7,7 +7,7 @@ namespace MixingStationMkIII;
 
 internal static partial class Heisenberg
 {
-    /// <summary>Premium-quality meth in the player's inventory; 0 on any failure.</summary>
+    /// <summary>Units of Premium-quality meth in the player's inventory; 0 on any failure.</summary>
     private static int PremiumMeth()
     {
         try
@@ -17,7 +17,9 @@ internal static partial class Heisenberg
             for (int i = 0; i < slots.Count; i++)
             {
                 var product = slots[i]?.ItemInstance?.TryCast<ProductItemInstance>();
-                if (product != null && product.ID == "meth" && product.Quality == EQuality.Premium) total += product.Quantity;
+                // Units, not packages: a jar of five counts five.
+                if (product != null && product.ID == "meth" && product.Quality == EQuality.Premium)
+                    total += product.Quantity * (product.AppliedPackaging != null ? product.AppliedPackaging.Quantity : 1);
             }
             return total;
         }

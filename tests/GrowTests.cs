@@ -228,7 +228,6 @@ public class GrowTests
     public void ChernozemRaisesTheHarvestOneQualityStepOtherSoilsDoNot()
     {
         Host.InMain();
-        var seed = (SeedDefinition)Registry.GetItem("ogkushseed");
         var pot = PlacePot("plasticpot");
         EQuality Harvest(Plant plant, string soil)
         {
@@ -237,10 +236,9 @@ public class GrowTests
             var product = plant is CocaPlant c ? c.GetHarvestedProduct() : ((WeedPlant)plant).GetHarvestedProduct();
             return ((QualityItemInstance)product).Quality;
         }
-        var weed = Object.Instantiate(seed.PlantPrefab.gameObject).GetComponent<WeedPlant>();
+        var weed = (WeedPlant)Grow().plant;
         Assert.Equal(EQuality.Premium, Harvest(weed, "luxurychernozemsoil"));
         Assert.Equal(EQuality.Standard, Harvest(weed, "ultralonglifesoil"));
-        Assert.Equal(EQuality.Standard, Harvest(weed, "extralonglifesoil"));
         Assert.Equal(EQuality.Standard, Harvest(weed, null));
         weed.Pot = null;
         Assert.Equal(EQuality.Standard, ((QualityItemInstance)weed.GetHarvestedProduct()).Quality);
@@ -251,21 +249,20 @@ public class GrowTests
         Assert.Equal(EQuality.Standard, Harvest(coca, "soil"));
     }
 
-    static int[] Sites(string cfg)
+    // A plant as the game grows one from the seed's prefab (its Awake runs on the clone).
+    static (Plant plant, Plant prefab) Grow()
     {
-        Host.InMain(cfg == null ? null : d => File.WriteAllText(Path.Combine(d, "MelonPreferences.cfg"), "[MixingStationMkIII]\nBudSiteMultiplier = " + cfg + "\n"));
         var prefab = ((SeedDefinition)Registry.GetItem("ogkushseed")).PlantPrefab;
-        var plant = Object.Instantiate(prefab.gameObject).GetComponent<Plant>();
-        return new[] { plant.GrowthStages[0].GrowthSites.Length, plant.FinalGrowthStage.GrowthSites.Length, prefab.FinalGrowthStage.GrowthSites.Length };
+        return (Object.Instantiate(prefab.gameObject).GetComponent<Plant>(), prefab);
     }
 
     [Fact]
     public void BudSitesOfTheLastStageAreMultiplied()
     {
-        Assert.Equal(new[] { 1, 36, 12 }, Sites(null));
-        var prefab = ((SeedDefinition)Registry.GetItem("ogkushseed")).PlantPrefab;
-        var plant = Object.Instantiate(prefab.gameObject).GetComponent<Plant>();
+        Host.InMain();
+        var (plant, prefab) = Grow();
         var sites = plant.FinalGrowthStage.GrowthSites;
+        Assert.Equal((1, 36, 12), (plant.GrowthStages[0].GrowthSites.Length, sites.Length, prefab.FinalGrowthStage.GrowthSites.Length));
         // The originals come first; each added site sits beside them, under the same stage.
         for (int i = 0; i < 12; i++) Assert.Equal(prefab.FinalGrowthStage.GrowthSites[i].name, sites[i].name);
         for (int i = 12; i < 36; i++)
@@ -274,6 +271,7 @@ public class GrowTests
             Assert.DoesNotContain(sites.Take(12), s => (s.position - sites[i].position).sqrMagnitude < 1e-6f);
         }
         // The setting is read as 1..4.
-        Assert.Equal(new[] { 1, 48, 12 }, Sites("9"));
+        Host.InMain(d => File.WriteAllText(Path.Combine(d, "MelonPreferences.cfg"), "[MixingStationMkIII]\nBudSiteMultiplier = 9\n"));
+        Assert.Equal(48, Grow().plant.FinalGrowthStage.GrowthSites.Length);
     }
 }

@@ -67,7 +67,9 @@ public class MixingTests
             Assert.Equal((ERank.Shot_Caller, 2), (def.RequiredRank.Rank, def.RequiredRank.Tier));
             var shops = UnityEngine.Object.FindObjectsOfType<ShopInterface>();
             ShopListing Listing(string shop) => shops.First(s => s.ShopName == shop).Listings.FirstOrDefault(l => l.Item?.ID == Mk3);
-            Assert.Equal(1234f, Listing("Chemical Supplier").OverriddenPrice);
+            var listing = Listing("Chemical Supplier");
+            Assert.Equal(1234f, listing.OverriddenPrice);
+            Assert.Contains(shops.First(s => s.ShopName == "Chemical Supplier").listingUI, u => u.Listing == listing);
             Assert.Null(Listing("Hardware Store"));
         }
         finally

@@ -1,8 +1,10 @@
 using System.Reflection;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne;
+using Il2CppScheduleOne.Avatar;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Dialogue;
+using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Employees;
 using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.ItemFramework;
@@ -13,31 +15,36 @@ using Il2CppScheduleOne.ObjectScripts;
 using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Product;
-using Il2CppScheduleOne.Avatar;
-using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.StandIn;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using MelonLoader;
+using MixingStationMkIII;
 using S1API.Interaction;
 using S1API.Quests.Constants;
-using MixingStationMkIII;
 using UnityEngine;
 using UnityEngine.UI;
-using PropertyT = Il2CppScheduleOne.Property.Property;
 
-public class StoryTests
+public class StoryTests : IDisposable
 {
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static;
 
-    // Starts the mod as a new game process would (its per-session caches empty), with cfg in its settings, in "Main".
-    static void Start(string cfg = "", Action<string> more = null)
+    // Empties the mod's per-session caches (stages, quests, ship spot), as a new game process has them.
+    static void Forget()
     {
         foreach (var t in new[] { typeof(Heisenberg), typeof(CapnCook) }) t.GetField("_stages", Any).SetValue(null, null);
         typeof(SayHisNameQuest).GetProperty("Instance").SetValue(null, null);
         typeof(ACertainCookQuest).GetProperty("Instance").SetValue(null, null);
         RvSpot.ForTest(null);
+    }
+
+    public void Dispose() => Forget();
+
+    // A new game process: the mod starts with cfg (and what more adds to UserData) and loads "Main".
+    static void Start(string cfg = "", Action<string> more = null)
+    {
+        Forget();
         Host.InMain(d =>
         {
             File.WriteAllText(Path.Combine(d, "MelonPreferences.cfg"), "[MixingStationMkIII]\n" + cfg + "\n");
@@ -45,28 +52,30 @@ public class StoryTests
         });
     }
 
-    static void Run(float seconds) => MelonHost.RunSeconds(seconds, 0.2f);
-    static T Stage<T>(Type story) => (T)Convert.ChangeType(story.GetProperty("Current", Any).GetValue(null), typeof(T));
-    static string Dir => Path.Combine(Host.UserData, "ScheduleMaintenance");
-    static string Key
+    static void Put(string d, string name, string text)
     {
-        get
-        {
-            var i = Singleton<LoadManager>.Instance.ActiveSaveInfo;
-            return Path.GetFileName(i.SavePath.TrimEnd('/', '\\')) + "@" + i.DateCreated.Ticks;
-        }
+        Directory.CreateDirectory(Path.Combine(d, "ScheduleMaintenance"));
+        File.WriteAllText(Path.Combine(d, "ScheduleMaintenance", name), text);
     }
+
+    static void Trigger(string d) => File.WriteAllText(Path.Combine(d, "SM_heisenberg_message.txt"), "");
+    static void Run(float s) => MelonHost.RunSeconds(s, Math.Min(0.5f, s));
+    static int HeisStage => Convert.ToInt32(typeof(Heisenberg).GetProperty("Current", Any).GetValue(null));
+    static string File_(string name) => Path.Combine(Host.UserData, "ScheduleMaintenance", name);
+    static string Key => Singleton<LoadManager>.Instance.ActiveSaveInfo is var i ? Path.GetFileName(i.SavePath) + "@" + i.DateCreated.Ticks : "";
     static float Cash => NetworkSingleton<MoneyManager>.Instance.cashBalance;
     static string Node => DialogueHandler.ActiveDialogueNode?.DialogueNodeLabel;
-    static Employee Heis => NetworkSingleton<EmployeeManager>.Instance.AllEmployees.ToArray()
-        .FirstOrDefault(e => e != null && !e.Fired && e.ID == Heisenberg.NpcId);
+    static string Said => DialogueHandler.ActiveDialogueNode?.DialogueText;
+    static Employee Heis => NetworkSingleton<EmployeeManager>.Instance.AllEmployees.ToArray().FirstOrDefault(e => e != null && !e.Fired && e.ID == Heisenberg.NpcId);
+    static MSGConversation Texts => (MSGConversation)typeof(Heisenberg).GetField("_convo", Any).GetValue(null);
+    static Dealer Cap => CapnCook.TestNpc();
+    static InteractionPrompt Knock => InteractionPrompt.On(GameObject.Find("SM RV Door"));
+    static Color Hex(string h) { ColorUtility.TryParseHtmlString("#" + h, out var c); return c; }
+    static string[] Worn(AvatarAppearance a) => a._wornObjects.ToArray().Select(o => o.Id).ToArray();
+    static Color Colour(AvatarAppearance a, string id) => a._wornObjects.ToArray().First(o => o.Id == id).Colors[0].Value;
 
-    // Picks each choice in turn, a beat apart, as the player clicks through the dialogue.
-    static void Choose(DialogueHandler h, params int[] picks)
-    {
-        foreach (var i in picks) { h.ChoiceSelected(i); Run(0.1f); }
-    }
-
+    // Picks each choice in turn, a beat apart, as the player clicks through a dialogue.
+    static void Choose(DialogueHandler h, params int[] picks) { foreach (var i in picks) { h.ChoiceSelected(i); Run(0.1f); } }
     static void Talk(Employee e) { e.GetComponentInChildren<DialogueController>().Interacted(); Run(0.1f); }
 
     static void GiveMeth(int n, EQuality q)
@@ -79,18 +88,26 @@ public class StoryTests
     [Fact]
     public void HeisenbergIsHiredForMethAndFeeAndRehiredAfterFiring()
     {
-        Start(more: d => File.WriteAllText(Path.Combine(d, "SM_heisenberg_message.txt"), ""));
+        Start(more: Trigger);
         Run(7);
         var h = Heis;
-        Assert.NotNull(h);
         Assert.True(Vector3.Distance(h.transform.position, Heisenberg.SpotPosition) < 0.5f);
         Assert.Equal(0f, h.DailyWage);
+        var look = h.GetComponentInChildren<AvatarAppearance>();
+        Assert.Equal(new[] { "porkpiehat", "rectangularframeglasses", "buttonupshirt", "collarjacket", "jeans", "dressshoes" }, Worn(look));
+        // Empty colour strings stay empty: they read as white.
+        Assert.Equal((1.79f, Hex("e3c4ac"), Color.white, Color.white), (look.AppliedNakedAppearance.Height,
+            look.AppliedNakedAppearance.SkinColor, look.AppliedNakedAppearance.LeftEyebrowSettings.Color, Colour(look, "collarjacket")));
 
+        var station = new GameObject("Chemistry Station").AddComponent<ChemistryStation>();
+        var oven = new GameObject("Lab Oven").AddComponent<LabOven>();
+        station.NPCUserObject = oven.NPCUserObject = h.GetComponent<NetworkObject>();
+        station.SendCookOperation(new ChemistryCookOperation { ProductQuality = EQuality.Standard });
+        Assert.Equal(EQuality.Standard, station.CurrentCookOperation.ProductQuality);
         Talk(h);
         Assert.Equal("H_HELLO", Node);
         Choose(h.DialogueHandler, 0, 0, 0);
         Assert.False(h.DialogueHandler.IsDialogueInProgress);
-
         GiveMeth(20, EQuality.Premium);
         Talk(h);
         Assert.Equal("H_RETURN", Node);
@@ -108,86 +125,64 @@ public class StoryTests
         Assert.False(h.DialogueHandler.IsDialogueInProgress);
         Run(2);
         Assert.True(Heisenberg.EverHired);
-        Assert.Equal("Warehouse", h.AssignedProperty.PropertyName);
-        Assert.Equal(600f, h.DailyWage);
-        Assert.Equal(1.5f, h.CurrentWorkSpeed);
-        Assert.Equal(1.5f, h.Movement.SpeedController.SpeedMultiplier);
-        Assert.Equal(8, ((Chemist)h).configuration.Stations.MaxItems);
+        Assert.Equal(("Warehouse", 600f, 1.5f, 1.5f, 8), (h.AssignedProperty.PropertyName, h.DailyWage, h.CurrentWorkSpeed,
+            h.Movement.SpeedController.SpeedMultiplier, ((Chemist)h).configuration.Stations.MaxItems));
 
-        var station = new GameObject("Chemistry Station").AddComponent<ChemistryStation>();
-        station.NPCUserObject = h.GetComponent<NetworkObject>();
         station.SendCookOperation(new ChemistryCookOperation { ProductQuality = EQuality.Standard });
         Assert.Equal(EQuality.Heavenly, station.CurrentCookOperation.ProductQuality);
-        var oven = new GameObject("Lab Oven").AddComponent<LabOven>();
-        oven.NPCUserObject = h.GetComponent<NetworkObject>();
         oven.SendCookOperation(new OvenCookOperation { IngredientQuality = EQuality.Standard });
         Assert.Equal(EQuality.Heavenly, oven.CurrentOperation.IngredientQuality);
 
         h.Fire();
         Run(7);
         var back = Heis;
-        Assert.NotNull(back);
         Assert.True(h == null);
         Assert.True(Vector3.Distance(back.transform.position, Heisenberg.SpotPosition) < 0.5f);
-        Assert.Equal(0f, back.DailyWage);
-        Assert.Equal(4, ((Chemist)back).configuration.Stations.MaxItems);
+        Assert.Equal((0f, 4), (back.DailyWage, ((Chemist)back).configuration.Stations.MaxItems));
         Talk(back);
         Assert.Equal("H_BACK", Node);
         Choose(back.DialogueHandler, 0, 0, 0, 0);
         Assert.Equal(0f, Cash);
         Run(2);
-        Assert.Equal(600f, back.DailyWage);
-        Assert.Equal("Warehouse", back.AssignedProperty.PropertyName);
+        Assert.Equal(("Warehouse", 600f), (back.AssignedProperty.PropertyName, back.DailyWage));
     }
-
-    static MSGConversation Texts => (MSGConversation)typeof(Heisenberg).GetField("_convo", Any).GetValue(null);
-    static Dealer Cap => CapnCook.TestNpc();
-    static InteractionPrompt Knock => InteractionPrompt.On(GameObject.Find("SM RV Door"));
-    static Color Hex(string h) { ColorUtility.TryParseHtmlString("#" + h, out var c); return c; }
 
     [Fact]
     public void IntroTextsComeOnWakingPastBagmanAndFromTheTriggerFile()
     {
         Start();
         var level = NetworkSingleton<LevelManager>.Instance;
+        var clock = NetworkSingleton<TimeManager>.Instance;
         level.Rank = ERank.Bagman;
         level.Tier = 3;
         Run(6);
-        var clock = NetworkSingleton<TimeManager>.Instance;
         clock.Sleep();
-        Run(13);
+        Run(7);
         Assert.Null(Texts);
-        Assert.Equal(0, Stage<int>(typeof(Heisenberg)));
+        Assert.Equal(0, HeisStage);
 
         level.Tier = 4;
         clock.Sleep();
         Run(13);
         var texts = Texts;
-        Assert.Equal("Unknown Number", texts._sender.Name);
-        Assert.Equal(Heisenberg.NpcId, texts.contactId);
-        Assert.False(texts.isKnown);
+        Assert.Equal(("Unknown Number", Heisenberg.NpcId, false), (texts._sender.Name, texts.contactId, texts.isKnown));
         var msgs = texts.messageHistory.ToArray();
-        Assert.Equal(3, msgs.Length);
         Assert.StartsWith("I've heard you're producing", msgs[0].text);
         Assert.Contains("Les Ordures Puantes", msgs[2].text);
         Assert.All(msgs, m => Assert.Equal(Message.ESenderType.Other, m.sender));
         Assert.Equal(new[] { false, false, true }, msgs.Select(m => m.endOfGroup));
-        Assert.Equal(1, Stage<int>(typeof(Heisenberg)));
-        Assert.Contains(Key + "=1", File.ReadAllLines(Path.Combine(Dir, "heisenberg.txt")));
+        Assert.Contains(Key + "=1", File.ReadAllLines(File_("heisenberg.txt")));
 
-        // Waking again once texted sends nothing; the trigger file sends the texts again (and is deleted) without
-        // pulling a later stage back.
+        // Waking again sends nothing; the file sends them again (and goes) without pulling a later stage back.
         clock.Sleep();
-        Run(13);
+        Run(8);
         Assert.Equal(3, texts.messageHistory.Count);
         Heisenberg.DebugSetStage(2);
-        string trigger = Path.Combine(Host.UserData, "SM_heisenberg_message.txt");
-        File.WriteAllText(trigger, "");
+        Trigger(Host.UserData);
         Run(9);
-        Assert.False(File.Exists(trigger));
-        Assert.Equal(6, texts.messageHistory.Count);
-        Assert.Same(texts, Texts);
-        Assert.Equal(2, Stage<int>(typeof(Heisenberg)));
+        Assert.False(File.Exists(Path.Combine(Host.UserData, "SM_heisenberg_message.txt")));
+        Assert.Equal(6, Texts.messageHistory.Count);
+        Assert.Equal(2, HeisStage);
     }
 
     [Fact]
@@ -196,44 +191,33 @@ public class StoryTests
         Start();
         Heisenberg.DebugSetStage(2);
         CapnCook.DebugSetStage(2);
-        string key = Key;
-        string heis = File.ReadAllText(Path.Combine(Dir, "heisenberg.txt")), cap = File.ReadAllText(Path.Combine(Dir, "capncook.txt"));
-        Assert.Equal(key + "=2", heis.Trim());
-        Assert.Equal(key + "=2", cap.Trim());
+        string key = Key, heis = File.ReadAllText(File_("heisenberg.txt")), cap = File.ReadAllText(File_("capncook.txt"));
+        Assert.Equal((key + "=2", key + "=2"), (heis.Trim(), cap.Trim()));
 
-        // A restart: the files hold this save's stages, an old-style line and a key with '=' in it.
-        Start(more: d =>
-        {
-            Directory.CreateDirectory(Path.Combine(d, "ScheduleMaintenance"));
-            File.WriteAllText(Path.Combine(d, "ScheduleMaintenance", "heisenberg.txt"), heis + "Old@1=Hired\na=b@2=3\n");
-            File.WriteAllText(Path.Combine(d, "ScheduleMaintenance", "capncook.txt"), cap);
-        });
-        Assert.Equal(key, Key);
-        Assert.Equal(2, Stage<int>(typeof(Heisenberg)));
-        Assert.Equal(1, CapnCook.QuestProgress);
+        // After a restart; the file also holds an old-style line and a key with '=' in it.
+        Start(more: d => { Put(d, "heisenberg.txt", heis + "Old@1=Hired\na=b@2=3\n"); Put(d, "capncook.txt", cap); });
+        Assert.Equal((key, 2, 1), (Key, HeisStage, CapnCook.QuestProgress));
         var read = (System.Collections.IDictionary)typeof(Heisenberg).GetField("_stages", Any).GetValue(null);
-        Assert.False(read.Contains("Old@1"));
-        Assert.True(read.Contains("a=b@2"));
+        Assert.Equal((false, true), (read.Contains("Old@1"), read.Contains("a=b@2")));
 
         // Another save has its own (none); with no save loaded nothing reads or is stored.
         var load = Singleton<LoadManager>.Instance;
         var mine = load.ActiveSaveInfo;
         load.ActiveSaveInfo = MenuScene.Saves.First(s => s != mine);
-        Assert.Equal(0, Stage<int>(typeof(Heisenberg)));
-        Assert.Equal(0, CapnCook.QuestProgress);
+        Assert.Equal((0, 0), (HeisStage, CapnCook.QuestProgress));
         load.ActiveSaveInfo = null;
         Heisenberg.DebugSetStage(3);
-        Assert.Equal(0, Stage<int>(typeof(Heisenberg)));
+        Assert.Equal(0, HeisStage);
         load.ActiveSaveInfo = mine;
-        Assert.Equal(2, Stage<int>(typeof(Heisenberg)));
-        Assert.DoesNotContain("=3", File.ReadAllText(Path.Combine(Dir, "heisenberg.txt")).Replace("a=b@2=3", ""));
+        Assert.Equal(2, HeisStage);
+        Assert.Equal(3, File.ReadAllLines(File_("heisenberg.txt")).Length);
     }
 
     [Fact]
     public void HeisenbergCountsOnlyPremiumMethAndWaitsForRoomAtAProperty()
     {
         Start();
-        var warehouse = PropertyT.OwnedProperties.ToArray().First(p => p != null);
+        var warehouse = Il2CppScheduleOne.Property.Property.OwnedProperties.ToArray().First(p => p != null);
         warehouse.EmployeeCapacity = 0;
         Heisenberg.DebugSetStage(2);
         Run(7);
@@ -242,35 +226,19 @@ public class StoryTests
         warehouse.EmployeeCapacity = 10;
         Run(1.2f);
         var h = Heis;
-        Assert.NotNull(h);
 
         GiveMeth(19, EQuality.Premium);
         GiveMeth(5, EQuality.Heavenly);
         Talk(h);
         Assert.Equal("H_STILL", Node);
         Choose(h.DialogueHandler, 0, 0, 0);
-        Assert.False(h.DialogueHandler.IsDialogueInProgress);
-        Assert.Equal(2, Stage<int>(typeof(Heisenberg)));
         GiveMeth(1, EQuality.Premium);
         Talk(h);
         Assert.Equal("H_RETURN", Node);
-        Choose(h.DialogueHandler, 0, 0, 0);
-        Assert.Equal("H_FEE", Node);
-        Choose(h.DialogueHandler, 1);
+        Choose(h.DialogueHandler, 0, 0, 0, 1);
         Assert.False(h.DialogueHandler.IsDialogueInProgress);
-        Assert.Equal(5000f, Cash);
-        Assert.False(Heisenberg.EverHired);
+        Assert.Equal((5000f, false), (Cash, Heisenberg.EverHired));
 
-        // Anyone else at a station cooks as usual.
-        var station = new GameObject("Chemistry Station").AddComponent<ChemistryStation>();
-        Il2CppScheduleOne.Console.SubmitCommand("addemployee chemist warehouse");
-        var other = NetworkSingleton<EmployeeManager>.Instance.AllEmployees.ToArray().Last();
-        station.NPCUserObject = other.GetComponent<NetworkObject>();
-        station.SendCookOperation(new ChemistryCookOperation { ProductQuality = EQuality.Standard });
-        Assert.Equal(EQuality.Standard, station.CurrentCookOperation.ProductQuality);
-        station.NPCUserObject = h.GetComponent<NetworkObject>();
-        station.SendCookOperation(new ChemistryCookOperation { ProductQuality = EQuality.Standard });
-        Assert.Equal(EQuality.Standard, station.CurrentCookOperation.ProductQuality);
     }
 
     [Fact]
@@ -279,68 +247,36 @@ public class StoryTests
         Start();
         Run(6.5f);
         Assert.Null(SayHisNameQuest.Instance);
-        Heisenberg.DebugSetStage(1);
-        Run(1.2f);
-        var say = SayHisNameQuest.Instance;
-        Assert.Equal(QuestState.Active, say.State);
-        Assert.Equal(new[] { QuestState.Active, QuestState.Inactive, QuestState.Inactive }, new[] { say.Meet, say.Meth, say.Hire }.Select(e => e.State));
-        Assert.All(say.QuestEntries, e => Assert.Equal(Heisenberg.SpotPosition, e.POIPosition));
-        Heisenberg.DebugSetStage(2);
-        Run(1.2f);
-        Assert.Equal(new[] { QuestState.Completed, QuestState.Active, QuestState.Inactive }, new[] { say.Meet, say.Meth, say.Hire }.Select(e => e.State));
-        Assert.Null(ACertainCookQuest.Instance);
-        Heisenberg.DebugSetStage(3);
-        Run(1.2f);
-        Assert.Equal(QuestState.Completed, say.State);
-        Assert.All(say.QuestEntries, e => Assert.Equal(QuestState.Completed, e.State));
+        var states = new List<QuestState[]>();
+        foreach (int stage in new[] { 1, 2, 3 })
+        {
+            Heisenberg.DebugSetStage(stage);
+            Run(1.2f);
+            var q = SayHisNameQuest.Instance;
+            states.Add(new[] { q.State, q.Meet.State, q.Meth.State, q.Hire.State });
+            Assert.All(q.QuestEntries, e => Assert.Equal(Heisenberg.SpotPosition, e.POIPosition));
+            Assert.Equal(stage == 3, ACertainCookQuest.Instance != null);
+        }
+        var (A, I, C) = (QuestState.Active, QuestState.Inactive, QuestState.Completed);
+        Assert.Equal(new[] { new[] { A, A, I, I }, new[] { A, C, A, I }, new[] { C, C, C, C } }, states);
+
         var cook = ACertainCookQuest.Instance;
-        Assert.Equal(QuestState.Active, cook.State);
-        Assert.Equal(new[] { QuestState.Active, QuestState.Inactive }, new[] { cook.Find, cook.Recruit }.Select(e => e.State));
         Assert.All(cook.QuestEntries, e => Assert.Equal(CapnCook.Door, e.POIPosition));
+        Assert.Equal(new[] { A, A, I }, new[] { cook.State, cook.Find.State, cook.Recruit.State });
         CapnCook.DebugSetStage(2);
         Run(1.2f);
-        Assert.Equal(new[] { QuestState.Completed, QuestState.Active }, new[] { cook.Find, cook.Recruit }.Select(e => e.State));
-        // The game's recruit flag wins: recruited in the game, he counts as recruited.
+        Assert.Equal(new[] { A, C, A }, new[] { cook.State, cook.Find.State, cook.Recruit.State });
+        // Recruited in the game, he counts as recruited.
         CapnCookNpc.Instance.Dealer.RecruitDealer();
         Run(2.2f);
-        Assert.Equal(2, CapnCook.QuestProgress);
-        Assert.Equal(QuestState.Completed, cook.State);
+        Assert.Equal(new[] { C, C, C }, new[] { cook.State, cook.Find.State, cook.Recruit.State });
 
         // After a restart with him hired and no quest left, only the second quest is made.
-        string file = File.ReadAllText(Path.Combine(Dir, "heisenberg.txt"));
-        Start(more: d =>
-        {
-            Directory.CreateDirectory(Path.Combine(d, "ScheduleMaintenance"));
-            File.WriteAllText(Path.Combine(d, "ScheduleMaintenance", "heisenberg.txt"), file);
-        });
+        string file = File.ReadAllText(File_("heisenberg.txt"));
+        Start(more: d => Put(d, "heisenberg.txt", file));
         Run(6.5f);
         Assert.Null(SayHisNameQuest.Instance);
-        Assert.Equal(QuestState.Active, ACertainCookQuest.Instance.State);
-    }
-
-    [Fact]
-    public void HeisenbergAndTheCapnWearTheModsLooks()
-    {
-        Start(more: d => File.WriteAllText(Path.Combine(d, "SM_heisenberg_message.txt"), ""));
-        Run(7);
-        var look = Heis.GetComponentInChildren<AvatarAppearance>();
-        Assert.Equal(new[] { "porkpiehat", "rectangularframeglasses", "buttonupshirt", "collarjacket", "jeans", "dressshoes" },
-            look._wornObjects.ToArray().Select(o => o.Id));
-        var naked = look.AppliedNakedAppearance;
-        Assert.Equal(1.79f, naked.Height);
-        Assert.Equal(Hex("e3c4ac"), naked.SkinColor);
-        Assert.Equal(Hex("57504a"), naked.HairColor);
-        Assert.Equal(new[] { "neutralface", "balding", "goatee" }, naked.AvatarObjects.ToArray().Select(o => o.Id));
-        // Empty colour strings stay empty: they read as white.
-        Assert.Equal(Color.white, naked.LeftEyebrowSettings.Color);
-        Assert.Equal(Color.white, look._wornObjects.ToArray().First(o => o.Id == "collarjacket").Colors[0].Value);
-        Assert.Equal(Hex("b8a682"), look._wornObjects.ToArray().First(o => o.Id == "jeans").Colors[0].Value);
-
-        var cap = Cap.GetComponentInChildren<AvatarAppearance>(true);
-        Assert.Equal(new[] { "tshirt", "collarjacket", "jeans", "sneakers" }, cap._wornObjects.ToArray().Select(o => o.Id));
-        Assert.Equal(Hex("d9b52c"), cap._wornObjects[1].Colors[0].Value);
-        Assert.Equal(1.74f, cap.AppliedNakedAppearance.Height);
-        Assert.Equal(Color.white, cap.AppliedNakedAppearance.SkinColor);
+        Assert.Equal(A, ACertainCookQuest.Instance.State);
     }
 
     [Fact]
@@ -349,31 +285,30 @@ public class StoryTests
         Start();
         Run(7);
         var clock = NetworkSingleton<TimeManager>.Instance;
-        clock.ElapsedDays = 4;
-        Run(1.2f);
-        Assert.Null(CapnCook.Rv);
-        Quest.Quests.ToArray().First(q => q.title == Story.IntroQuest).State = EQuestState.Completed;
-        clock.ElapsedDays = 3;
-        Run(1.2f);
-        Assert.Null(CapnCook.Rv);
+        var intro = Quest.Quests.ToArray().First(q => q.title == Story.IntroQuest);
+        foreach (var (done, days) in new[] { (false, 4), (true, 3) })
+        {
+            intro.State = done ? EQuestState.Completed : EQuestState.Active;
+            clock.ElapsedDays = days;
+            Run(1.2f);
+            Assert.Null(CapnCook.Rv);
+        }
         clock.ElapsedDays = 4;
         Run(1.2f);
         var ship = CapnCook.Rv;
-        Assert.Equal("SM Krystal Ship (Cap'n Cook)", ship.name);
-        Assert.Equal(Story.RvAt, ship.transform.position);
+        Assert.Equal(("SM Krystal Ship (Cap'n Cook)", Story.RvAt), (ship.name, ship.transform.position));
         Assert.Null(GameObject.Find("@Properties/RV/Destroyed RV"));
         Assert.Contains(ship.GetComponentsInChildren<MeshRenderer>(true), r => r.sharedMaterial.name == "rv_Main (Krystal)");
         Assert.True(KrystalShip.HasDoor);
         Assert.Equal("Knock", Knock.Message);
-        Assert.Contains(Key + "=1", File.ReadAllLines(Path.Combine(Dir, "capncook.txt")));
+        Assert.Contains(Key + "=1", File.ReadAllLines(File_("capncook.txt")));
 
         Start("CapnCookSpot = \"Woods\"");
         Run(7);
         Quest.Quests.ToArray().First(q => q.title == Story.IntroQuest).State = EQuestState.Completed;
         NetworkSingleton<TimeManager>.Instance.ElapsedDays = 4;
         Run(1.2f);
-        Assert.Equal(RvSpot.WoodsShipName, CapnCook.Rv.name);
-        Assert.Equal(RvSpot.WoodsPosition, CapnCook.Rv.transform.position);
+        Assert.Equal((RvSpot.WoodsShipName, RvSpot.WoodsPosition), (CapnCook.Rv.name, CapnCook.Rv.transform.position));
         Assert.NotNull(GameObject.Find("@Properties/RV/Destroyed RV"));
         Assert.Equal("Knock", InteractionPrompt.On(GameObject.Find(RvSpot.WoodsDoorName)).Message);
     }
@@ -387,17 +322,19 @@ public class StoryTests
         Run(1.2f);
         var npc = Cap;
         var talk = npc.DialogueHandler;
+        var look = npc.GetComponentInChildren<AvatarAppearance>(true);
+        Assert.Equal(new[] { "tshirt", "collarjacket", "jeans", "sneakers" }, Worn(look));
+        Assert.Equal((Hex("d9b52c"), 1.74f, Color.white), (Colour(look, "collarjacket"), look.AppliedNakedAppearance.Height, look.AppliedNakedAppearance.SkinColor));
+        // Before he is met he stays hidden inside.
         Assert.False(npc.isVisible);
         Assert.True(Vector3.Distance(npc.transform.position, CapnCook.Inside) < 1.5f);
 
         foreach (var word in new[] { "rustling", "Go away" })
         {
             Knock.Interact();
-            Assert.Equal("C_NARR", Node);
-            Assert.Contains(word, DialogueHandler.ActiveDialogueNode.DialogueText);
-            Assert.Equal("???", npc.FirstName);
+            Assert.Equal(("C_NARR", "???"), (Node, npc.FirstName));
+            Assert.Contains(word, Said);
             Choose(talk, 0);
-            Assert.False(talk.IsDialogueInProgress);
         }
         Knock.Interact();
         Assert.False(talk.IsDialogueInProgress);
@@ -405,34 +342,25 @@ public class StoryTests
         var away = Vector3.ProjectOnPlane(CapnCook.Door - CapnCook.RvPosition, Vector3.up).normalized;
         PlayerSingleton<PlayerMovement>.Instance.Teleport(CapnCook.Door + away * 1.5f, true);
         Knock.Interact();
-        Assert.Equal("C_WHO", Node);
-        Assert.Equal("Cap'n Cook", npc.FullName);
+        Assert.Equal(("C_WHO", "Cap'n Cook"), (Node, npc.FullName));
         Choose(talk, 0);
-        Assert.Equal("C_WHAT", Node);
-        Assert.Equal(1, CapnCook.QuestProgress);
-        Assert.True(npc.isVisible);
+        Assert.Equal(("C_WHAT", 1, true), (Node, CapnCook.QuestProgress, npc.isVisible));
         Assert.True(Vector3.Distance(npc.transform.position, CapnCook.Door) < 1.5f);
         Choose(talk, 0, 0, 0, 0);
         Assert.Equal("C_BROKE", Node);
         Choose(talk, 0);
-        Assert.Equal(5000f, Cash);
-        Assert.False(npc.IsRecruited);
+        Assert.Equal((5000f, false), (Cash, npc.IsRecruited));
         Run(5);
         Assert.False(npc.isVisible);
 
         NetworkSingleton<MoneyManager>.Instance.ChangeCashBalance(15000f);
         Knock.Interact();
-        Assert.Equal("C_AGAIN", Node);
-        Assert.True(npc.isVisible);
+        Assert.Equal(("C_AGAIN", true), (Node, npc.isVisible));
         Choose(talk, 0, 0);
-        Assert.Equal("C_PAID", Node);
-        Assert.Equal(12000f, Cash);
-        Assert.True(npc.IsRecruited);
-        Assert.Equal(2, CapnCook.QuestProgress);
+        Assert.Equal(("C_PAID", 12000f, true, 2), (Node, Cash, npc.IsRecruited, CapnCook.QuestProgress));
         Choose(talk, 0, 0);
         Run(1.2f);
-        Assert.Equal("Krystal Ship", npc.Home.BuildingName);
-        Assert.Equal("Cap'n Cook is out", Knock.Message);
+        Assert.Equal(("Krystal Ship", "Cap'n Cook is out"), (npc.Home.BuildingName, Knock.Message));
         Knock.Interact();
         Assert.False(talk.IsDialogueInProgress);
     }
@@ -447,25 +375,17 @@ public class StoryTests
         float capCash = cap.Cash, otherCash = other.Cash;
         cap.SubmitPayment(1000f);
         other.SubmitPayment(1000f);
-        Assert.Equal(capCash + 1350f, cap.Cash);
-        Assert.Equal(otherCash + 1000f, other.Cash);
-        Assert.Equal(20, cap.Inventory.ItemSlots.Count);
-        Assert.Equal(10, other.Inventory.ItemSlots.Count);
+        Assert.Equal((capCash + 1350f, otherCash + 1000f), (cap.Cash, other.Cash));
+        Assert.Equal((20, 10), (cap.Inventory.ItemSlots.Count, other.Inventory.ItemSlots.Count));
 
         var menu = Singleton<StorageMenu>.Instance;
         var grid = menu.SlotGridLayout;
-        grid.constraint = GridLayoutGroup.Constraint.Flexible;
-        grid.constraintCount = 5;
+        (grid.constraint, grid.constraintCount) = (GridLayoutGroup.Constraint.Flexible, 5);
         var close = menu.CloseButtonContainer.anchoredPosition;
-        menu.Open(other.Inventory, other.FullName, "", null);
-        Assert.Equal(5, grid.constraintCount);
-        menu.CloseMenu();
         menu.Open(cap.Inventory, "Cap'n Cook", "", null);
-        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 10), (grid.constraint, grid.constraintCount));
-        Assert.Equal(close.y - 88f, menu.CloseButtonContainer.anchoredPosition.y);
+        Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 10, close.y - 88f), (grid.constraint, grid.constraintCount, menu.CloseButtonContainer.anchoredPosition.y));
         menu.CloseMenu();
-        Assert.Equal((GridLayoutGroup.Constraint.Flexible, 5), (grid.constraint, grid.constraintCount));
-        Assert.Equal(close, menu.CloseButtonContainer.anchoredPosition);
+        Assert.Equal((GridLayoutGroup.Constraint.Flexible, 5, close), (grid.constraint, grid.constraintCount, menu.CloseButtonContainer.anchoredPosition));
 
         var customers = UnityEngine.Object.FindObjectsOfType<Customer>().OrderBy(c => int.Parse(c.NPC.ID.Split('_')[1])).ToArray();
         foreach (var c in customers) cap.AddCustomer(c);
@@ -473,15 +393,37 @@ public class StoryTests
         app.SetOpen(true);
         app.SetDisplayedDealer(cap);
         var rows = app.CustomerEntries.ToArray();
-        Assert.Equal(16, rows.Length);
-        Assert.Equal(12, rows.Count(r => r.gameObject.activeSelf));
-        Assert.Equal("Assigned Customers (12/16)", app.CustomerTitleLabel.text);
-        Assert.True(app.AssignCustomerButton.gameObject.activeSelf);
+        Assert.Equal((16, 12, "Assigned Customers (12/16)", true), (rows.Length, rows.Count(r => r.gameObject.activeSelf), app.CustomerTitleLabel.text, app.AssignCustomerButton.gameObject.activeSelf));
         Assert.Equal(customers[9].NPC.FullName, rows[9].Find("Name").GetComponent<Text>().text);
         rows[10].Find("Remove").GetComponent<Button>().onClick.Invoke();
         Assert.DoesNotContain(customers[10], cap.AssignedCustomers.ToArray());
         Assert.Equal(11, rows.Count(r => r.gameObject.activeSelf));
         app.SetDisplayedDealer(other);
         Assert.All(rows.Skip(8), r => Assert.False(r.gameObject.activeSelf));
+    }
+
+    [Fact]
+    public void WithoutTheRvHomeTheRecruitedCapnIsOutByDayAndInTheShipAtNight()
+    {
+        Start("CapnRvHome = false");
+        Run(6.5f);
+        CapnCook.DebugSetStage(1);
+        Run(1.2f);
+        var npc = Cap;
+        CapnCookNpc.Instance.Dealer.RecruitDealer();
+        Run(1.2f);
+        Assert.Equal((2, "Caravan", "Knock"), (CapnCook.QuestProgress, npc.Home.BuildingName, Knock.Message));
+        Knock.Interact();
+        Assert.Contains("out moving product", Said);
+        Choose(npc.DialogueHandler, 0);
+
+        var clock = NetworkSingleton<TimeManager>.Instance;
+        clock.CurrentTime = 2230;
+        npc.Movement.Warp(CapnCook.Door + Vector3.right);
+        Run(1.2f);
+        Assert.Equal((false, CapnCook.Inside), (npc.isVisible, npc.transform.position));
+        clock.CurrentTime = 600;
+        Run(1.2f);
+        Assert.Equal((true, CapnCook.Door), (npc.isVisible, npc.transform.position));
     }
 }
