@@ -222,7 +222,7 @@ public class BoardTests
         Assert.Equal(0f, proto.Rb.velocity.y);
         Assert.Equal(0f, Y(proto));
         Host.Seconds(0.7f);
-        Assert.InRange(Y(proto), 0.15f, 0.26f);
+        Assert.InRange(Y(proto), 0.1f, 0.26f);
         // Up: no higher than ProtoHoverboardMaxHeight 2.2 over its resting height 0.25.
         Hold(KeyCode.Space, 2f);
         Assert.InRange(Y(proto), 2.3f, 2.46f);

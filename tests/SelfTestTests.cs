@@ -170,7 +170,8 @@ public class SelfTestTests
                 if (name.EndsWith(".bin")) models.Add(name);
                 else if (name.EndsWith(".png")) (f.Name.Contains("Texture") ? textures : icons).Add(name);
             }
-        Assert.Equal(4 + 5 + 3 + 4 + 4 + 2 + 16 + 2 + 4, models.Count);
+        // The four above, 4 lights, 5 pots with 3 dirt models, 4 stations, 4 racks, 2 bins, 16 bulk cases, 2 hoverboards.
+        Assert.Equal(4 + 4 + 5 + 3 + 4 + 4 + 2 + 16 + 2, models.Count);
         var bad = new List<string>();
         void Need(bool ok, string what) { if (!ok) bad.Add(what); }
         foreach (var name in models)

@@ -337,6 +337,8 @@ public class StationTests
         Assert.StartsWith("<b>Packaging Station MkIII</b> (automated): ", canvas.InstructionLabel.text);
         Assert.Equal((EMode.Unpackage, EMode.Unpackage), (canvas.CurrentMode, PackagingStationMk3.ModeOf(st)));
         canvas.SetMode(EMode.Package);
+        st.ProductSlot.SetStoredItem(Item("ogkush", 1));
+        st.PackagingSlot.SetStoredItem(Item("baggie", 1));
         canvas.BeginButtonPressed(); // the stock Begin does nothing on a MkIII
         Assert.Equal((EMode.Package, 10), (PackagingStationMk3.ModeOf(st), Bagged(g[2], "baggie")));
         canvas.Close();
