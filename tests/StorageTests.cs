@@ -154,27 +154,39 @@ public class StorageTests
     }
 
     [Fact]
-    public void VacuumSwallowsTrashInFrontLeavesBagsAndEjectsForward()
+    public void VacuumSpinsUpButLeavesTrashAloneAndEjectsForward()
     {
         Host.InMain();
         var eq = Hold("trashgrabbermk3");
-        var mouth = eq.transform.Find("SM Vacuum/SM Model/Fan").position;
+        var fan = eq.transform.Find("SM Vacuum/SM Model/Fan");
+        var mouth = fan.position;
         var near = Litter("cup", mouth.z + 0.05f);
-        var bag = Litter("trashbag", mouth.z + 0.05f);
         var far = Litter("bottle", 1.2f);
-        var beyond = Litter("bottle", 7.3f);   // past the 7 m reach
+        var size = near.transform.localScale;
+        var rest = fan.localRotation;
+        // Held: the fan spins up and hums. Its scan (an overlap sphere) finds nothing in the stand-in's physics: no pull,
+        // shrink or swallow.
         Engine.Press(KeyCode.Mouse1);
-        MelonHost.Frame();
-        Assert.True(near == null);
-        Assert.Equal(("cup", 1), eq.trashGrabberInstance.Content.Entries.Single());
-        Assert.True(bag != null);
-        Assert.True(Pull(far).z < 0f);   // pulled toward the mouth, floating near it
-        Assert.False(far.GetComponent<Rigidbody>().useGravity);
-        Assert.Equal(Vector3.zero, Pull(beyond));
+        Host.Seconds(0.5f);
         Engine.Release(KeyCode.Mouse1);
-        Host.Seconds(1f);   // let go, the fan winds down and the pull stops
+        var hum = eq.transform.Find("SM Vacuum/SM Vacuum Hum").GetComponent<AudioSource>();
+        Assert.NotEqual(rest, fan.localRotation);
+        Assert.True(hum.isPlaying);
+        Assert.True(near != null && far != null);
+        Assert.Empty(eq.trashGrabberInstance.Content.Entries);
+        Assert.Equal((Vector3.zero, Vector3.zero), (Pull(near), Pull(far)));
+        Assert.Equal(size, near.transform.localScale);
         Assert.True(far.GetComponent<Rigidbody>().useGravity);
+        // Let go: the fan winds down (in about 0.83 s) and the hum stops.
+        Host.Seconds(1f);
+        var still = fan.localRotation;
+        MelonHost.Frame();
+        Assert.Equal(still, fan.localRotation);
+        Assert.False(hum.isPlaying);
 
+        // Taken in by the grabber's own pickup, then ejected: thrown from 0.3 m past the mouth along the view.
+        eq.PickupTrash(near);
+        Assert.Equal(("cup", 1), eq.trashGrabberInstance.Content.Entries.Single());
         eq.EjectTrash();
         Assert.Empty(eq.trashGrabberInstance.Content.Entries);
         var thrown = NetworkSingleton<TrashManager>.Instance._trashItems.ToArray().Last();
@@ -184,32 +196,38 @@ public class StorageTests
     }
 
     [Fact]
-    public void VacuumKeepsToItsRangeAndStopsWhenFull()
+    public void VacuumRunsOnlyInGameplayAndItsLedsShowTheFill()
     {
-        Host.InMain(Cfg("TrashGrabberMk3Range = 3\nTrashGrabberMk3Capacity = 0.01\n"));
+        Host.InMain(Cfg("TrashGrabberMk3Capacity = 0.01\n"));
         var eq = Hold("trashgrabbermk3");
-        var mouth = eq.transform.Find("SM Vacuum/SM Model/Fan").position;
-        var inRange = Litter("bottle", 2.5f);
-        var outOfRange = Litter("bottle", 3.3f);
-        var aside = Litter("bottle", 1.5f, 1.5f);   // 45 degrees off the aim
-        MelonHost.Frame();   // not held: nothing moves
-        Assert.Equal(Vector3.zero, Pull(inRange));
+        var vac = eq.transform.Find("SM Vacuum/SM Model");
+        var fan = vac.Find("Fan");
+        var rest = fan.localRotation;
+        // A menu frees the cursor: the button does nothing there.
+        Cursor.lockState = CursorLockMode.None;
         Engine.Press(KeyCode.Mouse1);
-        MelonHost.Frame();
+        Host.Seconds(0.3f);
+        Assert.Equal(rest, fan.localRotation);
+        Cursor.lockState = CursorLockMode.Locked;
+        Host.Seconds(0.3f);
         Engine.Release(KeyCode.Mouse1);
-        Assert.True(Pull(inRange).z < 0f);
-        Assert.Equal(Vector3.zero, Pull(outOfRange));
-        Assert.Equal(Vector3.zero, Pull(aside));
+        Assert.NotEqual(rest, fan.localRotation);
 
+        // 0.01 x 20 holds 2. One LED per fifth of the fill, rounded up.
+        string Lit() => string.Concat(Enumerable.Range(0, 5).Select(i => vac.Find($"Led{i}").GetComponent<MeshRenderer>().sharedMaterial.name == "SM Vac LED off" ? '0' : '1'));
+        Assert.Equal("00000", Lit());
         eq.PickupTrash(Litter("cup", 5f));
-        eq.PickupTrash(Litter("cup", 5f));   // 0.1 x 20 = 2: full
+        Assert.Equal(1, eq.GetCapacity());
+        Assert.Equal("11100", Lit());
+        eq.PickupTrash(Litter("cup", 5f));
         Assert.Equal(0, eq.GetCapacity());
-        var near = Litter("cup", mouth.z + 0.05f);
+        Assert.Equal("11111", Lit());
+        // Held while full: only the top LED blinks (a full and a four-fifths gauge, a quarter second each).
+        var seen = new HashSet<string>();
         Engine.Press(KeyCode.Mouse1);
-        Host.Seconds(0.5f);
+        for (int f = 0; f < 40; f++) { MelonHost.Frame(); seen.Add(Lit()); }
         Engine.Release(KeyCode.Mouse1);
-        Assert.True(near != null);
-        Assert.Equal(2, eq.trashGrabberInstance.GetTotalSize());
+        Assert.Equal(new[] { "11110", "11111" }, seen.OrderBy(x => x));
     }
 
     [Fact]

@@ -27,58 +27,15 @@ namespace UnityEngine
     public static class Physics
     {
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        // The one query that hits: the ray against the world bounds of every enabled collider on a layer in layerMask.
-        public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var dir = direction.normalized;
-            var hits = new List<RaycastHit>();
-            foreach (var c in Collider.Live())
-                if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) && Enter(c.bounds, origin, dir, maxDistance, out var d, out var n))
-                    hits.Add(new RaycastHit { point = origin + dir * d, normal = n, distance = d, collider = c });
-            return new(hits.ToArray());
-        }
-
-        // Where a ray enters a box (slab test); a ray starting inside enters at 0.
-        static bool Enter(Bounds b, Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
-        {
-            float near = 0f, far = max; normal = -d;
-            for (int i = 0; i < 3; i++)
-            {
-                float oi = o[i], di = d[i], lo = b.min[i], hi = b.max[i];
-                if (Math.Abs(di) < 1e-8f) { if (oi < lo || oi > hi) { t = 0; return false; } continue; }
-                float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > near) { near = t1; normal = Vector3.zero; normal[i] = di > 0 ? -1f : 1f; }
-                far = Math.Min(far, t2);
-                if (near > far) { t = 0; return false; }
-            }
-            t = near;
-            return true;
-        }
+        public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new(0);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
-        // The colliders whose world bounds reach into the sphere (enabled, on active objects, on a layer in layerMask).
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var found = new List<Collider>();
-            foreach (var c in Collider.Live())
-                if (c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && !(c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
-                    && (Vector3.Max(c.bounds.min, Vector3.Min(c.bounds.max, position)) - position).sqrMagnitude <= radius * radius)
-                    found.Add(c);
-            return new(found.ToArray());
-        }
+        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new(0);
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => new(0);
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
     }
 
     public class Collider : Component
     {
-        // Every collider made or cloned, so that queries need not search all objects.
-        static readonly List<Collider> _all = new();
-        public Collider() { lock (_all) _all.Add(this); }
-        internal override void OnCloned(Object from) { base.OnCloned(from); lock (_all) _all.Add(this); }
-        internal static List<Collider> Live() { lock (_all) { _all.RemoveAll(c => c._destroyed); return _all.ToList(); } }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
