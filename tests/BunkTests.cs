@@ -18,10 +18,7 @@ public class BunkTests
     // The game's placement: the built item is cloned into the world and initialized as a grid item.
     static PlaceableStorageEntity Place(string id, string guid = null)
     {
-        var def = Def(id);
-        var go = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject, new Vector3(20f, 0f, 5f), Quaternion.identity);
-        var bed = go.GetComponent<PlaceableStorageEntity>();
-        bed.InitializeGridItem(def.GetDefaultInstance(1), guid ?? Guid.NewGuid().ToString());
+        var bed = Host.Place<PlaceableStorageEntity>(id, new Vector3(20f, 0f, 5f), guid);
         MelonHost.Frame();
         return bed;
     }

@@ -31,12 +31,7 @@ public class GrowTests
         return light;
     }
 
-    static Pot PlacePot(string id)
-    {
-        var pot = Object.Instantiate(Def(id).BuiltItem.gameObject).GetComponent<Pot>();
-        pot.InitializeGridItem(Def(id).GetDefaultInstance(1), Guid.NewGuid().ToString());
-        return pot;
-    }
+    static Pot PlacePot(string id) => Host.Place<Pot>(id);
 
     static string[] MatNames(Transform t) => t.GetComponent<MeshRenderer>().sharedMaterials.Select(m => m.name).ToArray();
     static bool Shown(GrowLight l, string child) => l.transform.Find(child).gameObject.activeSelf;

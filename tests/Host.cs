@@ -1,7 +1,11 @@
 // Starts the mod as MelonLoader does (the stand-in loader in stubs/MelonLoader), with a fresh UserData folder,
 // and gives the tests its log. One mod at a time: the host's state is static, so the tests run one by one.
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.EntityFramework;
+using Il2CppScheduleOne.ItemFramework;
 using MelonLoader;
 using MelonLoader.Utils;
+using UnityEngine;
 
 internal static class Host
 {
@@ -35,4 +39,15 @@ internal static class Host
     public static bool Logged(string text) => Log.Any(l => l.Contains(text));
 
     public static void Seconds(float s) => MelonHost.RunSeconds(s);
+
+    /// <summary>Places a built item as the game does: a copy of its prefab, then InitializeGridItem with the item and a GUID.</summary>
+    public static T Place<T>(string id, Vector3 at = default, string guid = null) where T : GridItem
+    {
+        var def = (BuildableItemDefinition)Registry.GetItem(id);
+        var go = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject, at, Quaternion.identity);
+        go.SetActive(true);
+        var item = go.GetComponent<T>();
+        item.InitializeGridItem(def.GetDefaultInstance(1), guid ?? Guid.NewGuid().ToString());
+        return item;
+    }
 }

@@ -17,14 +17,7 @@ public class MixingTests
 {
     const string Mk3 = "mixingstationmk3";
 
-    static MixingStation Place(string id)
-    {
-        var def = (BuildableItemDefinition)Registry.GetItem(id);
-        var go = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject);
-        var st = go.GetComponent<MixingStation>();
-        st.InitializeGridItem(def.GetDefaultInstance(1), Guid.NewGuid().ToString());
-        return st;
-    }
+    static MixingStation Place(string id) => Host.Place<MixingStation>(id);
 
     static void Put(ItemSlot slot, string id, int qty) => slot.SetStoredItem(Registry.GetItem(id).GetDefaultInstance(qty), false);
 

@@ -50,15 +50,6 @@ public class SelfTestTests
         MelonHost.RunFrames(3);
     }
 
-    static T Place<T>(string id, Vector3 at) where T : Component
-    {
-        var def = (BuildableItemDefinition)Registry.GetItem(id);
-        var go = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject, at, Quaternion.identity);
-        var c = go.GetComponent<T>();
-        ((GridItem)(object)c).InitializeGridItem(def.GetDefaultInstance(1), Guid.NewGuid().ToString());
-        return c;
-    }
-
     static ItemInstance Item(string id, int n) => Registry.GetItem(id).GetDefaultInstance(n);
 
     // In a save at rank Bagman `tier`: a filled Brick Press MkII (four 20-unit slots) and Packaging Station MkIII (20 meth,
@@ -68,8 +59,8 @@ public class SelfTestTests
         InSave();
         var lm = NetworkSingleton<LevelManager>.Instance;
         lm.Rank = ERank.Bagman; lm.Tier = tier;
-        var press = Place<BrickPress>("brickpressmk2", new Vector3(11, 0, 5));
-        var pack = Place<PackagingStation>("packagingstationmk3", new Vector3(14, 0, 5));
+        var press = Host.Place<BrickPress>("brickpressmk2", new Vector3(11, 0, 5));
+        var pack = Host.Place<PackagingStation>("packagingstationmk3", new Vector3(14, 0, 5));
         foreach (var s in press.ProductSlots) s.SetStoredItem(Item("meth", 20), false);
         pack.ProductSlot.SetStoredItem(Item("meth", 20), false);
         pack.PackagingSlot.SetStoredItem(Item("baggie", 20), false);

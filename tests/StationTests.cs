@@ -21,13 +21,7 @@ using EMode = Il2CppScheduleOne.ObjectScripts.PackagingStation.EMode;
 public class StationTests
 {
     // Placed as the game places a built item: a copy of the prefab, then InitializeGridItem with the item and a GUID.
-    static T Place<T>(string id, float x, string guid = null) where T : GridItem
-    {
-        var def = (BuildableItemDefinition)Registry.GetItem(id);
-        var item = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject, new Vector3(x, 0, 5), Quaternion.identity).GetComponent<T>();
-        item.InitializeGridItem(def.GetDefaultInstance(1), guid ?? Guid.NewGuid().ToString());
-        return item;
-    }
+    static T Place<T>(string id, float x, string guid = null) where T : GridItem => Host.Place<T>(id, new Vector3(x, 0, 5), guid);
 
     static ItemInstance Item(string id, int n) => Registry.GetItem(id).GetDefaultInstance(n);
 

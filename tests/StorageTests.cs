@@ -27,15 +27,7 @@ public class StorageTests
     static float? Listed(string shop, string id) => Shop(shop).Listings.FirstOrDefault(l => l.Item?.ID == id)?.Price;
 
     // What the game's build step does: the item's built prefab is cloned into the world and initialised with the item.
-    static T Place<T>(string id) where T : GridItem
-    {
-        var def = (BuildableItemDefinition)Registry.GetItem(id);
-        var go = UnityEngine.Object.Instantiate(def.BuiltItem.gameObject);
-        go.SetActive(true);
-        var item = go.GetComponent<T>();
-        item.InitializeGridItem(def.GetDefaultInstance(1), Guid.NewGuid().ToString());
-        return item;
-    }
+    static T Place<T>(string id) where T : GridItem => Host.Place<T>(id);
 
     // The player takes the item into the hotbar and holds it.
     static Equippable_TrashGrabber Hold(string id)
