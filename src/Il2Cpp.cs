@@ -430,7 +430,7 @@ internal static class DryingRackMk2
             p.Guid = guid;
             p.Extra = AddInputSlot(rack);
             p.ExtraOut = AddOutputSlot(rack);
-            foreach (var s in new[] { rack.InputSlot, rack.OutputSlot, p.Extra, p.ExtraOut }) if (s != null) BigSlots.Add(s.Pointer);
+            foreach (var s in new[] { rack.InputSlot, rack.OutputSlot, p.Extra, p.ExtraOut }) BigSlots.Add(s.Pointer);
             // Saved contents are loaded only after both slots exist.
             LoadExtra(p);
             Mod.Log.Msg($"Drying Rack MkII ready: capacity {stock} -> {rack.ItemCapacity}, drying x{ModConfig.DryingRackSpeed:0.##}.");
