@@ -29,7 +29,7 @@ namespace Il2CppScheduleOne.Storage
         // Slots are runtime objects: each storage makes its own on wake, and its visualizers show them.
         protected virtual void Awake()
         {
-            if (ItemSlots == null || ItemSlots.Exists(s => s == null || s.SlotOwner != this)) ItemSlots = new SlotList();
+            if (ItemSlots == null || ItemSlots.Exists(s => s == null || !ReferenceEquals(s.SlotOwner, this))) ItemSlots = new SlotList();
             while (ItemSlots.Count < SlotCount) new ItemSlot().SetSlotOwner(this);
             if (SlotsAreFilterable) for (int i = 0; i < ItemSlots.Count; i++) ItemSlots[i].SetFilterable(true);
             foreach (var v in GetComponentsInChildren<StorageVisualizer>(true))
