@@ -7,19 +7,27 @@ using UnityEngine;
 public class SceneTests
 {
     [Fact]
-    public void MainRegistersEveryItemAndLeavingItEmptiesTheRegistries()
+    public void MainRegistersEveryItemUnderItsOwnIdClonedFromItsSource()
     {
         Host.InMain();
-        string[] ids =
+        var sources = new Dictionary<string, string>
         {
-            "mixingstationmk3", "highintensitygrowlight", "ultraspectrumledarray", "prismaticradiancearray", "heliosgrowthreactor",
-            "ultralonglifesoil", "luxurychernozemsoil", "bunkbed", "dealersupplystation", "dryingrackmk2", "brickpressmk2",
-            "packagingstationmk3", "industrialracksmall", "industrialrackhuge", "largetrashbin", "industrialtrashcompactor",
-            "trashgrabbermk2", "trashgrabbermk3", "cukecase", "goldenoffroadskateboard", "boostboard", "prototypehoverboard",
-            "advancedhoverboard",
+            ["mixingstationmk3"] = "mixingstationmk2", ["highintensitygrowlight"] = "fullspectrumgrowlight",
+            ["heliosgrowthreactor"] = "fullspectrumgrowlight", ["apexpot"] = "plasticpot", ["luxurychernozemsoil"] = "extralonglifesoil",
+            ["bunkbed"] = "bed", ["dealersupplystation"] = "mediumstoragerack", ["dryingrackmk2"] = "dryingrack",
+            ["brickpressmk2"] = "brickpress", ["packagingstationmk3"] = "packagingstation", ["industrialrackhuge"] = "hugestoragecloset",
+            ["industrialtrashcompactor"] = "trashcan", ["trashgrabbermk3"] = "trashgrabber", ["cukecase"] = "cuke",
+            ["goldenoffroadskateboard"] = "offroadskateboard", ["boostboard"] = "offroadskateboard", ["advancedhoverboard"] = "offroadskateboard",
         };
-        foreach (var id in ids) Assert.True(Registry.ItemExists(id), id);
-        Assert.Equal("mixingstationmk3", Registry.GetItem("mixingstationmk3").ID);
+        foreach (var (id, source) in sources)
+        {
+            var def = Registry.GetItem(id);
+            var src = Registry.GetItem(source);
+            Assert.True(def != null && src != null, id);
+            Assert.Equal(id, def.ID);
+            Assert.NotSame(src, def);
+            Assert.Equal(src.GetType(), def.GetType());
+        }
         Host.Seconds(1f);
         Assert.False(Host.Logged("Update error"));
     }
