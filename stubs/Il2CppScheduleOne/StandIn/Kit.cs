@@ -12,6 +12,16 @@ namespace Il2CppScheduleOne.StandIn
     {
         public const string Lit = "Universal Render Pipeline/Lit";
         public const string Particles = "Universal Render Pipeline/Particles/Unlit";
+
+        // A UI rect under parent, at pos, of size.
+        public static RectTransform Rect(Transform parent, string name, Vector2 pos, Vector2 size)
+        {
+            var rt = new GameObject(name).AddComponent<RectTransform>();
+            rt.SetParent(parent, false);
+            rt.sizeDelta = size;
+            rt.anchoredPosition = pos;
+            return rt;
+        }
         static readonly string[] LitProps = { "_BaseColor", "_BaseMap", "_MainTex", "_Metallic", "_Smoothness", "_MetallicGlossMap", "_BumpMap", "_EmissionColor", "_EmissionMap", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite" };
         static readonly string[] ParticleProps = { "_BaseColor", "_BaseMap", "_MainTex", "_Surface", "_Blend", "_SrcBlend", "_DstBlend", "_ZWrite" };
 

@@ -12,18 +12,9 @@ namespace Il2CppScheduleOne.StandIn
 {
     public static class Screens
     {
-        static RectTransform Rect(Transform parent, string name, Vector2 pos, Vector2 size)
-        {
-            var rt = new GameObject(name).AddComponent<RectTransform>();
-            rt.SetParent(parent, false);
-            rt.sizeDelta = size;
-            rt.anchoredPosition = pos;
-            return rt;
-        }
-
         static TextMeshProUGUI Label(Transform parent, string name, string text, Vector2 pos, float width = 200f)
         {
-            var t = Rect(parent, name, pos, new Vector2(width, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
+            var t = Kit.Rect(parent, name, pos, new Vector2(width, 30f)).gameObject.AddComponent<TextMeshProUGUI>();
             t.text = text;
             t.fontSize = 18f;
             return t;
@@ -32,12 +23,12 @@ namespace Il2CppScheduleOne.StandIn
         // One slot on screen: background, caption, hint, problem text and the container of the item's icon.
         public static ItemSlotUI Slot(Transform parent, string name, string caption, Vector2 pos)
         {
-            var rt = Rect(parent, name, pos, new Vector2(80f, 80f));
-            Rect(rt, "Background", Vector2.zero, new Vector2(80f, 80f)).gameObject.AddComponent<Image>();
+            var rt = Kit.Rect(parent, name, pos, new Vector2(80f, 80f));
+            Kit.Rect(rt, "Background", Vector2.zero, new Vector2(80f, 80f)).gameObject.AddComponent<Image>();
             var ui = rt.gameObject.AddComponent<ItemSlotUI>();
             ui.Rect = rt;
-            ui.ItemContainer = Rect(rt, "ItemContainer", Vector2.zero, new Vector2(70f, 70f));
-            ui.LockContainer = Rect(rt, "LockContainer", Vector2.zero, new Vector2(80f, 80f)).gameObject;
+            ui.ItemContainer = Kit.Rect(rt, "ItemContainer", Vector2.zero, new Vector2(70f, 70f));
+            ui.LockContainer = Kit.Rect(rt, "LockContainer", Vector2.zero, new Vector2(80f, 80f)).gameObject;
             ui.LockContainer.SetActive(false);
             Label(rt, "Label", caption, new Vector2(0f, -55f), 80f);
             Label(rt, "Hint", "", new Vector2(0f, 55f), 80f).gameObject.SetActive(false);
@@ -47,7 +38,7 @@ namespace Il2CppScheduleOne.StandIn
 
         static Button Button(Transform parent, string name, string text, Vector2 pos)
         {
-            var rt = Rect(parent, name, pos, new Vector2(160f, 40f));
+            var rt = Kit.Rect(parent, name, pos, new Vector2(160f, 40f));
             rt.gameObject.AddComponent<Image>();
             var b = rt.gameObject.AddComponent<Button>();
             Label(rt, "Label", text, Vector2.zero, 150f);
@@ -57,9 +48,9 @@ namespace Il2CppScheduleOne.StandIn
         // A screen: an inactive root with the component (so its fields are set before it wakes), and its container.
         static T Screen<T>(Transform canvas, string name, out RectTransform container) where T : Component
         {
-            var rt = Rect(canvas, name, Vector2.zero, new Vector2(1920f, 1080f));
+            var rt = Kit.Rect(canvas, name, Vector2.zero, new Vector2(1920f, 1080f));
             rt.gameObject.SetActive(false);
-            container = Rect(rt, "Container", Vector2.zero, new Vector2(800f, 500f));
+            container = Kit.Rect(rt, "Container", Vector2.zero, new Vector2(800f, 500f));
             return rt.gameObject.AddComponent<T>();
         }
 
@@ -70,22 +61,22 @@ namespace Il2CppScheduleOne.StandIn
         {
             if (_listingPrefab == null)
             {
-                var rt = Rect(Kit.Holder, "ListingUI", Vector2.zero, new Vector2(300f, 60f));
+                var rt = Kit.Rect(Kit.Holder, "ListingUI", Vector2.zero, new Vector2(300f, 60f));
                 _listingPrefab = rt.gameObject.AddComponent<ListingUI>();
-                _listingPrefab.Icon = Rect(rt, "Icon", new Vector2(-120f, 0f), new Vector2(50f, 50f)).gameObject.AddComponent<Image>();
+                _listingPrefab.Icon = Kit.Rect(rt, "Icon", new Vector2(-120f, 0f), new Vector2(50f, 50f)).gameObject.AddComponent<Image>();
                 _listingPrefab.NameLabel = Label(rt, "Name", "", new Vector2(0f, 10f));
                 _listingPrefab.PriceLabel = Label(rt, "Price", "", new Vector2(0f, -15f));
-                _listingPrefab.LockedContainer = Rect(rt, "Locked", Vector2.zero, new Vector2(300f, 60f)).gameObject;
+                _listingPrefab.LockedContainer = Kit.Rect(rt, "Locked", Vector2.zero, new Vector2(300f, 60f)).gameObject;
                 _listingPrefab.LockedContainer.SetActive(false);
             }
-            var root = Rect(shop.transform, "Container", Vector2.zero, new Vector2(900f, 600f));
-            var scroll = Rect(root, "Scroll View", new Vector2(-200f, 0f), new Vector2(320f, 560f)).gameObject.AddComponent<ScrollRect>();
-            scroll.viewport = Rect(scroll.transform, "Viewport", Vector2.zero, new Vector2(320f, 560f));
-            scroll.content = Rect(scroll.viewport, "Content", Vector2.zero, new Vector2(320f, 560f));
+            var root = Kit.Rect(shop.transform, "Container", Vector2.zero, new Vector2(900f, 600f));
+            var scroll = Kit.Rect(root, "Scroll View", new Vector2(-200f, 0f), new Vector2(320f, 560f)).gameObject.AddComponent<ScrollRect>();
+            scroll.viewport = Kit.Rect(scroll.transform, "Viewport", Vector2.zero, new Vector2(320f, 560f));
+            scroll.content = Kit.Rect(scroll.viewport, "Content", Vector2.zero, new Vector2(320f, 560f));
             scroll.horizontal = false;
             shop.ListingScrollRect = scroll;
             shop.ListingUIPrefab = _listingPrefab;
-            var panel = Rect(root, "DetailPanel", new Vector2(250f, 0f), new Vector2(400f, 560f)).gameObject.AddComponent<ShopDetailPanel>();
+            var panel = Kit.Rect(root, "DetailPanel", new Vector2(250f, 0f), new Vector2(400f, 560f)).gameObject.AddComponent<ShopDetailPanel>();
             panel.NameLabel = Label(panel.transform, "Name", "", new Vector2(0f, 200f), 380f);
             panel.DescriptionLabel = Label(panel.transform, "Description", "", new Vector2(0f, 100f), 380f);
             panel.gameObject.SetActive(false);
@@ -94,25 +85,25 @@ namespace Il2CppScheduleOne.StandIn
 
         public static void Build()
         {
-            var canvas = Rect(null, "UI", Vector2.zero, new Vector2(1920f, 1080f));
+            var canvas = Kit.Rect(null, "UI", Vector2.zero, new Vector2(1920f, 1080f));
 
             var mix = Screen<MixingStationInterface>(canvas, "MixingStationInterface", out var c);
             Label(c, "Title", "Mixing Station", new Vector2(0f, 220f));
-            var slots = Rect(c, "ItemSlots", new Vector2(0f, 40f), new Vector2(600f, 120f));
+            var slots = Kit.Rect(c, "ItemSlots", new Vector2(0f, 40f), new Vector2(600f, 120f));
             mix.ProductSlotUI = Slot(slots, "ProductSlot", "Product", new Vector2(-200f, 0f));
-            Rect(slots, "Plus", new Vector2(-100f, 0f), new Vector2(30f, 30f));
+            Kit.Rect(slots, "Plus", new Vector2(-100f, 0f), new Vector2(30f, 30f));
             mix.IngredientSlotUI = Slot(slots, "IngredientSlot", "Mixer", new Vector2(0f, 0f));
-            Rect(slots, "Arrow", new Vector2(100f, 0f), new Vector2(40f, 30f));
+            Kit.Rect(slots, "Arrow", new Vector2(100f, 0f), new Vector2(40f, 30f));
             mix.PreviewSlotUI = Slot(slots, "PreviewSlot", "Output", new Vector2(200f, 0f));
-            Rect(slots, "Shade", Vector2.zero, new Vector2(600f, 120f));
-            mix.PreviewIcon = Rect(c, "PreviewIcon", new Vector2(200f, 140f), new Vector2(60f, 60f)).gameObject.AddComponent<Image>();
-            mix.UnknownOutputIcon = Rect(c, "UnknownOutputIcon", new Vector2(200f, 140f), new Vector2(60f, 60f));
+            Kit.Rect(slots, "Shade", Vector2.zero, new Vector2(600f, 120f));
+            mix.PreviewIcon = Kit.Rect(c, "PreviewIcon", new Vector2(200f, 140f), new Vector2(60f, 60f)).gameObject.AddComponent<Image>();
+            mix.UnknownOutputIcon = Kit.Rect(c, "UnknownOutputIcon", new Vector2(200f, 140f), new Vector2(60f, 60f));
             mix.PreviewLabel = Label(c, "PreviewLabel", "", new Vector2(200f, 190f));
             mix.PreviewPropertiesLabel = Label(c, "PreviewPropertiesLabel", "", new Vector2(320f, 140f));
             mix.InstructionLabel = Label(c, "InstructionLabel", "", new Vector2(0f, -100f), 400f);
             mix.BeginButton = Button(c, "BeginButton", "Begin", new Vector2(0f, -170f));
             mix.BeginButton.onClick.AddListener((System.Action)mix.BeginButtonPressed);
-            Rect(mix.BeginButton.transform, "EmbeddedInputPrompt", new Vector2(-60f, 0f), new Vector2(30f, 30f));
+            Kit.Rect(mix.BeginButton.transform, "EmbeddedInputPrompt", new Vector2(-60f, 0f), new Vector2(30f, 30f));
 
             var press = Screen<BrickPressCanvas>(canvas, "BrickPressCanvas", out c);
             Label(c, "ProductCaption", "Product", new Vector2(-150f, 120f));
@@ -139,7 +130,7 @@ namespace Il2CppScheduleOne.StandIn
             menu.Container = c;
             menu.TitleLabel = Label(c, "Title", "", new Vector2(0f, 220f), 400f);
             menu.SubtitleLabel = Label(c, "Subtitle", "", new Vector2(0f, 190f), 400f);
-            menu.SlotContainer = Rect(c, "SlotContainer", Vector2.zero, new Vector2(700f, 300f));
+            menu.SlotContainer = Kit.Rect(c, "SlotContainer", Vector2.zero, new Vector2(700f, 300f));
             menu.SlotGridLayout = menu.SlotContainer.gameObject.AddComponent<GridLayoutGroup>();
             menu.SlotGridLayout.cellSize = new Vector2(80f, 80f);
             menu.SlotGridLayout.spacing = new Vector2(8f, 8f);
@@ -148,7 +139,7 @@ namespace Il2CppScheduleOne.StandIn
             var uis = new ItemSlotUI[20];
             for (int i = 0; i < uis.Length; i++) uis[i] = Slot(menu.SlotContainer, "Slot " + i, "", new Vector2((i % 10) * 88f - 396f, -(i / 10) * 88f));
             menu.SlotsUIs = uis;
-            menu.CloseButtonContainer = Rect(c, "CloseButtonContainer", new Vector2(0f, -220f), new Vector2(160f, 40f));
+            menu.CloseButtonContainer = Kit.Rect(c, "CloseButtonContainer", new Vector2(0f, -220f), new Vector2(160f, 40f));
             Button(menu.CloseButtonContainer, "CloseButton", "Close", Vector2.zero);
 
             var items = new GameObject("ItemUIManager").AddComponent<ItemUIManager>();

@@ -91,34 +91,25 @@ namespace Il2CppScheduleOne.StandIn
             }
         }
 
-        static RectTransform Rect(Transform parent, string name, Vector2 pos, Vector2 size)
-        {
-            var rt = new GameObject(name).AddComponent<RectTransform>();
-            rt.SetParent(parent, false);
-            rt.sizeDelta = size;
-            rt.anchoredPosition = pos;
-            return rt;
-        }
-
         // The phone's dealer app: a title, one row per assignable customer (name, mugshot with its quality badge, remove
         // button), and the assign button. It stays closed until opened.
         static void BuildDealerApp()
         {
-            var phone = Rect(null, "Phone", Vector2.zero, new Vector2(1200f, 800f));
-            var app = Rect(phone, "DealerManagementApp", Vector2.zero, new Vector2(1200f, 800f));
+            var phone = Kit.Rect(null, "Phone", Vector2.zero, new Vector2(1200f, 800f));
+            var app = Kit.Rect(phone, "DealerManagementApp", Vector2.zero, new Vector2(1200f, 800f));
             app.gameObject.SetActive(false);
             var dm = app.gameObject.AddComponent<DealerManagementApp>();
-            dm.Content = Rect(app, "Content", Vector2.zero, new Vector2(1100f, 700f));
-            dm.CustomerTitleLabel = Rect(dm.Content, "CustomerTitle", new Vector2(0f, 320f), new Vector2(400f, 30f)).gameObject.AddComponent<Text>();
+            dm.Content = Kit.Rect(app, "Content", Vector2.zero, new Vector2(1100f, 700f));
+            dm.CustomerTitleLabel = Kit.Rect(dm.Content, "CustomerTitle", new Vector2(0f, 320f), new Vector2(400f, 30f)).gameObject.AddComponent<Text>();
             var entries = new RectTransform[Dealer.MAX_CUSTOMERS];
             for (int i = 0; i < entries.Length; i++)
             {
-                var e = Rect(dm.Content, "AssignedCustomerEntry", new Vector2(0f, 280f - i * 60f), new Vector2(600f, 56f));
-                Rect(e, "Name", new Vector2(0f, 0f), new Vector2(300f, 30f)).gameObject.AddComponent<Text>();
-                var mug = Rect(e, "Mugshot", new Vector2(-250f, 0f), new Vector2(50f, 50f));
+                var e = Kit.Rect(dm.Content, "AssignedCustomerEntry", new Vector2(0f, 280f - i * 60f), new Vector2(600f, 56f));
+                Kit.Rect(e, "Name", new Vector2(0f, 0f), new Vector2(300f, 30f)).gameObject.AddComponent<Text>();
+                var mug = Kit.Rect(e, "Mugshot", new Vector2(-250f, 0f), new Vector2(50f, 50f));
                 mug.gameObject.AddComponent<Image>();
-                Rect(mug, "ExpectedQuality", new Vector2(20f, -20f), new Vector2(16f, 16f)).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.6f, 1f);
-                var remove = Rect(e, "Remove", new Vector2(250f, 0f), new Vector2(40f, 40f));
+                Kit.Rect(mug, "ExpectedQuality", new Vector2(20f, -20f), new Vector2(16f, 16f)).gameObject.AddComponent<Image>().color = new Color(0.2f, 0.6f, 1f);
+                var remove = Kit.Rect(e, "Remove", new Vector2(250f, 0f), new Vector2(40f, 40f));
                 remove.gameObject.AddComponent<Image>();
                 var button = remove.gameObject.AddComponent<Button>();
                 var app1 = dm;
@@ -132,7 +123,7 @@ namespace Il2CppScheduleOne.StandIn
                 entries[i] = e;
             }
             dm.CustomerEntries = entries;
-            dm.AssignCustomerButton = Rect(dm.Content, "AssignCustomerButton", new Vector2(0f, -330f), new Vector2(200f, 40f)).gameObject.AddComponent<Button>();
+            dm.AssignCustomerButton = Kit.Rect(dm.Content, "AssignCustomerButton", new Vector2(0f, -330f), new Vector2(200f, 40f)).gameObject.AddComponent<Button>();
         }
     }
 }
