@@ -26,16 +26,8 @@ namespace Il2CppScheduleOne.DevUtilities
         }
     }
 
-    public class PlayerSingleton<T> : MonoBehaviour where T : UnityEngine.Object
-    {
-        static T _instance;
-        public static T Instance
-        {
-            get { if (_instance == null) _instance = UnityEngine.Object.FindObjectOfType<T>(); return _instance; }
-            protected set => _instance = value;
-        }
-        protected virtual void Awake() { if (_instance == null) _instance = this as T; }
-    }
+    // The player's own components, found as any singleton is.
+    public class PlayerSingleton<T> : Singleton<T> where T : UnityEngine.Object { }
 
     public class NetworkSingleton<T> : NetworkBehaviour where T : UnityEngine.Object
     {
