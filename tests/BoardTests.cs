@@ -7,7 +7,6 @@ using Il2CppScheduleOne.Persistence;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Skating;
 using MelonLoader;
-using System.Reflection;
 using UnityEngine;
 
 // The skate seller's boards: the golden off-road board, the secret stock and its boost board and hoverboards.
@@ -70,17 +69,12 @@ public class BoardTests
         Engine.Release(KeyCode.Mouse0);
     }
 
-    // Space down on the ground: the board's own jump check, as its physics step runs it after the ground check. That
-    // check finds no ground (the stand-in's physics has no hits), so the board is set on the ground here. Gives the
-    // vertical speed the jump adds.
-    static float JumpOnGround(Skateboard b)
+    // Space down for one frame that holds a physics step.
+    static void Jump()
     {
-        float vy = b.Rb.velocity.y;
-        b.isGrounded = true;
         Engine.Press(KeyCode.Space);
-        try { typeof(Skateboard).GetMethod("CheckJump", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, null); }
-        finally { Engine.Release(KeyCode.Space); }
-        return b.Rb.velocity.y - vy;
+        MelonHost.Frame(Time.fixedDeltaTime);
+        Engine.Release(KeyCode.Space);
     }
 
     static void Hold(KeyCode key, float seconds)
@@ -88,16 +82,6 @@ public class BoardTests
         Engine.Press(key);
         try { Host.Seconds(seconds); }
         finally { Engine.Release(key); }
-    }
-
-    // How far the board sinks in the given time (one physics step per frame), with key held (None: no key).
-    static float Sink(Skateboard b, float seconds, KeyCode key = KeyCode.None)
-    {
-        float y = Y(b);
-        if (key != KeyCode.None) Engine.Press(key);
-        try { for (int i = 0; i < (int)Math.Round(seconds / Time.fixedDeltaTime); i++) MelonHost.Frame(Time.fixedDeltaTime); }
-        finally { if (key != KeyCode.None) Engine.Release(key); }
-        return y - Y(b);
     }
 
     static string[] Materials(Skateboard b) => b.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).Select(m => m?.name).ToArray();
@@ -128,7 +112,7 @@ public class BoardTests
     }
 
     [Fact]
-    public void StockBoardsKeepTheirLookSpeedAndJump()
+    public void StockBoardsKeepTheirLookSpeedAndJumpButHoverboardsDoNot()
     {
         Host.InMain();
         var board = Ride("offroadskateboard");
@@ -137,7 +121,20 @@ public class BoardTests
         Assert.DoesNotContain("golden offroad skateboard mat", Materials(board));
         Assert.Equal(25f, board.TopSpeed_Kmh);
         Assert.Equal(1f, board.TurnForce);
-        Assert.True(JumpOnGround(board) > 0f);
+        // On the ground, Space jumps: the board leaves it.
+        Assert.True(board.isGrounded);
+        Jump();
+        Assert.Equal(4f, board.Rb.velocity.y);
+        Host.Seconds(0.5f);
+        Assert.True(Y(board) > 1f && !board.isGrounded);
+
+        // On a hoverboard, still on the ground, Space (the hover up key) is no jump.
+        var proto = Ride("prototypehoverboard");
+        Host.Seconds(0.1f);
+        Assert.True(proto.isGrounded);
+        Jump();
+        Host.Seconds(0.2f);
+        Assert.Equal((0f, 0f), (proto.Rb.velocity.y, Y(proto)));
     }
 
     [Fact]
@@ -227,38 +224,30 @@ public class BoardTests
     }
 
     [Fact]
-    public void HoverboardsLiftOffAndFlyWithNoGroundBelow()
+    public void HoverboardsLiftOffAndOnlyThePrototypeIsHeldNearTheGround()
     {
         Host.InMain();
         var proto = Ride("prototypehoverboard");
-        // Space (the hover up key) is no jump, even on the ground.
-        Assert.Equal(0f, JumpOnGround(proto));
-        // Not driven for the first 0.5 s: it stays where it was mounted and counts as airborne (no ground is found).
+        // Not driven for the first 0.5 s, then it lifts off to its resting height 0.25 over the ground.
         Host.Seconds(0.4f);
-        Assert.Equal((0f, 0f), (Y(proto), proto.Rb.velocity.y));
-        Assert.True(proto.timeAirborne > 0f);
-        // Lifted off: grounded while flying. With no ground found (gap 999) Lift starts at its cap
-        // ProtoHoverboardMaxHeight and the hover floor is 1000 below, so it sinks at HoverFallSpeed 3 m/s.
-        Host.Seconds(0.4f);
+        Assert.Equal(0f, Y(proto));
+        Host.Seconds(0.5f);
+        Assert.InRange(Y(proto), 0.1f, 0.26f);
+        // Up: no higher than ProtoHoverboardMaxHeight 2.2 over its resting height.
+        Hold(KeyCode.Space, 2f);
+        Assert.InRange(Y(proto), 2.3f, 2.46f);
+        Host.Seconds(0.5f);
+        Assert.InRange(Y(proto), 2.3f, 2.46f);
         Assert.False(proto.isGrounded);
         Assert.Equal(0f, proto.timeAirborne);
         Assert.True(proto.timeGrounded > 0f);
-        Assert.InRange(Sink(proto, 1f), 2.98f, 3.02f);
-        // Up adds nothing to a Lift at its cap. Down sinks faster (at -Vy + 0.5 = 3.58 m/s, Vy -> -1.4 x climb rate 2.2)
-        // only while Lift runs down from 2.2 to 0; once it is at 0, no faster than 3 m/s. Up fills it again.
-        Assert.InRange(Sink(proto, 1f, KeyCode.Space), 2.98f, 3.02f);
-        float first = Sink(proto, 2f, KeyCode.LeftControl), empty = Sink(proto, 2f, KeyCode.LeftControl);
-        Assert.InRange(empty, 5.98f, 6.02f);
-        Assert.InRange(first - empty, 0.32f, 0.39f);
-        Hold(KeyCode.Space, 2f);
-        Assert.InRange(Sink(proto, 2f, KeyCode.LeftControl) - empty, 0.32f, 0.39f);
+        Hold(KeyCode.LeftControl, 2f);
+        Assert.InRange(Y(proto), 0.2f, 0.3f);
 
+        // The Advanced climbs past that, holds its height, and comes down no lower than its resting height.
         var adv = Ride("advancedhoverboard");
         Assert.True(proto == null);
         Host.Seconds(0.6f);
-        // No cap for the Advanced: it keeps its own altitude (no sinking), climbs past the Prototype's limit and, with
-        // no ground below, goes down past where it lifted off.
-        Assert.InRange(Sink(adv, 1f), -0.01f, 0.01f);
         Hold(KeyCode.Space, 1.5f);
         Assert.True(Y(adv) > 4f, $"advanced at {Y(adv)}");
         Assert.Equal(0f, adv.timeAirborne);
@@ -266,7 +255,7 @@ public class BoardTests
         Host.Seconds(0.5f);
         Assert.InRange(Y(adv), top - 0.1f, top + 1f);
         Hold(KeyCode.LeftControl, 2.5f);
-        Assert.True(Y(adv) < -3f, $"advanced at {Y(adv)}");
+        Assert.InRange(Y(adv), 0.2f, 0.3f);
         Assert.False(Host.Logged("Update error"));
     }
 
@@ -287,15 +276,16 @@ public class BoardTests
         Assert.Equal(2f, boost.TurnForce, 3);
         Assert.Equal(2.5f, boost.LateralFrictionForceMultiplier, 3);
 
-        // Down is J, not LeftControl: it sinks faster only while Lift runs down from its cap 1.0 to 0. Up is U, not Space.
+        // Up is U, not Space, and the cap is 1.0 over the resting height 0.25; down is J.
         var proto = Ride("prototypehoverboard");
         Host.Seconds(1f);
-        float ctrl = Sink(proto, 2f, KeyCode.LeftControl), first = Sink(proto, 2f, KeyCode.J), empty = Sink(proto, 2f, KeyCode.J);
-        Assert.InRange(ctrl - empty, -0.01f, 0.01f);
-        Assert.InRange(first - empty, 0.1f, 0.15f);
         Hold(KeyCode.Space, 2f);
-        Assert.InRange(Sink(proto, 2f, KeyCode.J) - empty, -0.01f, 0.01f);
+        Assert.InRange(Y(proto), 0.2f, 0.3f);
         Hold(KeyCode.U, 2f);
-        Assert.InRange(Sink(proto, 2f, KeyCode.J) - empty, 0.1f, 0.15f);
+        Assert.InRange(Y(proto), 1.1f, 1.26f);
+        Hold(KeyCode.LeftControl, 2f);
+        Assert.InRange(Y(proto), 1.1f, 1.26f);
+        Hold(KeyCode.J, 2f);
+        Assert.InRange(Y(proto), 0.2f, 0.3f);
     }
 }

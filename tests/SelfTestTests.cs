@@ -20,7 +20,7 @@ public class SelfTestTests
 
     // Starts the mod in the Menu (with these saved games on the machine, if given) with the trigger file holding `mode`,
     // then runs frames (0.25 s each) until the self-test logs its end line (at most `seconds` of game time).
-    static string RunSelfTest(string mode, SaveInfo[] saves = null, float seconds = 40f)
+    static string RunSelfTest(string mode, SaveInfo[] saves = null, float seconds = 40f, float dt = 0.25f)
     {
         var kept = MenuScene.Saves.ToList();
         if (saves != null) { MenuScene.Saves.Clear(); MenuScene.Saves.AddRange(saves); }
@@ -28,9 +28,9 @@ public class SelfTestTests
         {
             Host.Boot(d => File.WriteAllText(Path.Combine(d, "MkIII_selftest.txt"), mode));
             _startedAt = -1f;
-            for (float t = 0; t < seconds; t += 0.25f)
+            for (float t = 0; t < seconds; t += dt)
             {
-                MelonHost.Frame(0.25f);
+                MelonHost.Frame(dt);
                 if (_startedAt < 0 && Host.Logged("SELFTEST: started")) _startedAt = t;
                 var end = Host.Log.FirstOrDefault(l => l.Contains("SELFTEST: DONE") || l.Contains("SELFTEST: FAILED"));
                 if (end != null) return end;
@@ -205,5 +205,17 @@ public class SelfTestTests
             "he steps out (Met)", "the eight grand offer", "fee paid: ", "recruited", "recruiting conversation ended" })
             Assert.True(Host.Logged("TEST PASS: " + check), check);
         Assert.True(Host.Logged("CAPTEST stages restored (cap 0, heis 0)"));
+    }
+
+    [Fact]
+    public void StorageTestVacuumsTheTrashAheadAndEjectsIt()
+    {
+        // At the game's frame rate: longer frames would carry the pulled trash past the vacuum's mouth. Four of the six
+        // pieces are taken in; the two bags are left.
+        string end = RunSelfTest("storagetest", seconds: 120f, dt: 1f / 60f);
+        Assert.Contains("SELFTEST: DONE", end);
+        Assert.True(Host.Logged("STORAGETEST: done"));
+        Assert.True(Host.Logged("TEST PASS: vacuum picked up trash: 0 -> 4"));
+        Assert.True(Host.Logged("TEST PASS: MkIII ejected trash"));
     }
 }

@@ -146,29 +146,27 @@ public class StorageTests
     }
 
     [Fact]
-    public void VacuumSpinsUpButLeavesTrashAloneAndEjectsForward()
+    public void VacuumSwallowsTrashInFrontUntilFullAndEjectsForward()
     {
-        Host.InMain();
+        Host.InMain(Cfg("TrashGrabberMk3Capacity = 0.01\n"));   // 0.01 x 20 holds 2
         var eq = Hold("trashgrabbermk3");
         var fan = eq.transform.Find("SM Vacuum/SM Model/Fan");
         var mouth = fan.position;
-        var near = Litter("cup", mouth.z + 0.05f);
-        var far = Litter("bottle", 1.2f);
-        var size = near.transform.localScale;
-        var rest = fan.localRotation;
-        // Held: the fan spins up and hums. Its scan (an overlap sphere) finds nothing in the stand-in's physics: no pull,
-        // shrink or swallow.
+        var items = new[] { Litter("cup", 1.5f), Litter("bottle", 3f), Litter("cup", 4.5f) };
+        var size = items[2].transform.localScale;
+        // Held: the fan spins up and hums, and the trash in front is pulled in and swallowed at the mouth.
         Engine.Press(KeyCode.Mouse1);
-        Host.Seconds(0.5f);
+        Host.Seconds(0.3f);
+        Assert.True(Pull(items[2]).z < 0f);   // pulled toward the mouth
+        Host.Seconds(1.7f);
         Engine.Release(KeyCode.Mouse1);
         var hum = eq.transform.Find("SM Vacuum/SM Vacuum Hum").GetComponent<AudioSource>();
-        Assert.NotEqual(rest, fan.localRotation);
         Assert.True(hum.isPlaying);
-        Assert.True(near != null && far != null);
-        Assert.Empty(eq.trashGrabberInstance.Content.Entries);
-        Assert.Equal((Vector3.zero, Vector3.zero), (Pull(near), Pull(far)));
-        Assert.Equal(size, near.transform.localScale);
-        Assert.True(far.GetComponent<Rigidbody>().useGravity);
+        Assert.Equal(new[] { ("cup", 1), ("bottle", 1) }, eq.trashGrabberInstance.Content.Entries);
+        // Full: the last one is let go, at its own size, with its gravity back.
+        Assert.True(items[0] == null && items[1] == null && items[2] != null);
+        Assert.Equal(size, items[2].transform.localScale);
+        Assert.True(items[2].GetComponent<Rigidbody>().useGravity);
         // Let go: the fan winds down (in about 0.83 s) and the hum stops.
         Host.Seconds(1f);
         var still = fan.localRotation;
@@ -176,15 +174,31 @@ public class StorageTests
         Assert.Equal(still, fan.localRotation);
         Assert.False(hum.isPlaying);
 
-        // Taken in by the grabber's own pickup, then ejected: thrown from 0.3 m past the mouth along the view.
-        eq.PickupTrash(near);
-        Assert.Equal(("cup", 1), eq.trashGrabberInstance.Content.Entries.Single());
+        // Ejected: the newest is thrown from 0.3 m past the mouth along the view.
         eq.EjectTrash();
-        Assert.Empty(eq.trashGrabberInstance.Content.Entries);
+        Assert.Equal(("cup", 1), eq.trashGrabberInstance.Content.Entries.Single());
         var thrown = NetworkSingleton<TrashManager>.Instance._trashItems.ToArray().Last();
-        Assert.Equal("cup", thrown.ID);
+        Assert.Equal("bottle", thrown.ID);
         Assert.True((thrown.transform.position - (mouth + Vector3.forward * 0.3f)).magnitude < 0.01f);
         Assert.True(thrown.GetComponent<Rigidbody>().velocity.z > 0f);
+    }
+
+    [Fact]
+    public void VacuumLeavesBagsAndTrashBehindOutOfRangeOrAside()
+    {
+        Host.InMain(Cfg("TrashGrabberMk3Range = 3\n"));
+        var eq = Hold("trashgrabbermk3");
+        var left = new[] { Litter("trashbag", 1.5f), Litter("cup", -0.4f), Litter("bottle", 3.3f), Litter("bottle", 1.5f, 1.5f) };
+        var where = left.Select(t => t.transform.position).ToArray();
+        var inRange = Litter("cup", 2.8f);   // behind the bag, which is no wall
+        Engine.Press(KeyCode.Mouse1);
+        Host.Seconds(1f);
+        Engine.Release(KeyCode.Mouse1);
+        Assert.True(inRange == null);
+        Assert.Equal(("cup", 1), eq.trashGrabberInstance.Content.Entries.Single());
+        // The bag, the cup behind, the bottle past the 3 m reach and the one 45 degrees off the aim stay as they were.
+        Assert.Equal(where, left.Select(t => t.transform.position));
+        Assert.All(left, t => Assert.Equal(Vector3.zero, Pull(t)));
     }
 
     [Fact]

@@ -91,7 +91,9 @@ public class StoryTests : IDisposable
         Start(more: Trigger);
         Run(7);
         var h = Heis;
-        Assert.True(Vector3.Distance(h.transform.position, Heisenberg.SpotPosition) < 0.5f);
+        // At his spot, set down on the ground under it.
+        var spot = Vector3.Scale(Heisenberg.SpotPosition, new Vector3(1f, 0f, 1f));
+        Assert.True(Vector3.Distance(h.transform.position, spot) < 0.5f);
         Assert.Equal(0f, h.DailyWage);
         var look = h.GetComponentInChildren<AvatarAppearance>();
         Assert.Equal(new[] { "porkpiehat", "rectangularframeglasses", "buttonupshirt", "collarjacket", "jeans", "dressshoes" }, Worn(look));
@@ -137,7 +139,7 @@ public class StoryTests : IDisposable
         Run(7);
         var back = Heis;
         Assert.True(h == null);
-        Assert.True(Vector3.Distance(back.transform.position, Heisenberg.SpotPosition) < 0.5f);
+        Assert.True(Vector3.Distance(back.transform.position, spot) < 0.5f);
         Assert.Equal((0f, 4), (back.DailyWage, ((Chemist)back).configuration.Stations.MaxItems));
         Talk(back);
         Assert.Equal("H_BACK", Node);

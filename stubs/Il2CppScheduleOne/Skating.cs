@@ -39,14 +39,12 @@ namespace Il2CppScheduleOne.Skating
             CurentSettings = new SkateboardSettings { TopSpeed_Kmh = TopSpeed_Kmh, PushForceMultiplier = PushForceMultiplier, TurnForce = TurnForce, LateralFrictionForceMultiplier = LateralFrictionForceMultiplier };
         }
 
-        // Each physics step: ground check, jump, then the engine's missing physics step for this board alone (the
-        // rigidbody carries the board by its velocity; no gravity, no collisions).
+        // Each physics step: ground check, then jump; the engine's physics step then carries the board by its velocity.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void FixedUpdate()
         {
             CheckGrounded();
             CheckJump();
-            if (Rb != null && !Rb.isKinematic) Rb.position += Rb.velocity * Time.fixedDeltaTime;
         }
 
         // Grounded while ground (GroundDetectionMask, not the board or its rider) lies within HoverRayLength below.

@@ -20,9 +20,13 @@ namespace UnityEngine
             Time.Advance(dt);
             foreach (var b in Snapshot())
                 if (!b._started && b._awoken && b.isActiveAndEnabled) { b._started = true; Invoke(b, "Start"); }
-            // Physics steps of Time.fixedDeltaTime that fit in the time passed: FixedUpdate of every started behaviour.
+            // Physics steps of Time.fixedDeltaTime that fit in the time passed: FixedUpdate of every started behaviour, then
+            // the bodies move.
             for (_fixedDue += dt; _fixedDue >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f; _fixedDue -= Time.fixedDeltaTime)
+            {
                 foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "FixedUpdate");
+                Physics.Step(Time.fixedDeltaTime);
+            }
             foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "Update");
             try { OnUpdate?.Invoke(); } catch (Exception e) { Report(e); }
             foreach (var b in Snapshot()) if (b._started && b.isActiveAndEnabled) Invoke(b, "LateUpdate");

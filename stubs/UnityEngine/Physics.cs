@@ -1,4 +1,6 @@
-// Stand-in for UnityEngine physics, audio, terrain, layers and UnityEngine.AI (navmesh). Physics, audio and navmesh do nothing: no hit, no sound, no path.
+// Stand-in for UnityEngine physics, audio, terrain, layers and UnityEngine.AI (navmesh). Physics answers from the world
+// bounds of the colliders and moves bodies by their velocity (no gravity, force or collision response); audio and navmesh
+// do nothing: no sound, no path.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
@@ -26,16 +28,87 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
-        public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new(0);
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction) { hitInfo = default; return false; }
-        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new(0);
-        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) => new(0);
+        // Unity's defaults: every layer but "Ignore Raycast", triggers included.
+        const int DefaultRaycastLayers = ~(1 << 2);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
+            => Nearest(Cast(origin, direction, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal), out hitInfo);
+        public static Il2CppStructArray<RaycastHit> RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => new(Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray());
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Nearest(Cast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction), out hitInfo);
+        // The colliders whose world bounds reach into the sphere.
+        public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => new(Colliders(layerMask, queryTriggerInteraction).Where(c => (Vector3.Max(c.bounds.min, Vector3.Min(c.bounds.max, position)) - position).sqrMagnitude <= radius * radius).ToArray());
+        // The colliders whose world bounds meet the world bounds of the turned box.
+        public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            var box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            return new(Colliders(~0, QueryTriggerInteraction.UseGlobal).Where(c => Enumerable.Range(0, 3).All(i => box.min[i] <= c.bounds.max[i] && c.bounds.min[i] <= box.max[i])).ToArray());
+        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
+
+        // The enabled colliders on active objects whose layer is in the mask (triggers left out when asked).
+        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
+            => Tracked<Collider>.Live().Where(c => c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy
+                && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+
+        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        {
+            var dir = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in Colliders(layerMask, triggers))
+                if (Enter(c.bounds, origin, dir, maxDistance, out var d, out var n))
+                    hits.Add(new RaycastHit { point = origin + dir * d, normal = n, distance = d, collider = c });
+            return hits;
+        }
+
+        static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
+            return hits.Count > 0;
+        }
+
+        // Where a ray enters a box within maxDistance (slab test); a ray that starts inside the box does not hit it.
+        static bool Enter(Bounds b, Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
+        {
+            float near = float.NegativeInfinity, far = float.PositiveInfinity; normal = Vector3.zero; t = 0f;
+            for (int i = 0; i < 3; i++)
+            {
+                float oi = o[i], di = d[i], lo = b.min[i], hi = b.max[i];
+                if (Math.Abs(di) < 1e-8f) { if (oi < lo || oi > hi) return false; continue; }
+                float t1 = (lo - oi) / di, t2 = (hi - oi) / di;
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > near) { near = t1; normal = Vector3.zero; normal[i] = di > 0 ? -1f : 1f; }
+                far = Math.Min(far, t2);
+            }
+            if (near < 0f || near > far || near > max) return false;
+            t = near;
+            return true;
+        }
+
+        // The engine's physics step: every non-kinematic body on an active object moves by its velocity, once.
+        internal static void Step(float dt)
+        {
+            foreach (var rb in Tracked<Rigidbody>.Live())
+                if (!rb.isKinematic && rb.gameObject != null && rb.gameObject.activeInHierarchy) rb.position += rb.velocity * dt;
+        }
+    }
+
+    // The live objects of one kind, made or cloned, so that the physics need not search all objects.
+    internal static class Tracked<T> where T : Object
+    {
+        static readonly List<T> _all = new();
+        internal static void Add(T o) { lock (_all) _all.Add(o); }
+        internal static List<T> Live() { lock (_all) { _all.RemoveAll(o => o._destroyed); return _all.ToList(); } }
     }
 
     public class Collider : Component
     {
+        public Collider() => Tracked<Collider>.Add(this);
+        internal override void OnCloned(Object from) { base.OnCloned(from); Tracked<Collider>.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public virtual Bounds bounds => new(transform.position, Vector3.zero);
@@ -61,6 +134,8 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        public Rigidbody() => Tracked<Rigidbody>.Add(this);
+        internal override void OnCloned(Object from) { base.OnCloned(from); Tracked<Rigidbody>.Add(this); }
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }

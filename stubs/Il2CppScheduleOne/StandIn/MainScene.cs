@@ -42,7 +42,7 @@ namespace Il2CppScheduleOne.StandIn
 
         public static readonly string[] SkateboardSellerStock = { "skateboard", "offroadskateboard", "goldenskateboard" };
 
-        // The layer skateboards detect ground on (Default).
+        // The flat ground the world stands on (top at y = 0), on the layer skateboards detect ground on (Default).
         public const int GroundLayer = 0;
 
         public static void Build()
@@ -73,6 +73,10 @@ namespace Il2CppScheduleOne.StandIn
             managers.AddComponent<TrashManager>().TrashPrefabs = Catalogue.TrashPrefabs.ToArray();
             Npcs.Employees(managers.AddComponent<EmployeeManager>());
             managers.SetActive(true);
+
+            var ground = new GameObject("Ground") { layer = GroundLayer };
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000f, 1f, 1000f);
 
             BuildPlayer();
             BuildProperty();
