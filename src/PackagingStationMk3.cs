@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Il2CppFishNet;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.ObjectScripts;
@@ -206,6 +207,8 @@ namespace MixingStationMkIII
         /// <summary>Carries out one job, checked again first since the slots may have changed.</summary>
         static bool DoJob(Placed p, Job job)
         {
+            // Only the server packs. Clients still run the animation, but no units are made there.
+            if (!InstanceFinder.IsServer) return false;
             if (p.Mode == PackagingStation.EMode.Package)
             {
                 int need = Math.Max(1, job.Pack.Quantity);

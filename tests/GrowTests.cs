@@ -166,7 +166,8 @@ public class GrowTests
         var ultra = Soil("ultralonglifesoil");
         var cher = Soil("luxurychernozemsoil");
         Assert.Equal((6, 12), (ultra.Uses, cher.Uses));
-        Assert.Equal(SoilDefinition.ESoilQuality.VeryGood, cher.SoilQuality);
+        // Ultra keeps the source's quality; Chernozem is VeryGood.
+        Assert.Equal((source.SoilQuality, SoilDefinition.ESoilQuality.VeryGood), (ultra.SoilQuality, cher.SoilQuality));
         Assert.Equal((180, 350), (Listing("Hardware Store", ultra.ID).OverriddenPrice, Listing("Hardware Store", cher.ID).OverriddenPrice));
         // Ultra keeps the source's soil; Chernozem's is darker.
         Assert.Same(source.DrySoilMat, ultra.DrySoilMat);

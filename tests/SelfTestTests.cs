@@ -78,7 +78,8 @@ public class SelfTestTests
         Assert.True(Host.Logged("SELFTEST: loading Latest ("));
         Assert.Equal("Main", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
         Assert.True(Host.Logged("SELFTEST: shop 'Chemical Supplier' lists mixingstationmk3"));
-        Assert.True(Host.Logged("name 'Mixing Station MkIII', price '$8,500'"));
+        // Locked: the player's Hustler 1 is below the MkIII's Shot_Caller 1.
+        Assert.True(Host.Logged("name 'Mixing Station MkIII', price '$8,500', locked=True"));
         Assert.False(File.Exists(Trigger));
         Singleton<SaveManager>.Instance.Save(LoadManager.Instance.LoadedGameFolderPath);
         Assert.True(Host.Logged("SELFTEST: the game's save skipped"));

@@ -1,3 +1,4 @@
+using Il2CppFishNet;
 using Il2CppScheduleOne;
 using Il2CppScheduleOne.Building;
 using Il2CppScheduleOne.Economy;
@@ -295,6 +296,12 @@ public class StationTests
         Assert.Equal((0, 0), (g[1][1].GetCapacityForItem(Item("ogkush", 1)), g[0][1].GetCapacityForItem(Item("baggie", 1))));
         int Loose() => Count(g[0], i => i.ID == "ogkush");
         int Empty(string id) => Count(g[1], i => i.ID == id);
+
+        // On a client it packs nothing: only the server packs.
+        InstanceFinder.IsServer = false;
+        try { Run(3f); }
+        finally { InstanceFinder.IsServer = true; }
+        Assert.Equal((0, 40), (Bagged(g[2], "baggie"), Loose()));
 
         Run(14f); // 2.5 s a baggie, 4 s a jar
         Assert.Equal((5, 0, 0, 5, 35), (Bagged(g[2], "baggie"), Bagged(g[2], "jar"), Empty("baggie"), Empty("jar"), Loose()));

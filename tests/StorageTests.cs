@@ -104,6 +104,7 @@ public class StorageTests
         Assert.Equal(250f, Listed("Hardware Store", "largetrashbin"));
         Assert.Equal(1000f, Listed("Hardware Store", "industrialtrashcompactor"));
         var bin = Place<TrashContainerItem>("largetrashbin");
+        var other = Place<TrashContainerItem>("largetrashbin");
         Assert.Equal(50, bin.Container.TrashCapacity);
         Assert.Equal(100, Place<TrashContainerItem>("industrialtrashcompactor").Container.TrashCapacity);
         Assert.NotNull(bin.transform.Find("SM Model"));
@@ -112,7 +113,11 @@ public class StorageTests
         Assert.False(pile.gameObject.activeSelf);
         bin.Container.Content.AddTrash("cup", 30);   // trash thrown in
         bin.TrashLevelChanged();
+        other.TrashLevelChanged();
         Assert.True(pile.gameObject.activeSelf);
+        // The other bin holds its own trash: none.
+        Assert.Equal(0, other.Container.TrashLevel);
+        Assert.False(other.transform.Find("SM Trash Pile").gameObject.activeSelf);
     }
 
     [Fact]

@@ -382,12 +382,12 @@ public class StoryTests : IDisposable
 
         var menu = Singleton<StorageMenu>.Instance;
         var grid = menu.SlotGridLayout;
-        (grid.constraint, grid.constraintCount) = (GridLayoutGroup.Constraint.Flexible, 5);
+        var own = (grid.constraint, grid.constraintCount);
         var close = menu.CloseButtonContainer.anchoredPosition;
         menu.Open(cap.Inventory, "Cap'n Cook", "", null);
         Assert.Equal((GridLayoutGroup.Constraint.FixedColumnCount, 10, close.y - 88f), (grid.constraint, grid.constraintCount, menu.CloseButtonContainer.anchoredPosition.y));
         menu.CloseMenu();
-        Assert.Equal((GridLayoutGroup.Constraint.Flexible, 5, close), (grid.constraint, grid.constraintCount, menu.CloseButtonContainer.anchoredPosition));
+        Assert.Equal((own.constraint, own.constraintCount, close), (grid.constraint, grid.constraintCount, menu.CloseButtonContainer.anchoredPosition));
 
         var customers = UnityEngine.Object.FindObjectsOfType<Customer>().OrderBy(c => int.Parse(c.NPC.ID.Split('_')[1])).ToArray();
         foreach (var c in customers) cap.AddCustomer(c);

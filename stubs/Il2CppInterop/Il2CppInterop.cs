@@ -9,6 +9,7 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public IntPtr Pointer { get; private set; }
         public Il2CppObjectBase() => NewPointer();
         internal void NewPointer() => Pointer = (IntPtr)Interlocked.Increment(ref _next);
+        internal object MemberwiseCloneObject() => MemberwiseClone();
         public bool WasCollected => false;
         public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException($"Cannot cast {GetType().FullName} to {typeof(T).FullName}");
         public T TryCast<T>() where T : class => this as T;

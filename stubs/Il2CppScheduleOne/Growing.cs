@@ -56,7 +56,8 @@ namespace Il2CppScheduleOne.Growing
 
     public class SoilDefinition : StorableItemDefinition
     {
-        public enum ESoilQuality { VeryGood }
+        // The stand-in's own soils are Good (the first value); only what the mod sets is VeryGood.
+        public enum ESoilQuality { Good, VeryGood }
         public int Uses;
         public ESoilQuality SoilQuality;
         public Material DrySoilMat;

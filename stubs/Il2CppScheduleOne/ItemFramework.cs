@@ -235,11 +235,12 @@ namespace Il2CppScheduleOne.ItemFramework
         }
     }
 
-    // Accepts items that carry mixing properties.
+    // Accepts the mixers the game knows: items with mixing properties that a known mix recipe takes.
     public class ItemFilter_MixingIngredient : ItemFilter
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override bool DoesItemMatchFilter(ItemInstance instance) => instance?.Definition is PropertyItemDefinition;
+        public override bool DoesItemMatchFilter(ItemInstance instance) => instance?.Definition is PropertyItemDefinition d
+            && DevUtilities.NetworkSingleton<Product.ProductManager>.Instance?.mixRecipes.Exists(r => r.Ingredients.Exists(i => i.Item == d)) == true;
     }
 
     // Accepts product that is in packaging.

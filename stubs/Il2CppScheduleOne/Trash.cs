@@ -19,7 +19,9 @@ namespace Il2CppScheduleOne.Trash
 
     public class TrashBag : TrashItem { }
 
-    // What a container or a grabber holds: trash ids with their counts, in the order they went in.
+    // What a container or a grabber holds: trash ids with their counts, in the order they went in. Serialized: each
+    // placed container has its own.
+    [Serializable]
     public class TrashContent : Il2CppSystem.Object
     {
         public readonly List<(string ID, int Quantity)> Entries = new();

@@ -38,6 +38,16 @@ namespace Il2CppScheduleOne.UI.Shop
             if (NameLabel != null) NameLabel.text = listing?.Item?.Name ?? listing?.name;
             if (PriceLabel != null) PriceLabel.text = "$" + (listing?.Price ?? 0f).ToString("N0");
             if (Icon != null) Icon.sprite = listing?.Item?.Icon;
+            UpdateLock();
+        }
+
+        // The locked marker shows while the player's rank is below the item's.
+        internal void UpdateLock()
+        {
+            var level = DevUtilities.NetworkSingleton<Levelling.LevelManager>.Instance;
+            var need = Listing?.Item?.RequiredRank ?? default;
+            if (LockedContainer != null && level != null)
+                LockedContainer.SetActive(level.Rank < need.Rank || (level.Rank == need.Rank && level.Tier < need.Tier));
         }
 
         // Hovering a button shows its listing in the shop's detail panel.
@@ -98,9 +108,11 @@ namespace Il2CppScheduleOne.UI.Shop
             listingUI.Add(ui);
         }
 
+        // An opened shop shows each listing's lock for the player's rank now.
         public void SetIsOpen(bool isOpen)
         {
             IsOpen = isOpen;
+            if (isOpen) foreach (var ui in listingUI) ui?.UpdateLock();
         }
     }
 }

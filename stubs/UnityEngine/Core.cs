@@ -90,7 +90,6 @@ namespace UnityEngine
             return original is GameObject ? (T)(Object)root : (T)map[original];
         }
 
-        internal object MemberwiseCloneObject() => MemberwiseClone();
         internal virtual void OnCloned(Object from) { NewPointer(); _destroyed = false; Register(); }
 
         static readonly Dictionary<System.Type, FieldInfo[]> _fields = new();
@@ -108,7 +107,7 @@ namespace UnityEngine
         }
 
         // Per clone, as Unity's serialization does: references into the cloned hierarchy go to the clones; arrays,
-        // lists and UnityEvents are copied (elements remapped); other references stay shared.
+        // lists, UnityEvents and plain [Serializable] classes are copied (elements remapped); other references stay shared.
         static void RemapFields(object target, Dictionary<object, object> map)
         {
             foreach (var f in FieldsOf(target.GetType()))
@@ -126,6 +125,11 @@ namespace UnityEngine
             {
                 case Object: return R(v);
                 case Events.UnityEventBase ev: return ev.CloneEvent();
+                case Il2CppSystem.Object o when o.GetType().IsSerializable:
+                    var own = (Il2CppSystem.Object)o.MemberwiseCloneObject();
+                    own.NewPointer();
+                    RemapFields(own, map);
+                    return own;
                 case Array arr:
                     var copy = (Array)arr.Clone();
                     if (!arr.GetType().GetElementType().IsValueType) for (int i = 0; i < copy.Length; i++) copy.SetValue(R(copy.GetValue(i)), i);

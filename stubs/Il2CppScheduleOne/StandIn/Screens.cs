@@ -67,7 +67,6 @@ namespace Il2CppScheduleOne.StandIn
                 _listingPrefab.NameLabel = Label(rt, "Name", "", new Vector2(0f, 10f));
                 _listingPrefab.PriceLabel = Label(rt, "Price", "", new Vector2(0f, -15f));
                 _listingPrefab.LockedContainer = Kit.Rect(rt, "Locked", Vector2.zero, new Vector2(300f, 60f)).gameObject;
-                _listingPrefab.LockedContainer.SetActive(false);
             }
             var root = Kit.Rect(shop.transform, "Container", Vector2.zero, new Vector2(900f, 600f));
             var scroll = Kit.Rect(root, "Scroll View", new Vector2(-200f, 0f), new Vector2(320f, 560f)).gameObject.AddComponent<ScrollRect>();
@@ -135,9 +134,9 @@ namespace Il2CppScheduleOne.StandIn
             menu.SlotGridLayout.cellSize = new Vector2(80f, 80f);
             menu.SlotGridLayout.spacing = new Vector2(8f, 8f);
             menu.SlotGridLayout.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
-            menu.SlotGridLayout.constraintCount = 10;
+            menu.SlotGridLayout.constraintCount = 5;
             var uis = new ItemSlotUI[20];
-            for (int i = 0; i < uis.Length; i++) uis[i] = Slot(menu.SlotContainer, "Slot " + i, "", new Vector2((i % 10) * 88f - 396f, -(i / 10) * 88f));
+            for (int i = 0; i < uis.Length; i++) uis[i] = Slot(menu.SlotContainer, "Slot " + i, "", new Vector2((i % 5) * 88f - 176f, -(i / 5) * 88f));
             menu.SlotsUIs = uis;
             menu.CloseButtonContainer = Kit.Rect(c, "CloseButtonContainer", new Vector2(0f, -220f), new Vector2(160f, 40f));
             Button(menu.CloseButtonContainer, "CloseButton", "Close", Vector2.zero);
