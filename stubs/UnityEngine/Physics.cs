@@ -39,14 +39,14 @@ namespace UnityEngine
             => Nearest(Cast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction), out hitInfo);
         // The colliders whose world bounds reach into the sphere.
         public static Il2CppReferenceArray<Collider> OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => new(Colliders(layerMask, queryTriggerInteraction).Where(c => (Vector3.Max(c.bounds.min, Vector3.Min(c.bounds.max, position)) - position).sqrMagnitude <= radius * radius).ToArray());
+            => new(Colliders(layerMask, queryTriggerInteraction).Where(c => c.bounds is var b && (Vector3.Max(b.min, Vector3.Min(b.max, position)) - position).sqrMagnitude <= radius * radius).ToArray());
         // The colliders whose world bounds meet the world bounds of the turned box.
         public static Il2CppReferenceArray<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation)
         {
             var box = new Bounds(center, Vector3.zero);
             for (int i = 0; i < 8; i++)
                 box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
-            return new(Colliders(~0, QueryTriggerInteraction.UseGlobal).Where(c => Enumerable.Range(0, 3).All(i => box.min[i] <= c.bounds.max[i] && c.bounds.min[i] <= box.max[i])).ToArray());
+            return new(Colliders(~0, QueryTriggerInteraction.UseGlobal).Where(c => c.bounds is var b && Enumerable.Range(0, 3).All(i => box.min[i] <= b.max[i] && b.min[i] <= box.max[i])).ToArray());
         }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
 
