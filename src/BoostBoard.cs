@@ -354,6 +354,11 @@ internal static class BoostBoard
             || (Rides.TryGetValue(board.Pointer, out var ride) && Alive(ride)))
             return;
 
+        // A rebuilt ride drops the old model with its nozzles, light and embers first, so Setup
+        // builds them once.
+        var old = ride;
+        if (old?.Holder != null)
+            UnityEngine.Object.DestroyImmediate(old.Holder.gameObject);
         ride = new Ride { Board = board };
         // Stored before Setup, so Update still ticks the ride if setup throws partway.
         Rides[board.Pointer] = ride;
@@ -365,6 +370,11 @@ internal static class BoostBoard
         {
             Mod.Log.Warning("Boost Board setup: " + e.Message);
         }
+        // The board's fields are already boosted by then, so a rebuilt ride keeps the stock values
+        // that the first one captured.
+        if (old != null)
+            (ride.BaseTop, ride.BasePush, ride.BaseTurn, ride.BaseGrip) =
+                (old.BaseTop, old.BasePush, old.BaseTurn, old.BaseGrip);
     }
 
     public static void Update(float dt)

@@ -312,6 +312,7 @@ namespace MixingStationMkIII
             if (board == null || board.WasCollected) return;
             HideHeld(eq);
             if (Rides.TryGetValue(board.Pointer, out var ride) && Alive(ride) && ride.Spec == spec) return;
+            if (ride != null) Retire(ride);
             ride = new Ride { Spec = spec, Board = board, Mounted = Time.time };
             // The entry is stored before Setup, so a Setup that throws still leaves the board in
             // the table.
@@ -343,6 +344,11 @@ namespace MixingStationMkIII
             foreach (var (ring, _) in ride.Rings.Concat(ride.ClimbRings))
                 if (ring != null && !ring.WasCollected) UnityEngine.Object.Destroy(ring.gameObject);
             ride.Rings.Clear(); ride.ClimbRings.Clear();
+            // A board that stays gets its stock values back, so a new ride captures those and not
+            // the ones Tick scaled.
+            var b = ride.Board;
+            if (b != null && !b.WasCollected)
+                (b.TopSpeed_Kmh, b.PushForceMultiplier, b.TurnForce, b.LateralFrictionForceMultiplier) = (ride.BaseTop, ride.BasePush, ride.BaseTurn, ride.BaseGrip);
         }
 
         // 关掉原版滑板的渲染器（我们的模型除外）。

@@ -26,9 +26,10 @@ namespace MixingStationMkIII
             try
             {
                 var kb = UnityEngine.InputSystem.Keyboard.current;
-                // The name is parsed as-is, so legacy-only names such as "Alpha1" find no Input
-                // System key.
-                return kb != null && Enum.TryParse<UnityEngine.InputSystem.Key>(keyName, true, out var k)
+                // Legacy names are mapped first, as in KeyHeld, so "Alpha1" finds Digit1.
+                return kb != null && (Enum.TryParse<UnityEngine.InputSystem.Key>(
+                    keyName.Replace("Control", "Ctrl").Replace("Alpha", "Digit"), true, out var k)
+                    || Enum.TryParse<UnityEngine.InputSystem.Key>(keyName, true, out k))
                     && kb[k].wasPressedThisFrame;
             }
             catch { return false; }

@@ -266,13 +266,16 @@ namespace MixingStationMkIII
                     doorPanel = r;
             if (doorPanel != null)
             {
+                // As with the glass, a statically batched panel is measured in the source's frame
+                // and any other in the clone's.
+                var frame = doorPanel.isPartOfStaticBatch ? src : rv.transform;
                 var b = doorPanel.bounds;
-                var c = L(b.center);
-                var e = src.InverseTransformVector(b.size);
+                var c = frame.InverseTransformPoint(b.center);
+                var e = frame.InverseTransformVector(b.size);
                 // When the X extent is at least the Z extent, the panel lies across the RV and
                 // faces ±Z.
                 bool facesZ = Mathf.Abs(e.x) >= Mathf.Abs(e.z);      // long edge along the RV's X
-                var bc = L(SourceBodyCentre(src));
+                var bc = frame.InverseTransformPoint(SourceBodyCentre(frame));
                 var normal = facesZ
                     ? new Vector3(0f, 0f, Mathf.Sign(c.z - bc.z))
                     : new Vector3(Mathf.Sign(c.x - bc.x), 0f, 0f);   // painted panel's own outward normal
@@ -285,9 +288,9 @@ namespace MixingStationMkIII
                 // panel centre.
                 var winPos = winC + Vector3.up * (ph * 0.5f - ph * 0.26f);
                 HasDoor = true;
-                // Taken to world through the source's transform, not the clone's.
-                DoorCentre = src.TransformPoint(winC);
-                DoorOutward = src.TransformDirection(normal).normalized;
+                // Taken to world through the clone's transform, where the window quads sit.
+                DoorCentre = rv.transform.TransformPoint(winC);
+                DoorOutward = rv.transform.TransformDirection(normal).normalized;
                 DoorWidth = pw; DoorHeight = ph;
                 // The frame is 56%×30% of the panel and the pane 44%×24%. The pane sits 3 mm
                 // further out, so it draws in front. For pw = 0.8 this leaves a 0.048 m frame
@@ -300,7 +303,7 @@ namespace MixingStationMkIII
             Quad(rv.transform, "SM Cab Curtain", L(new Vector3(9.95f, 2.25f, -83.9f)), D(Vector3.left), 3.05f, 2.30f, curtain);
         }
 
-        /// <summary>The world centre of the source's rv_Main bounds.</summary>
+        /// <summary>The world centre of the rv_Main bounds of the given RV, the source or its clone.</summary>
         private static Vector3 SourceBodyCentre(Transform src)
         {
             var b = new Bounds(src.position, Vector3.zero);

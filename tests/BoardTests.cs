@@ -221,6 +221,13 @@ public class BoardTests
         Host.Seconds(0.4f);
         Assert.Equal(30f, board.TopSpeed_Kmh, 3);
         Assert.Equal(1f, board.LateralFrictionForceMultiplier, 3);
+
+        // A lost nozzle rebuilds the ride: one model with its effects again, and the speed still scaled from the stock 25.
+        UnityEngine.Object.Destroy(board.GetComponentsInChildren<Transform>().First(t => t.name == "Boost NozzleL").gameObject);
+        Host.Seconds(0.3f);
+        Assert.Equal(30f, board.TopSpeed_Kmh, 3);
+        Assert.Equal((1, 1, 1), (board.GetComponentsInChildren<Transform>().Count(t => t.name == "SM Model"),
+            board.GetComponentsInChildren<Light>().Length, board.GetComponentsInChildren<Transform>().Count(t => t.name == "Boost NozzleL")));
     }
 
     [Fact]

@@ -49,5 +49,22 @@ public class SceneTests
         Engine.Release(KeyCode.F8);
         Assert.Equal(0, Count());
         Assert.True(Host.Logged("Debug spawn: inventory full."));
+
+        // Without the legacy Input manager, a key given by its legacy name still spawns through the Input System.
+        Host.InMain(d => File.WriteAllText(Path.Combine(d, "MelonPreferences.cfg"), "[MixingStationMkIII]\nEnableDebugSpawn = true\nDebugSpawnKey = \"Alpha1\"\n"));
+        inv = PlayerSingleton<PlayerInventory>.Instance;
+        Engine.LegacyInputOff = true;
+        try
+        {
+            Engine.Press(KeyCode.Alpha1);
+            MelonHost.Frame();
+            Engine.Release(KeyCode.Alpha1);
+            Assert.Equal(1, Count());
+        }
+        finally
+        {
+            Engine.LegacyInputOff = false;
+            typeof(MixingStationMkIII.Input).GetField("_legacyBroken", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        }
     }
 }

@@ -313,6 +313,10 @@ public class StoryTests : IDisposable
         Assert.Equal((RvSpot.WoodsShipName, RvSpot.WoodsPosition), (CapnCook.Rv.name, CapnCook.Rv.transform.position));
         Assert.NotNull(GameObject.Find("@Properties/RV/Destroyed RV"));
         Assert.Equal("Knock", InteractionPrompt.On(GameObject.Find(RvSpot.WoodsDoorName)).Message);
+        // Its knock box and door window sit at its own door, not the old RV's.
+        var door = CapnCook.Rv.GetComponentsInChildren<MeshRenderer>().First(r => r.sharedMaterial.name.StartsWith("rv_Door")).bounds.center;
+        Assert.InRange(Vector3.Distance(GameObject.Find(RvSpot.WoodsDoorName).transform.position, door), 0f, 0.1f);
+        Assert.InRange(Vector3.Distance(CapnCook.Rv.transform.Find("SM Door Window").position, door), 0f, 0.5f);
     }
 
     [Fact]

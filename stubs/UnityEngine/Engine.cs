@@ -42,6 +42,8 @@ namespace UnityEngine
 
         public static void Press(KeyCode key) => Input.Press(key);
         public static void Release(KeyCode key) => Input.Release(key);
+        // The player settings' input handling without the legacy Input manager: its queries throw, the Input System still reads keys.
+        public static bool LegacyInputOff;
 
         // Destroys every object, forgets behaviours, input and timers, and resets Time and scenes (for tests).
         public static void Reset()
@@ -117,10 +119,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        static readonly HashSet<KeyCode> _held = new(), _down = new(), _up = new();
-        public static bool GetKey(KeyCode key) => _held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => _up.Contains(key);
+        internal static readonly HashSet<KeyCode> _held = new(), _down = new(), _up = new();
+        public static bool GetKey(KeyCode key) => Legacy() && _held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Legacy() && _down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => Legacy() && _up.Contains(key);
+        static bool Legacy() => Engine.LegacyInputOff ? throw new InvalidOperationException("The legacy Input manager is switched off in the player settings.") : true;
         internal static void Press(KeyCode k) { if (_held.Add(k)) _down.Add(k); }
         internal static void Release(KeyCode k) { if (_held.Remove(k)) _up.Add(k); }
         internal static void EndFrame() { _down.Clear(); _up.Clear(); }

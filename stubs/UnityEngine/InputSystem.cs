@@ -29,7 +29,7 @@ namespace UnityEngine.InputSystem.Controls
             if (key == Key.Enter) n = nameof(KeyCode.Return);
             _code = Enum.TryParse<KeyCode>(n, out var c) ? c : KeyCode.None;
         }
-        public bool isPressed => _code != KeyCode.None && Input.GetKey(_code);
-        public bool wasPressedThisFrame => _code != KeyCode.None && Input.GetKeyDown(_code);
+        public bool isPressed => _code != KeyCode.None && Input._held.Contains(_code);
+        public bool wasPressedThisFrame => _code != KeyCode.None && Input._down.Contains(_code);
     }
 }
