@@ -45,9 +45,11 @@ internal static class BudSites
             var nearby = new int[original][];
             for (int i = 0; i < original; i++)
             {
+                // A null site gets no neighbours and is skipped below; it is no one's neighbour.
+                if (sites[i] == null) continue;
                 var p = sites[i].position;
                 // Ties in distance are broken by index, so the neighbour order is repeatable.
-                nearby[i] = Enumerable.Range(0, original).Where(index => index != i)
+                nearby[i] = Enumerable.Range(0, original).Where(index => index != i && sites[index] != null)
                     .OrderBy(index => (sites[index].position - p).sqrMagnitude)
                     .ThenBy(result => result)
                     .ToArray();

@@ -76,6 +76,7 @@ namespace MixingStationMkIII
                     || s.Storage == null || s.Storage.WasCollected)
                 {
                     ByEntity.Remove(p);
+                    foreach (var k in ByStorage.Where(kv => kv.Value == s).Select(kv => kv.Key).ToList()) ByStorage.Remove(k);
                     continue;
                 }
                 yield return s;

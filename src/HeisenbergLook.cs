@@ -245,6 +245,7 @@ namespace MixingStationMkIII
                 _restoreLayers = null;
                 UnityEngine.Object.Destroy(cameraObject);
                 renderTexture.Release();
+                UnityEngine.Object.Destroy(renderTexture);
             }
         }
 

@@ -216,6 +216,7 @@ namespace MixingStationMkIII
             {
                 // This drops destroyed lamps and any earlier state for this same lamp, so
                 // attaching twice never leaves two animators on it.
+                var prev = All.Find(s => s.Light != null && !s.Light.WasCollected && s.Light.Pointer == light.Pointer);
                 All.RemoveAll(s => s.Light == null || s.Light.WasCollected || s.Light.Pointer == light.Pointer);
                 var old = light.transform.Find("SM Helios FX");
                 // Destroy is deferred to the end of the frame, so the old object still exists
@@ -227,9 +228,10 @@ namespace MixingStationMkIII
                 // Each lamp gets its own generator, so arcs and embers differ between lamps. Seed
                 // also offsets the noise and the rotation phases.
                 s.Rng = new System.Random((int)(s.Seed * 1000f));
-                // The spot's intensity is captured before any modulation. Tick scales from this
-                // value, and the spot is restored to it on sleep.
-                s.SpotBase = spot != null ? spot.intensity : 1f;
+                // The spot's intensity is captured before any modulation, or kept from an earlier
+                // attach of this lamp. Tick scales from this value, and the spot is restored to it
+                // on sleep.
+                s.SpotBase = prev != null ? prev.SpotBase : spot != null ? spot.intensity : 1f;
                 // The first flare comes 4–12 s after attach; later flares come every 6–15 s.
                 s.NextFlare = Time.time + 4f + (float)s.Rng.NextDouble() * 8f;
 

@@ -45,7 +45,10 @@ namespace MixingStationMkIII
                         // Failed decodes and missing resources are not cached, so every later call
                         // tries again.
                         if (!ImageConversion.LoadImage(tex, ms.ToArray()))
+                        {
+                            UnityEngine.Object.Destroy(tex);
                             return null;
+                        }
                         tex.wrapMode = TextureWrapMode.Repeat;
                         tex.filterMode = FilterMode.Trilinear;
                         tex.anisoLevel = 4;
@@ -89,7 +92,10 @@ namespace MixingStationMkIII
                 };
 
                 if (!ImageConversion.LoadImage(tex, ms.ToArray()))
+                {
+                    UnityEngine.Object.Destroy(tex);
                     return null;
+                }
 
                 // At 100 pixels per unit, a 256x256 png becomes a sprite 2.56 units across,
                 // centred on its pivot.

@@ -146,7 +146,7 @@ internal static class PrismEffects
                 float angle = u * 9f;
                 // Rows map to radius 0..4.5 and columns to angle 0..9 in noise space.
                 float radius = py / 128f * 4.5f;
-                float heat = UnityEngine.Mathf.Lerp(Fractal(angle, radius), Fractal(angle - 6f, radius), u);
+                float heat = UnityEngine.Mathf.Lerp(Fractal(angle, radius), Fractal(angle - 9f, radius), u);
                 // Stretches the useful noise band so that 0.35 maps to 0 and about 0.876 maps to
                 // 1; for example, 0.6 gives 0.475.
                 heat = UnityEngine.Mathf.Clamp01((heat - 0.35f) * 1.9f);

@@ -377,6 +377,9 @@ internal sealed class MkIIIVisual
     {
         if (Valid) UnityEngine.Object.Destroy(_root);
         _root = null;
+        // This build's own lamp and hopper materials go with it.
+        foreach (var m in _binMats) if (m != null) UnityEngine.Object.Destroy(m);
+        if (_lamp != null) UnityEngine.Object.Destroy(_lamp);
     }
 
     public void Update(float dt)
