@@ -26,11 +26,7 @@ namespace MixingStationMkIII
             try
             {
                 var kb = UnityEngine.InputSystem.Keyboard.current;
-                // Legacy names are mapped first, as in KeyHeld, so "Alpha1" finds Digit1.
-                return kb != null && (Enum.TryParse<UnityEngine.InputSystem.Key>(
-                    keyName.Replace("Control", "Ctrl").Replace("Alpha", "Digit"), true, out var k)
-                    || Enum.TryParse<UnityEngine.InputSystem.Key>(keyName, true, out k))
-                    && kb[k].wasPressedThisFrame;
+                return kb != null && InputSystemKey(keyName, out var k) && kb[k].wasPressedThisFrame;
             }
             catch { return false; }
         }
@@ -42,14 +38,16 @@ namespace MixingStationMkIII
             try
             {
                 var kb = UnityEngine.InputSystem.Keyboard.current;
-                // Legacy names are mapped first, e.g. "LeftControl" becomes "LeftCtrl" and
-                // "Alpha1" becomes "Digit1". If that fails, the unchanged name is tried.
-                return kb != null && Enum.TryParse<UnityEngine.InputSystem.Key>(
-                    keyName.Replace("Control", "Ctrl").Replace("Alpha", "Digit"), true, out var k) ? kb[k].isPressed
-                    : kb != null && Enum.TryParse<UnityEngine.InputSystem.Key>(keyName, true, out k) && kb[k].isPressed;
+                return kb != null && InputSystemKey(keyName, out var k) && kb[k].isPressed;
             }
             catch { return false; }
         }
+
+        // Legacy names are mapped first, e.g. "LeftControl" becomes "LeftCtrl" and "Alpha1"
+        // becomes "Digit1". If that fails, the unchanged name is tried.
+        static bool InputSystemKey(string keyName, out UnityEngine.InputSystem.Key k) =>
+            Enum.TryParse(keyName.Replace("Control", "Ctrl").Replace("Alpha", "Digit"), true, out k)
+            || Enum.TryParse(keyName, true, out k);
 
         static bool _legacyBroken;
     }
