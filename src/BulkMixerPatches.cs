@@ -88,12 +88,3 @@ internal static class BulkMixOperationPatch
 {
     private static void Prefix(MixOperation operation) => BulkItems.NormaliseOperation(operation);
 }
-
-internal sealed class Bunk
-{
-    public PlaceableStorageEntity Bed;
-    public EmployeeHome Lower, Upper;
-    public StorageEntity LowerStorage, UpperStorage;
-    public GameObject UpperCase;
-    public string Guid;
-}

@@ -680,3 +680,12 @@ internal static class BunkBed
         public Employee? UpperPrev;
     }
 }
+
+internal sealed class Bunk
+{
+    public PlaceableStorageEntity Bed;
+    public EmployeeHome Lower, Upper;
+    public StorageEntity LowerStorage, UpperStorage;
+    public GameObject UpperCase;
+    public string Guid;
+}

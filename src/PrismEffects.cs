@@ -9,6 +9,8 @@ using UnityEngine;
 
 namespace MixingStationMkIII;
 
+internal enum FxStyle { Prism, Helios }
+
 /// <summary>
 /// Animates lamp beams and glare, and the registered glow and sun materials. Entries whose objects
 /// were destroyed are dropped during Update.

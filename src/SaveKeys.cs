@@ -3,8 +3,6 @@ using UnityEngine;
 
 namespace MixingStationMkIII
 {
-    internal enum FxStyle { Prism, Helios }
-
     internal static class SaveKeys
     {
         /// <summary>
