@@ -115,7 +115,7 @@ namespace MixingStationMkIII
                     var ad = data.AdditionalDatas[i];
                     // Other additional-data entries belong to the game or other mods and are left
                     // alone.
-                    if (ad?.Name != "MixingStationMkIII") { continue; }
+                    if (ad?.Name != SaveKeys.AdditionalDataName) { continue; }
                     var m = GuidRx.Match(data.BaseData ?? "");
                     // Without a GUID there is no key to store the record under, so scanning stops.
                     if (!m.Success) { break; }
