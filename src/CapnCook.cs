@@ -212,8 +212,8 @@ namespace MixingStationMkIII
 					GameObject old = GameObject.Find("@Properties/RV/Destroyed RV");
 					if (old != null) old.SetActive(false);
 					Transform source = KrystalShip.FindSource();
-					// The fallbacks match the old RV spot and OldRvRotation.
-					rot = source != null ? source.rotation : Quaternion.Euler(0, 180, 0);
+					// The fallbacks are the old RV spot and rotation.
+					rot = source != null ? source.rotation : OldRvRotation;
 					pos = source != null ? source.position : RvPosition;
 				}
 
@@ -804,7 +804,7 @@ namespace MixingStationMkIII
 			try { return MoneyManager.Instance?.cashBalance ?? 0f; } catch { return 0f; }
 		}
 
-		public static bool Is(Dealer d) => d != null && d.ID == "capn_cook";
+		public static bool Is(Dealer d) => d != null && d.ID == CapnCookNpc.NpcId;
 
 		// On a deal: he holds a contract or is attending one.
 		private static bool OnDeal(Dealer d)
@@ -907,7 +907,7 @@ namespace MixingStationMkIII
 				string id = null;
 				try { id = npc != null ? npc.ID : null; } catch { }
 				// Only his inventory is enlarged.
-				if (id != "capn_cook") return;
+				if (id != CapnCookNpc.NpcId) return;
 				Il2CppSystem.Collections.Generic.List<ItemSlot> slots = inv.ItemSlots;
 				// This does nothing on an empty list or once 20 slots exist, so the every-second
 				// call adds slots only once. For example, 10 slots become 20, logged as "10 ->

@@ -39,8 +39,8 @@ namespace MixingStationMkIII
                     {
                         // Signing fee 8000 and a 0.1 cut; quality is accepted whether it is too
                         // low or too high.
-                        dd.WithSigningFee(8000f)
-                          .WithCut(0.1f)
+                        dd.WithSigningFee(CapnCook.Fee)
+                          .WithCut(CapnCook.Cut)
                           .WithDealerType(DealerType.PlayerDealer)
                           .AllowInsufficientQuality(true)
                           .AllowExcessQuality(true);
@@ -111,7 +111,7 @@ namespace MixingStationMkIII
         {
             // Only Cap'n Cook's payments are raised: 1000 becomes 1350. Every other dealer's
             // payment passes unchanged.
-            if(CapnCook.Is(__instance)) payment = payment * 1.35f;
+            if(CapnCook.Is(__instance)) payment = payment * CapnCook.Upsell;
         }
     }
 }

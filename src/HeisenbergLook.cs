@@ -311,7 +311,7 @@ namespace MixingStationMkIII
             try
             {
                 Sprite old = npc.MugshotSprite;
-                if (old != null && old != sprite && !Portraits.Values.Contains(old) && npc.ID == "capn_cook" && DefaultSilhouette is null)
+                if (old != null && old != sprite && !Portraits.Values.Contains(old) && npc.ID == CapnCookNpc.NpcId && DefaultSilhouette is null)
                 {
                     DefaultSilhouette = old;
                 }
