@@ -568,7 +568,7 @@ internal static partial class Heisenberg
         if (e != null)
         {
             // He walks 30 units out along his facing and is given 25 seconds before being moved.
-            e.Movement.SetDestination(Spot + Quaternion.Euler(0f, 224f, 0f) * Vector3.forward * 30f);
+            e.Movement.SetDestination(Spot + Facing * Vector3.forward * 30f);
             _walkUntil = Time.unscaledTime + 25f;
         }
     }

@@ -78,9 +78,9 @@ internal static class SecretStock
         try
         {
             var lm = NetworkSingleton<LevelManager>.Instance;
-            // Ranks whose numeric value is above 6 pass outright, while Shot_Caller passes only
-            // from tier 1 up. Any failure reading the level counts as not ranked enough.
-            return lm != null && (((int)lm.Rank) > 6 || (lm.Rank == ERank.Shot_Caller && lm.Tier >= 1));
+            // Ranks above Shot_Caller pass outright, while Shot_Caller passes only from tier 1 up.
+            // Any failure reading the level counts as not ranked enough.
+            return lm != null && (lm.Rank > ERank.Shot_Caller || (lm.Rank == ERank.Shot_Caller && lm.Tier >= 1));
         }
         catch { return false; }
     }
