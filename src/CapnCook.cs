@@ -23,7 +23,6 @@ using Il2CppScheduleOne.Quests;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Messages;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Events;
 using HarmonyLib;
@@ -636,8 +635,7 @@ namespace MixingStationMkIII
 				if (_knockClip == null)
 					foreach (string name in new[] { "metal door knock", "door-knock-3", "Single knock on wood" })
 					{
-						string n = name;
-						_knockClip = Resources.FindObjectsOfTypeAll<AudioClip>().FirstOrDefault(c => c != null && c.name == n);
+						_knockClip = Resources.FindObjectsOfTypeAll<AudioClip>().FirstOrDefault(c => c != null && c.name == name);
 						if (_knockClip != null) break;
 					}
 				// The audio source lives on the knock box, so there is no sound without one.
@@ -874,13 +872,12 @@ namespace MixingStationMkIII
 					Button remove = entry.Find("Remove")?.GetComponent<Button>();
 					if (remove != null)
 					{
-						Customer who = c;
 						// The listeners cloned from the template are dropped so the button removes
 						// this row's customer.
 						remove.onClick.RemoveAllListeners();
 						remove.onClick.AddListener((UnityAction)(Action)(() =>
 						{
-							try { app.RemoveCustomer(who); } catch (Exception e) { Mod.Log.Warning("Remove customer: " + e.Message); }
+							try { app.RemoveCustomer(c); } catch (Exception e) { Mod.Log.Warning("Remove customer: " + e.Message); }
 						}));
 					}
 				}
@@ -915,7 +912,7 @@ namespace MixingStationMkIII
 				if (slots == null || slots.Count == 0 || slots.Count >= 20) return;
 				int before = slots.Count;
 				// The inventory is cast to the slot-owner interface that SetSlotOwner takes.
-				var owner = ((Il2CppObjectBase)inv).Cast<IItemSlotOwner>();
+				var owner = inv.Cast<IItemSlotOwner>();
 				while (slots.Count < 20)
 				{
 					var slot = new ItemSlot();
@@ -931,7 +928,7 @@ namespace MixingStationMkIII
 		// close button down by one row; the old layout is restored after.
 		public const int DealerSlots = 10;
 
-		private static ValueTuple<Constraint, int>? _savedGrid;
+		private static (Constraint, int)? _savedGrid;
 		private static Vector2? _savedClose;
 
 		public static void TradeLayout(StorageMenu menu, string title)

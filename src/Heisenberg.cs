@@ -321,7 +321,7 @@ internal static partial class Heisenberg
     {
         try
         {
-            var st = (e.TryCast<Chemist>() as Chemist)?.configuration?.Stations;
+            var st = e.TryCast<Chemist>()?.configuration?.Stations;
             if (st != null)
             {
                 // The base count comes from the first body seen and is kept for the session,

@@ -283,7 +283,7 @@ namespace MixingStationMkIII
                 // Depth is half the panel's thin extent, so the window sits 4 mm beyond its outer
                 // face.
                 float ph = Mathf.Abs(e.y), depth = (facesZ ? Mathf.Abs(e.z) : Mathf.Abs(e.x)) / 2f;
-                var winC = new Vector3(c.x, c.y, c.z) + normal * (depth + 0.004f);
+                var winC = c + normal * (depth + 0.004f);
                 // Raised by 0.24 of the panel height. For ph = 1.9 that puts it 0.456 m above the
                 // panel centre.
                 var winPos = winC + Vector3.up * (ph * 0.5f - ph * 0.26f);

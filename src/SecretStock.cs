@@ -113,8 +113,7 @@ internal static class SecretStock
         // once per handler.
         if (Subscribed.Contains(seller.Pointer)) return;
         Subscribed.Add(seller.Pointer);
-        var s = seller;
-        System.Action<string> onChoice = l => OnChoice(s, l);
+        System.Action<string> onChoice = l => OnChoice(seller, l);
         seller.SubscribeToChoiceSelected(onChoice);
     }
 
