@@ -219,11 +219,11 @@ namespace MixingStationMkIII
 				_rv = KrystalShip.Build(pos, rot);
 				if (_rv == null) return;
 				if (onMap) { RvSpot.StripOtherMods(_rv); RvSpot.Carve(_rv); }
-				_rv.name = onMap ? "SM Krystal Ship (Cap'n Cook, Suburbia)" : "SM Krystal Ship (Cap'n Cook)";
+				_rv.name = onMap ? RvSpot.WoodsShipName : "SM Krystal Ship (Cap'n Cook)";
 
 				// The knock box sits by the door; when the ship has a real
 				// door it is fitted to the door's opening instead.
-				_knock = new GameObject(onMap ? "SM Krystal Ship Door" : "SM RV Door");
+				_knock = new GameObject(onMap ? RvSpot.WoodsDoorName : "SM RV Door");
 				_knock.transform.position = KnockPoint;
 				BoxCollider kb = _knock.AddComponent<BoxCollider>();
 				// This is the default size by the door; it is replaced when the ship has a real
