@@ -59,7 +59,7 @@ internal static partial class Heisenberg
     private static bool _spawned;
     private static float _nextFullWarning;
     private static float _nextCheck;
-    private static float _checkFile;
+    private static float _nextFileCheck;
     private enum Stage { None, Texted, AskedForMeth, Hired, Fired }
     private static Dictionary<string, Stage>? _stages;
 
@@ -343,9 +343,9 @@ internal static partial class Heisenberg
         if (timeSinceLoad < 5f) return;
         float now = Time.unscaledTime;
 
-        if (now >= _checkFile)
+        if (now >= _nextFileCheck)
         {
-            _checkFile = now + 2f;
+            _nextFileCheck = now + 2f;
             // The trigger file is polled every 2 seconds. It is deleted before sending, so each
             // file dropped in gives one intro.
             if (File.Exists(TriggerFile))
@@ -394,8 +394,8 @@ internal static partial class Heisenberg
             // Once he's well away from the camera, or the walk has run its time, he's moved to the property
             var cam = Camera.main;
             // This is true when there's no main camera, or when he's more than 25 units from it.
-            bool near = cam == null || Vector3.Distance(cam.transform.position, e.transform.position) > 25f;
-            if (now >= _walkUntil || near) ArriveAtProperty(e);
+            bool far = cam == null || Vector3.Distance(cam.transform.position, e.transform.position) > 25f;
+            if (now >= _walkUntil || far) ArriveAtProperty(e);
         }
         else if (Waiting(stage) && !e.DialogueHandler.IsDialogueInProgress)
         {
@@ -461,8 +461,8 @@ internal static partial class Heisenberg
 
         // Fired and back: straight to the terms
         var back = b.Line("H_BACK", "You let me go. Now you want me back.");
-        var done = b.Line("H_TERMS", "The terms haven't changed. Ten thousand, then put me wherever you need me.");
-        b.Reply(back, "", done);
+        var terms = b.Line("H_TERMS", "The terms haven't changed. Ten thousand, then put me wherever you need me.");
+        b.Reply(back, "", terms);
 
         // Cash is read once, when the conversation is built. With less than the fee at that
         // moment, Pay only leads to H_BROKE for the rest of this conversation.
@@ -474,7 +474,7 @@ internal static partial class Heisenberg
             var whereB = b.Line("H_WHERE2", "Where do you need me?");
             var work = b.Line("H_WORK", "I'll get to work.");
             b.Reply(fee, $"Pay ${Fee:N0}", where, PayChoice);
-            b.Reply(done, $"Pay ${Fee:N0}", whereB, PayChoice);
+            b.Reply(terms, $"Pay ${Fee:N0}", whereB, PayChoice);
             // At most six properties are offered. Each choice label carries the property code
             // after PropPrefix, and OnChoice reads it back.
             foreach (var p in EligibleProperties().Take(6))
@@ -482,14 +482,14 @@ internal static partial class Heisenberg
             b.Reply(work, "");
             var other = b.Line("H_OTHER", "There is one other person you may find useful.");
             var cap = b.Line("H_CAP", "Calls himself Cap'n Cook.");
-            var broke = b.Line("H_UNF", "Unfortunately.");
+            var unfortunately = b.Line("H_UNF", "Unfortunately.");
             var disc = b.Line("H_DISC", "He lacks discipline, but he knows how to move product.");
             var rv = b.Line("H_RV", "You'll find him living out of an RV. You'll know it when you see it.");
             foreach (var p in EligibleProperties().Take(6))
                 b.Reply(where, p.PropertyName, other, PropPrefix + p.PropertyCode);
             b.Reply(other, "", cap);
-            b.Reply(cap, "Seriously?", broke);
-            b.Reply(broke, "", disc);
+            b.Reply(cap, "Seriously?", unfortunately);
+            b.Reply(unfortunately, "", disc);
             b.Reply(disc, "", rv);
             b.Reply(rv, "");
         }
@@ -497,10 +497,10 @@ internal static partial class Heisenberg
         {
             var no = b.Line("H_BROKE", "Ten thousand. Come back when you have it.");
             b.Reply(fee, $"Pay ${Fee:N0}", no);
-            b.Reply(done, $"Pay ${Fee:N0}", no);
+            b.Reply(terms, $"Pay ${Fee:N0}", no);
         }
         b.Reply(fee, "Not right now.");
-        b.Reply(done, "Not right now.");
+        b.Reply(terms, "Not right now.");
         return b.Done();
     }
 
