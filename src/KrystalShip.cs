@@ -90,11 +90,11 @@ namespace MixingStationMkIII
                 Material o = m;
                 // Only the first matching prefix is used. A missing texture leaves the original
                 // material, and that result is cached, so the name isn't retried.
-                foreach (var (name, texture) in Repaints)
+                foreach (var (prefix, file) in Repaints)
                 {
-                    if (!m.name.StartsWith(name))
+                    if (!m.name.StartsWith(prefix))
                         continue;
-                    var tex = ModIcons.LoadTexture(texture);
+                    var tex = ModIcons.LoadTexture(file);
                     if (tex == null)
                         break;
                     o = new Material(m);
@@ -115,7 +115,7 @@ namespace MixingStationMkIII
             {
                 // Set when any slot changed. Writes to the saved array reach the renderer only
                 // through the reassignment below.
-                bool windows = false;
+                bool changed = false;
                 var saved = r.sharedMaterials;
                 for (int i = 0; i < saved.Length; i++)
                 {
@@ -123,7 +123,7 @@ namespace MixingStationMkIII
                     if (m != saved[i])
                     {
                         saved[i] = m;
-                        windows = true;
+                        changed = true;
                     }
                     // Glass isn't repainted, so its name still matches. The Contains check keeps a
                     // renderer with several glass slots to one entry.
@@ -131,7 +131,7 @@ namespace MixingStationMkIII
                         glass.Add(r);
                 }
 
-                if (windows)
+                if (changed)
                     r.sharedMaterials = saved;
 
                 if (saved.Any(m => m != null && m.name.StartsWith("rv_Main")))
@@ -209,12 +209,12 @@ namespace MixingStationMkIII
                     ? new Vector3(0, 0, Mathf.Sign(c.z - bodyC.z))
                     : new Vector3(Mathf.Sign(c.x - bodyC.x), 0, 0);
                 // True only for front and cab windows, judged by the parent's name.
-                bool side = frame.Contains("FrontWindow") || frame.Contains("CabinWindow");
+                bool frontOrCab = frame.Contains("FrontWindow") || frame.Contains("CabinWindow");
                 // away from the source the glass is redrawn on the clone, just outside the window
                 if (!inPlace)
                     Quad(rv.transform, g.name + " SM Glass", c + normal * 0.005f, normal, w, h, g.sharedMaterial);
                 // the curtain hangs just inside the glass; front and cabin windows stay open
-                if (!side)
+                if (!frontOrCab)
                 {
                     // Sits 4 cm inside the glass, while redrawn glass sits 5 mm outside. The 98%
                     // size keeps the curtain within the window outline.
