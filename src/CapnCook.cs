@@ -166,13 +166,13 @@ namespace MixingStationMkIII
 			try
 			{
 				var quests = Il2CppScheduleOne.Quests.Quest.Quests;
-				bool kicked = false;
+				bool welcomeDone = false;
 				for (int i = 0; quests != null && i < quests.Count; i++)
 					if (quests[i] != null && quests[i].title == "Welcome to Hyland Point"
-						&& quests[i].State == EQuestState.Completed) kicked = true;
+						&& quests[i].State == EQuestState.Completed) welcomeDone = true;
 				int days = TimeManager.Instance?.ElapsedDays ?? 0;
 				// For example, with the quest done, ElapsedDays 3 gives false and 4 gives true.
-				return kicked && days >= DaysAfterIntro;
+				return welcomeDone && days >= DaysAfterIntro;
 			}
 			catch { return false; }
 		}
@@ -197,9 +197,9 @@ namespace MixingStationMkIII
 			{
 				// In the woods when that spot is active, clearing trees around
 				// it; otherwise in place of the destroyed RV, which is hidden.
-				bool onMap = RvSpot.Active;
+				bool inWoods = RvSpot.Active;
 				Quaternion rot; Vector3 pos;
-				if (onMap)
+				if (inWoods)
 				{
 					rot = Quaternion.Euler(0, RvSpot.WoodsYaw, 0);
 					pos = RvSpot.WoodsPosition;
@@ -218,12 +218,12 @@ namespace MixingStationMkIII
 
 				_rv = KrystalShip.Build(pos, rot);
 				if (_rv == null) return;
-				if (onMap) { RvSpot.StripOtherMods(_rv); RvSpot.Carve(_rv); }
-				_rv.name = onMap ? RvSpot.WoodsShipName : "SM Krystal Ship (Cap'n Cook)";
+				if (inWoods) { RvSpot.StripOtherMods(_rv); RvSpot.Carve(_rv); }
+				_rv.name = inWoods ? RvSpot.WoodsShipName : "SM Krystal Ship (Cap'n Cook)";
 
 				// The knock box sits by the door; when the ship has a real
 				// door it is fitted to the door's opening instead.
-				_knock = new GameObject(onMap ? RvSpot.WoodsDoorName : "SM RV Door");
+				_knock = new GameObject(inWoods ? RvSpot.WoodsDoorName : "SM RV Door");
 				_knock.transform.position = KnockPoint;
 				BoxCollider kb = _knock.AddComponent<BoxCollider>();
 				// This is the default size by the door; it is replaced when the ship has a real
@@ -245,7 +245,7 @@ namespace MixingStationMkIII
 					.OnInteractionStarted(Knock)
 					.Build();
 
-				Mod.Log.Msg(onMap
+				Mod.Log.Msg(inWoods
 					? $"Cap'n Cook: the Krystal Ship is parked in the woods by Suburbia's park ({pos:F1})."
 					: "Cap'n Cook: the Krystal Ship is parked where the old RV burned.");
 			}
