@@ -15,7 +15,7 @@ using UnityEngine;
 namespace MixingStationMkIII;
 
 /// <summary>
-/// Issue #20 checks: run by the BUNKTEST console command while a save is loaded. Uses the
+/// Run by the BUNKTEST console command while a save is loaded. Uses the
 /// game's own assignment path to drive a two-homes bunk bed through every case, screenshots it,
 /// and puts everything back the way it was: every employee is assigned back to its own home/bed.
 /// </summary>
@@ -76,7 +76,7 @@ internal static class SelfTestBunk
 
     /// <summary>
     /// Spawns an OG Kush plant above the camera with its final growth stage and every bud
-    /// site shown (#24).
+    /// site shown.
     /// </summary>
     public static void SpawnBudPlant()
     {
@@ -105,7 +105,7 @@ internal static class SelfTestBunk
         catch (System.Exception e) { Mod.Log.Warning($"BUDTEST failed: {e}"); }
     }
 
-    /// <summary>The BUDTEST bud plant's fruit framed from two angles (#24).</summary>
+    /// <summary>The BUDTEST bud plant's fruit framed from two angles.</summary>
     public static void ShootBudPlant(string folder)
     {
         if (_testPlant != null) _testPlant.SetActive(true);
@@ -204,7 +204,7 @@ internal static class SelfTestBunk
         }
     }
 
-    /// <summary>Bunk-bed screenshots for everything placed (#20).</summary>
+    /// <summary>Bunk-bed screenshots for everything placed.</summary>
     public static void ShootBunks(string folder)
     {
         var n = 0;
@@ -328,7 +328,7 @@ internal static class SelfTestBunk
                 spec.Name + ": yield x" + pot.YieldMultiplier.ToString("0.##")
                 + ", speed x" + pot.GrowSpeedMultiplier.ToString("0.##")
                 + ", drain " + pot._moistureDrainPerHour.ToString("0.###") + "/h");
-            // Show the soil at its full level (#28).
+            // Show the soil at its full level.
             var container = go.transform.Find("Model/Soil Container");
             var fill = go.transform.Find("Model/Soil Max Transform");
             if (container != null && fill != null)
