@@ -28,7 +28,7 @@ namespace MixingStationMkIII
         /// </summary>
         private enum Step { Idle, Loading, Opening, Selecting, Capturing, ModelShow, ModelCapture, Done }
         private static Step _step = Step.Idle;
-        private static string _itemId = "mixingstationmk3";
+        private static string _itemId = MkIIIItem.Id;
 
         /// <summary>
         /// The save patch reads this, so once any test has begun the game's saves are skipped until
@@ -48,7 +48,7 @@ namespace MixingStationMkIII
             PlayerInventory inv = PlayerSingleton<PlayerInventory>.Instance;
             if (inv == null) return;
             // Every pot id plus the bunk bed, one instance each.
-            string[] ids = CustomPots.Specs.Select(s => s.Id).Append("bunkbed").ToArray();
+            string[] ids = CustomPots.Specs.Select(s => s.Id).Append(BunkBed.Id).ToArray();
             foreach (string id in ids)
             {
                 // Unregistered ids are skipped with a warning, so the remaining items are still
@@ -110,7 +110,7 @@ namespace MixingStationMkIII
             // Precedence: a light id, then a pot id, then "bunkbed", else the mixing station.
             _itemId = lightId
                 ?? CustomPots.Specs.FirstOrDefault(s => mode.Contains(s.Id))?.Id
-                ?? (mode.Contains("bunkbed") ? "bunkbed" : "mixingstationmk3");
+                ?? (mode.Contains(BunkBed.Id) ? BunkBed.Id : MkIIIItem.Id);
             // Flags are substring matches, so "packanim" also sets the pack test, "rvplace" the
             // forest test, "rvhome" the home info and "bulktest" the storage test.
             _give = mode.Contains("give");
@@ -432,7 +432,7 @@ namespace MixingStationMkIII
                         Mod.Log.Msg($"SELFTEST: detail '{_shop.DetailPanel?.DescriptionLabel?.text}'.");
                         // Only lights, pots and the bunk bed go on to a model shot; anything else
                         // ends here with the shop shot.
-                        if (CustomLights.Get(_itemId) == null && CustomPots.Get(_itemId) == null && _itemId != "bunkbed") { Finish(null); break; }
+                        if (CustomLights.Get(_itemId) == null && CustomPots.Get(_itemId) == null && _itemId != BunkBed.Id) { Finish(null); break; }
                         _step = Step.ModelShow;
                         _next = now + 1f;
                         break;
@@ -457,10 +457,10 @@ namespace MixingStationMkIII
                         {
                             // Past the check in Capturing, an item that is neither a light nor a
                             // pot can only be the bunk bed.
-                            ModelFile mf = CustomPots.Get(_itemId)?.ModelFile ?? new ModelFile("bunkbed.bin", "Bunk Bed");
+                            ModelFile mf = CustomPots.Get(_itemId)?.ModelFile ?? new ModelFile("bunkbed.bin", BunkBed.DisplayName);
                             // The bed is larger, so it sits 3.15 ahead and 0.48 below the camera
                             // centre.
-                            if (_itemId == "bunkbed") p.position += cam.transform.forward * 2.2f - cam.transform.up * 0.6f;
+                            if (_itemId == BunkBed.Id) p.position += cam.transform.forward * 2.2f - cam.transform.up * 0.6f;
                             built = mf.Build(p).Values.FirstOrDefault();
                         }
                         if (built == null) { Finish("model failed to build"); break; }

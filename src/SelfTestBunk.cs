@@ -127,9 +127,6 @@ internal static class SelfTestBunk
             center + new Vector3(0.2f * radius, radius, 0.3f * radius), center);
     }
 
-    const string HeliosPrism = "prismaticradiancearray";
-    const string HeliosReactor = "heliosgrowthreactor";
-
     /// <summary>A prism next to a reactor, left lit opposite a plant (both effects seen by eye).</summary>
     public static GameObject SpawnPrism()
     {
@@ -139,7 +136,7 @@ internal static class SelfTestBunk
         HeliosEffects.NeverSleep = true; // see HeliosEffects.NeverSleep
         var cam = UnityEngine.Camera.main;
         var n = 0;
-        foreach (var heliosId in new[] { HeliosPrism, HeliosReactor })
+        foreach (var heliosId in new[] { CustomLights.PrismId, CustomLights.HeliosId })
         {
             var spec = CustomLights.Get(heliosId);
             var go = UnityEngine.Object.Instantiate(spec.Def.BuiltItem.gameObject);
@@ -150,7 +147,7 @@ internal static class SelfTestBunk
             var light = go.GetComponent<GrowLight>();
             light.Light?.TurnOn();
             CustomLights.Attach(light, spec);
-            Check(go.transform.Find("Custom Light Model") != null, $"{spec.DisplayName}: model built");
+            Check(go.transform.Find(Model.LightModel.ChildName) != null, $"{spec.DisplayName}: model built");
             // A light with no usable light source passes this check.
             var speedOk = light.usableLightSource == null
                 || Math.Abs(light.usableLightSource.GrowSpeedMultiplier - spec.GrowSpeed) < 0.01f;
@@ -367,7 +364,7 @@ internal static class SelfTestBunk
         var originals = employees.ToDictionary(
             e => e.Pointer, e => HomeField(e).SelectedObject);
 
-        var bedDef = Il2CppScheduleOne.Registry.GetItem("bunkbed")?.TryCast<BuildableItemDefinition>();
+        var bedDef = Il2CppScheduleOne.Registry.GetItem(BunkBed.Id)?.TryCast<BuildableItemDefinition>();
         var cam = UnityEngine.Camera.main;
         var fwd = Vector3.ProjectOnPlane(cam.transform.forward, Vector3.up).normalized;
         var go = UnityEngine.Object.Instantiate(bedDef.BuiltItem.gameObject,

@@ -277,7 +277,7 @@ namespace MixingStationMkIII
         {
             var all = NetworkSingleton<EmployeeManager>.Instance.AllEmployees;
             for (var i = 0; i < all.Count; i++)
-                if (all[i] != null && !all[i].Fired && all[i].ID == "sm_heisenberg")
+                if (all[i] != null && !all[i].Fired && all[i].ID == Heisenberg.NpcId)
                     return all[i];
             return null;
         }
@@ -381,7 +381,7 @@ namespace MixingStationMkIII
                     {
                         Check(!Npc().DialogueHandler.IsDialogueInProgress, "first conversation ended");
                         // Twenty Premium meth in hand, and the fee for hiring him.
-                        var m = Il2CppScheduleOne.Registry.GetItem("meth")?.GetDefaultInstance(20)
+                        var m = Il2CppScheduleOne.Registry.GetItem("meth")?.GetDefaultInstance(Heisenberg.MethNeeded)
                             ?.TryCast<Il2CppScheduleOne.Product.ProductItemInstance>();
                         m?.SetQuality(Il2CppScheduleOne.ItemFramework.EQuality.Premium);
                         PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerInventory>
@@ -428,7 +428,7 @@ namespace MixingStationMkIII
                         // Passes when the drop is 10000 within max(1, 1e-6 × balance). A 25000
                         // balance allows 1; 5,000,000 allows 5, which covers float rounding on
                         // large balances.
-                        var eq = System.Math.Abs(_cashBefore - after - 10000f) <
+                        var eq = System.Math.Abs(_cashBefore - after - Heisenberg.Fee) <
                             System.Math.Max(1f, _cashBefore * 0.000001f);
                         Check(eq, $"sign-on fee paid: {_cashBefore} -> {after}");
                         Check(!emp.DialogueHandler.IsDialogueInProgress, "hiring conversation ended");
@@ -441,10 +441,10 @@ namespace MixingStationMkIII
                     {
                         var emp = Npc();
                         Mod.Log.Msg($"HEISTEST after walking off: at {emp.transform.position}, property '{emp.AssignedProperty?.PropertyName}', wage {emp.DailyWage}, work speed {emp.CurrentWorkSpeed}");
-                        Check(emp.DailyWage == 600f, "paid $600/day once hired");
+                        Check(emp.DailyWage == Heisenberg.Wage, "paid $600/day once hired");
                         Check(emp.AssignedProperty != null && emp.AssignedProperty.EmployeeCapacity > 0,
                               "assigned to a property with employee room");
-                        Check(System.Math.Abs(emp.CurrentWorkSpeed - 1.5f) < 0.01f, "works 1.5x faster");
+                        Check(System.Math.Abs(emp.CurrentWorkSpeed - Heisenberg.Speed) < 0.01f, "works 1.5x faster");
                         SelfTestCap.DumpPortrait(emp, "Heis_portrait.png");
                         var chem = emp.TryCast<Il2CppScheduleOne.Employees.Chemist>();
                         var stations = chem?.configuration?.Stations;
@@ -486,7 +486,7 @@ namespace MixingStationMkIII
                     case 12:
                     {
                         var after = NetworkSingleton<MoneyManager>.Instance.cashBalance;
-                        var eq = System.Math.Abs(_cashBefore - after - 10000f) <
+                        var eq = System.Math.Abs(_cashBefore - after - Heisenberg.Fee) <
                             System.Math.Max(1f, _cashBefore * 0.000001f);
                         Check(eq, $"rehire fee paid: {_cashBefore} -> {after}");
                         Check(Heisenberg.EverHired, "rehired");

@@ -164,7 +164,7 @@ namespace MixingStationMkIII
         }
 
         static Dealer Capn() => UnityEngine.Object.FindObjectsOfType<Dealer>()
-            .FirstOrDefault(d => d != null && d.ID == "capn_cook");
+            .FirstOrDefault(d => d != null && d.ID == CapnCookNpc.NpcId);
 
         static void AppState(string tag)
         {

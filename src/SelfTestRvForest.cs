@@ -202,7 +202,7 @@ namespace MixingStationMkIII
                     {
                         // This needs both the exact name and a position within 0.1 m of the woods
                         // spot.
-                        bool placed = rv != null && rv.name == "SM Krystal Ship (Cap'n Cook, Suburbia)"
+                        bool placed = rv != null && rv.name == RvSpot.WoodsShipName
                             && Vector3.Distance(rv.transform.position, pos) < 0.1f;
                         Check(placed, $"the Krystal Ship stands in the woods ({rv?.name} at {rv?.transform.position:F1})");
                         // Neither of these names may exist, so that a search by them misses this

@@ -344,7 +344,7 @@ internal static class SelfTestStations
 
     private static void Skate()
     {
-        var board = Il2CppScheduleOne.Registry.GetItem("goldenoffroadskateboard")?.TryCast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
+        var board = Il2CppScheduleOne.Registry.GetItem(GoldenSkateboard.Id)?.TryCast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
         Check(board != null && board.Equippable != null, "golden off-road skateboard registered");
 
         int sellers = 0, listed = 0;
@@ -355,7 +355,7 @@ internal static class SelfTestStations
             // sellers only if each seller lists the board exactly once.
             GoldenSkateboard.AddToSeller(seller);
             for (int i = 0; i < seller.Options.Count; i++)
-                if (seller.Options[i]?.Item?.ID == "goldenoffroadskateboard") listed++;
+                if (seller.Options[i]?.Item?.ID == GoldenSkateboard.Id) listed++;
             Mod.Log.Msg("STATIONTEST: seller options: " + string.Join(", ", Enumerable.Range(0, seller.Options.Count)
                 .Select(i => $"{seller.Options[i].Name} ${seller.Options[i].Price}")));
         }
@@ -367,7 +367,7 @@ internal static class SelfTestStations
             seller.ModifyChoiceList("ENTRY", ref choices);
             bool asked = false;
             for (int i = 0; i < choices.Count; i++)
-                if (choices[i]?.ChoiceLabel == "SM_SECRET_ASK") asked = true;
+                if (choices[i]?.ChoiceLabel == SecretStock.AskChoice) asked = true;
             Check(asked, $"secret stock question on the shop list ({choices.Count} choices)");
             // The last seller found is kept for the dialogue steps; with no seller those steps
             // skip their calls through the null checks.
@@ -385,7 +385,7 @@ internal static class SelfTestStations
         SelfTestBunk.ShootAt(Path.Combine(Folder, "MkIII_skateboard.png"),
             piv + new Vector3(0.5f, 0.35f, 0.6f), piv);
         {
-            var boost = Il2CppScheduleOne.Registry.GetItem("boostboard")?.TryCast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
+            var boost = Il2CppScheduleOne.Registry.GetItem(BoostBoard.Id)?.TryCast<Il2CppScheduleOne.ItemFramework.StorableItemDefinition>();
             Check(boost != null && boost.Equippable != null, "boost board registered");
             if (boost?.Equippable != null)
             {

@@ -335,7 +335,7 @@ internal static class SelfTestStorage
         {
             var avatar = grabber.Def.Equippable.TryCast<Equippable_Viewmodel>()?.AvatarEquippable;
             // The third-person model's asset path must be "SM:" followed by the grabber's Id.
-            Check(avatar != null && avatar.AssetPath == "SM:" + grabber.Id,
+            Check(avatar != null && avatar.AssetPath == TrashGrabbers.AvatarPrefix + grabber.Id,
                 grabber.Name + " third-person path '" + avatar?.AssetPath + "'");
             if (avatar == null) continue;
             var copy = Object.Instantiate(avatar.gameObject);
