@@ -387,13 +387,13 @@ internal static class SelfTestBunk
             $"bed storage has both lockers ({psb.StorageEntity.ItemSlots.Count} slots = 2 x {n})");
         // SetObject and the home-validity check take a BuildableItem, so the storage entity is
         // cast once here.
-        var boxed = psb.Cast<BuildableItem>();
+        var buildable = psb.Cast<BuildableItem>();
 
         try
         {
             if (employees.Count > 0)
             {
-                HomeField(employees[0]).SetObject(boxed, false);
+                HomeField(employees[0]).SetObject(buildable, false);
                 Check(bed.Lower.AssignedEmployee?.Pointer == employees[0].Pointer,
                     employees[0].FirstName + " assigned to the lower bunk");
             }
@@ -401,7 +401,7 @@ internal static class SelfTestBunk
             {
                 // The lower bunk already holds employees[0], so this assignment has to land on the
                 // upper bunk.
-                HomeField(employees[1]).SetObject(boxed, false);
+                HomeField(employees[1]).SetObject(buildable, false);
                 Check(bed.Upper.AssignedEmployee?.Pointer == employees[1].Pointer
                         && bed.Lower.AssignedEmployee?.Pointer == employees[0].Pointer,
                     employees[1].FirstName + " assigned to the upper bunk, "
@@ -411,7 +411,7 @@ internal static class SelfTestBunk
                 Check(bed.UpperCase != null && bed.UpperCase.activeSelf, "upper foot locker shown");
                 // With both bunks taken, the bed must be rejected. The call fills reason, which
                 // goes into the log line.
-                Check(!EmployeeHome.IsBuildableEntityAValidEmployeeHome(boxed, ref reason),
+                Check(!EmployeeHome.IsBuildableEntityAValidEmployeeHome(buildable, ref reason),
                     "third employee rejected (\"" + reason + "\")");
             }
 
@@ -439,7 +439,7 @@ internal static class SelfTestBunk
                 Check(bed.Lower.AssignedEmployee == null
                     && bed.Upper.AssignedEmployee?.Pointer == employees[1].Pointer,
                     "removing " + employees[0].FirstName + " keeps " + employees[1].FirstName + " on the upper bunk");
-                Check(EmployeeHome.IsBuildableEntityAValidEmployeeHome(boxed, ref reasonAgain),
+                Check(EmployeeHome.IsBuildableEntityAValidEmployeeHome(buildable, ref reasonAgain),
                     "bunk bed accepts an employee again");
             }
         }

@@ -19,8 +19,8 @@ namespace MixingStationMkIII
         /// </summary>
         private static int _step;
         private static float _at;
-        private static int _cs;
-        private static float _cat;
+        private static int _storyStep;
+        private static float _storyAt;
         private static int _capWas = -1, _heisWas = -1;
         private static float _cashBefore;
         private static readonly Queue<int> _choices = new Queue<int>();
@@ -81,12 +81,12 @@ namespace MixingStationMkIII
         }
 
         /// <summary>
-        /// Polled every frame like SelfTestHeis.Story: _cat holds it back, queued dialogue choices
+        /// Polled every frame like SelfTestHeis.Story: _storyAt holds it back, queued dialogue choices
         /// are used up before the step switch runs again. True when done or after a failure.
         /// </summary>
         public static bool Story(float now)
         {
-            if (now < _cat) return false;
+            if (now < _storyAt) return false;
             try
             {
                 var npc = CapnCook.TestNpc();
@@ -96,11 +96,11 @@ namespace MixingStationMkIII
                     var c = _choices.Dequeue();
                     Mod.Log.Msg($"CAPTEST at '{Node()}' choose {c}");
                     npc.DialogueHandler.ChoiceSelected(c);
-                    _cat = now + 0.9f;
+                    _storyAt = now + 0.9f;
                     return false;
                 }
 
-                switch (_cs)
+                switch (_storyStep)
                 {
                     case 0:
                     {
@@ -119,7 +119,7 @@ namespace MixingStationMkIII
                         // Stage 1 is RvPlaced: the ship is there, he has not been met.
                         CapnCook.DebugSetStage(1);
                         CapnCook.TestPlace();
-                        _cs = 1; _cat = now + 2f;
+                        _storyStep = 1; _storyAt = now + 2f;
                         return false;
                     }
 
@@ -138,7 +138,7 @@ namespace MixingStationMkIII
                         PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>
                             .Instance.Teleport(CapnCook.Door + away * 1.5f + Vector3.up * 0.2f, true);
                         CapnCook.TestKnock();
-                        _cs = 2; _cat = now + 1.2f;
+                        _storyStep = 2; _storyAt = now + 1.2f;
                         return false;
                     }
 
@@ -146,7 +146,7 @@ namespace MixingStationMkIII
                     case 3:
                     {
                         // Knocks 1 and 2 only get a line through the door, from "???".
-                        var knock = _cs - 1;
+                        var knock = _storyStep - 1;
                         var word = knock == 1 ? "rustling" : "Go away";
                         Mod.Log.Msg($"CAPTEST knock {knock} node '{Node()}' text '{Text()}'");
                         if (!Check(npc.DialogueHandler.IsDialogueInProgress && Node() == "C_NARR" &&
@@ -166,7 +166,7 @@ namespace MixingStationMkIII
                                 money.ChangeCashBalance(CapnCook.Fee * 2f, true, true);
                         }
                         CapnCook.TestKnock();
-                        _cs++; _cat = now + 1.2f;
+                        _storyStep++; _storyAt = now + 1.2f;
                         return false;
                     }
 
@@ -175,7 +175,7 @@ namespace MixingStationMkIII
                         if (!Check(Node() == "C_WHO", "knock 3 opens the conversation")) return Fail();
                         // "Heisenberg sent me." leads to C_WHAT, where he steps out.
                         _choices.Enqueue(0);
-                        _cs = 5; _cat = now + 1f;
+                        _storyStep = 5; _storyAt = now + 1f;
                         return false;
 
                     case 5:
@@ -190,7 +190,7 @@ namespace MixingStationMkIII
                         _cashBefore = Cash();
                         // C_WHAT -> C_RIGHT -> C_PITCH -> C_OFFER.
                         foreach (var c in new[] { 0, 0, 0 }) _choices.Enqueue(c);
-                        _cs = 6; _cat = now + 1f;
+                        _storyStep = 6; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -198,7 +198,7 @@ namespace MixingStationMkIII
                         if (!Check(Node() == "C_OFFER", "the eight grand offer")) return Fail();
                         // The first reply is "Pay $8,000".
                         _choices.Enqueue(0);
-                        _cs = 7; _cat = now + 1f;
+                        _storyStep = 7; _storyAt = now + 1f;
                         return false;
 
                     case 7:
@@ -212,7 +212,7 @@ namespace MixingStationMkIII
                         if (!Check(CapnCook.QuestProgress == 2 && npc.IsRecruited, "recruited")) return Fail();
                         // C_PAID -> C_LOAD -> end.
                         foreach (var c in new[] { 0, 0 }) _choices.Enqueue(c);
-                        _cs = 8; _cat = now + 1f;
+                        _storyStep = 8; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -224,7 +224,7 @@ namespace MixingStationMkIII
             }
             catch (System.Exception e)
             {
-                Mod.Log.Error($"CAPTEST step {_cs} failed: {e}");
+                Mod.Log.Error($"CAPTEST step {_storyStep} failed: {e}");
                 return Fail();
             }
             return Fail();

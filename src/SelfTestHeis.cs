@@ -294,17 +294,17 @@ namespace MixingStationMkIII
 
         private static readonly System.Collections.Generic.Queue<int> _choices =
             new System.Collections.Generic.Queue<int>();
-        private static int _hs;
-        private static float _hat;
+        private static int _storyStep;
+        private static float _storyAt;
         private static float _cashBefore;
 
         /// <summary>
-        /// Polled like Preview. _hat holds it back, and queued dialogue choices are used up before
+        /// Polled like Preview. _storyAt holds it back, and queued dialogue choices are used up before
         /// the step switch runs again.
         /// </summary>
         public static bool Story(float now)
         {
-            if (now < _hat) return false;
+            if (now < _storyAt) return false;
             try
             {
                 // Pending choices: the dialogue picker is open, pick the next queued one.
@@ -313,18 +313,18 @@ namespace MixingStationMkIII
                     var c = _choices.Dequeue();
                     Mod.Log.Msg($"HEISTEST at '{Node()}' choose {c}");
                     Npc().DialogueHandler.ChoiceSelected(c);
-                    _hat = now + 0.9f;
+                    _storyAt = now + 0.9f;
                     return false;
                 }
 
-                switch (_hs)
+                switch (_storyStep)
                 {
                     case 0:
                         // Resets his state at the start and again at the end, so each run begins
                         // from the first meeting.
                         Heisenberg.DebugReset();
                         Heisenberg.SendIntro();
-                        _hs = 1; _hat = now + 4f;
+                        _storyStep = 1; _storyAt = now + 4f;
                         return false;
 
                     case 1:
@@ -347,7 +347,7 @@ namespace MixingStationMkIII
                         // Walk over and talk: scripted, the way a player would.
                         PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>
                             .Instance.Teleport(emp.transform.position + emp.transform.forward * 2.2f, true);
-                        _hs = 2; _hat = now + 3f;
+                        _storyStep = 2; _storyAt = now + 3f;
                         return false;
                     }
 
@@ -360,7 +360,7 @@ namespace MixingStationMkIII
                              Vector3.up * 1.6f + emp.transform.right * 0.4f,
                              p + Vector3.up * 1.5f);
                         Talk();
-                        _hs = 3; _hat = now + 1.2f;
+                        _storyStep = 3; _storyAt = now + 1.2f;
                         return false;
                     }
 
@@ -373,7 +373,7 @@ namespace MixingStationMkIII
                         // Three first options carry the first meeting through to its end before
                         // step 4 checks it.
                         foreach (var c in new[] { 0, 0, 0 }) _choices.Enqueue(c);
-                        _hs = 4; _hat = now + 1f;
+                        _storyStep = 4; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -390,7 +390,7 @@ namespace MixingStationMkIII
                         // Adds 15000 only when the balance is below 15000, so it ends at 15000 or
                         // more before the 10000 fee is checked.
                         if (money.cashBalance < 15000f) money.ChangeCashBalance(15000f, true, true);
-                        _hs = 5; _hat = now + 1f;
+                        _storyStep = 5; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -399,7 +399,7 @@ namespace MixingStationMkIII
                         // conversation counts towards the difference.
                         _cashBefore = NetworkSingleton<MoneyManager>.Instance.cashBalance;
                         Talk();
-                        _hs = 6; _hat = now + 1.2f;
+                        _storyStep = 6; _storyAt = now + 1.2f;
                         return false;
 
                     case 6:
@@ -407,7 +407,7 @@ namespace MixingStationMkIII
                         Mod.Log.Msg($"HEISTEST second talk node '{Node()}'");
                         Check(Node() == "H_RETURN", "with 20 Premium meth he opens with the return lines");
                         foreach (var c in new[] { 0, 0, 0, 0 }) _choices.Enqueue(c);
-                        _hs = 7; _hat = now + 1f;
+                        _storyStep = 7; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -417,7 +417,7 @@ namespace MixingStationMkIII
                             System.IO.Path.Combine(Folder, "Heis_story_where.png"));
                         Mod.Log.Msg($"HEISTEST at '{Node()}' (expect H_WHERE)");
                         foreach (var c in new[] { 0, 0, 0, 0, 0, 0 }) _choices.Enqueue(c);
-                        _hs = 8; _hat = now + 1f;
+                        _storyStep = 8; _storyAt = now + 1f;
                         return false;
                     }
 
@@ -433,7 +433,7 @@ namespace MixingStationMkIII
                         Check(eq, $"sign-on fee paid: {_cashBefore} -> {after}");
                         Check(!emp.DialogueHandler.IsDialogueInProgress, "hiring conversation ended");
                         // Give him time to walk off to his property.
-                        _hs = 9; _hat = now + 28f;
+                        _storyStep = 9; _storyAt = now + 28f;
                         return false;
                     }
 
@@ -456,7 +456,7 @@ namespace MixingStationMkIII
                         Check(twice, $"twice the stations of a normal chemist ({limit})");
                         emp.Fire();
                         // 9 s for him to reappear at the meeting spot after being fired.
-                        _hs = 10; _hat = now + 9f;
+                        _storyStep = 10; _storyAt = now + 9f;
                         return false;
                     }
 
@@ -472,7 +472,7 @@ namespace MixingStationMkIII
                         // The baseline is taken again so the rehire fee is measured on its own.
                         _cashBefore = NetworkSingleton<MoneyManager>.Instance.cashBalance;
                         Talk();
-                        _hs = 11; _hat = now + 1.2f;
+                        _storyStep = 11; _storyAt = now + 1.2f;
                         return false;
                     }
 
@@ -480,7 +480,7 @@ namespace MixingStationMkIII
                         Mod.Log.Msg($"HEISTEST rehire node '{Node()}'");
                         Check(Node() == "H_BACK", "rehire conversation");
                         foreach (var c in new[] { 0, 0, 0, 0 }) _choices.Enqueue(c);
-                        _hs = 12; _hat = now + 1f;
+                        _storyStep = 12; _storyAt = now + 1f;
                         return false;
 
                     case 12:
@@ -497,7 +497,7 @@ namespace MixingStationMkIII
             }
             catch (System.Exception e)
             {
-                Mod.Log.Error($"HEISTEST step {_hs} failed: {e}");
+                Mod.Log.Error($"HEISTEST step {_storyStep} failed: {e}");
                 return true;
             }
             return true;

@@ -69,7 +69,7 @@ namespace MixingStationMkIII
                         var dd = door.transform.forward;
                         // The camera sits 3 units out along the door's forward axis and 0.2 up,
                         // aimed at the interaction object.
-                        SelfTestBunk.ShootAt(Path2("rv_door.png"), dp + dd * 3 + UnityEngine.Vector3.up * 0.2f, dp);
+                        SelfTestBunk.ShootAt(UserDataPath("rv_door.png"), dp + dd * 3 + UnityEngine.Vector3.up * 0.2f, dp);
                     }
                     // Jump the clock to 2330 so the dealer's night-time home event can trigger
                     // during the next waits.
@@ -93,7 +93,7 @@ namespace MixingStationMkIII
                     {
                         var dp = door.IntObj.transform.position;
                         var dd = door.transform.forward;
-                        SelfTestBunk.ShootAt(Path2("rv_inside.png"), dp + dd * 3 + UnityEngine.Vector3.up * 0.2f, dp);
+                        SelfTestBunk.ShootAt(UserDataPath("rv_inside.png"), dp + dd * 3 + UnityEngine.Vector3.up * 0.2f, dp);
                         try { door.Knock(); Mod.Log.Msg("RVHOME knocked"); }
                         catch (Exception e) { Mod.Log.Msg("RVHOME knock: " + e.Message); }
                     }
@@ -108,7 +108,7 @@ namespace MixingStationMkIII
             }
         }
 
-        static string Path2(string f) => System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, f);
+        static string UserDataPath(string f) => System.IO.Path.Combine(MelonEnvironment.UserDataDirectory, f);
 
         public static bool Tick(float now)
         {

@@ -12,7 +12,7 @@ internal static class SelfTestInfo
     /// Builds the slash-joined name chain from t up to, but not including, root; t == root gives an
     /// empty string. If root is never reached, the walk runs to the top of the hierarchy.
     /// </summary>
-    private static string Path_(UnityEngine.Transform t,
+    private static string RelativePath(UnityEngine.Transform t,
                                 UnityEngine.Transform root)
     {
         var parts = new System.Collections.Generic.List<string>();
@@ -48,7 +48,7 @@ internal static class SelfTestInfo
                     var comps = t.GetComponents<UnityEngine.Component>().Select(c => c.GetIl2CppType().Name)
                         .Where(n => n != "Transform").ToList();
                     var r = t.GetComponent<UnityEngine.Renderer>();
-                    log.Msg($"INFO PKG   {Path_(t, b.BuiltItem.transform)} pos {t.localPosition} [{string.Join(",", comps)}]{(r != null ? $" b {r.bounds.size}" : "")}");
+                    log.Msg($"INFO PKG   {RelativePath(t, b.BuiltItem.transform)} pos {t.localPosition} [{string.Join(",", comps)}]{(r != null ? $" b {r.bounds.size}" : "")}");
                 }
             }
             var id = st.ID ?? "";
@@ -72,7 +72,7 @@ internal static class SelfTestInfo
                 var root = b.BuiltItem.transform;
                 foreach (var vz in b.BuiltItem.GetComponentsInChildren<Il2CppScheduleOne.Storage.StorageVisualizer>(true))
                 {
-                    log.Msg($"INFO   visualizer on {Path_(vz.transform, root)} grids {vz.StorageGrids?.Length}");
+                    log.Msg($"INFO   visualizer on {RelativePath(vz.transform, root)} grids {vz.StorageGrids?.Length}");
                     if (vz.StorageGrids == null) continue;
                     foreach (var grid in vz.StorageGrids)
                     {
@@ -82,7 +82,7 @@ internal static class SelfTestInfo
                         string span = stiles.Length > 0
                             ? $"x {stiles.Min(t => t.transform.localPosition.x):0.###}..{stiles.Max(t => t.transform.localPosition.x):0.###} z {stiles.Min(t => t.transform.localPosition.z):0.###}..{stiles.Max(t => t.transform.localPosition.z):0.###} maxXY {stiles.Max(t => t.x)},{stiles.Max(t => t.y)}"
                             : "";
-                        log.Msg($"INFO     grid {Path_(grid.transform, root)} pos {grid.transform.localPosition} rot {grid.transform.localEulerAngles} size {Il2CppScheduleOne.Storage.StorageGrid.gridSize} tiles {stiles.Length} {span} child0 {(grid.transform.childCount > 0 ? grid.transform.GetChild(0).name : "-")}");
+                        log.Msg($"INFO     grid {RelativePath(grid.transform, root)} pos {grid.transform.localPosition} rot {grid.transform.localEulerAngles} size {Il2CppScheduleOne.Storage.StorageGrid.gridSize} tiles {stiles.Length} {span} child0 {(grid.transform.childCount > 0 ? grid.transform.GetChild(0).name : "-")}");
                     }
                 }
             }
@@ -95,7 +95,7 @@ internal static class SelfTestInfo
                         .Where(n => n != "Transform").ToList();
                     // Nodes that carry only a Transform are skipped to keep the dump short.
                     if (comps.Count == 0) continue;
-                    log.Msg($"INFO   comp {Path_(t, root)} layer {t.gameObject.layer} [{string.Join(",", comps)}]");
+                    log.Msg($"INFO   comp {RelativePath(t, root)} layer {t.gameObject.layer} [{string.Join(",", comps)}]");
                     foreach (var c in t.GetComponents<UnityEngine.Collider>())
                     {
                         var bx = c.TryCast<UnityEngine.BoxCollider>();
@@ -117,15 +117,15 @@ internal static class SelfTestInfo
                 if (av != null)
                 {
                     var root = av.transform;
-                    log.Msg($"INFO   avatar '{av.name}' path '{av.AssetPath}' hand {av.Hand} align {(av.AlignmentPoint != null ? $"{Path_(av.AlignmentPoint, root)} {av.AlignmentPoint.localPosition} {av.AlignmentPoint.localEulerAngles}" : "-")} scale {root.lossyScale}");
+                    log.Msg($"INFO   avatar '{av.name}' path '{av.AssetPath}' hand {av.Hand} align {(av.AlignmentPoint != null ? $"{RelativePath(av.AlignmentPoint, root)} {av.AlignmentPoint.localPosition} {av.AlignmentPoint.localEulerAngles}" : "-")} scale {root.lossyScale}");
                     foreach (var t in root.GetComponentsInChildren<UnityEngine.Transform>(true))
-                        log.Msg($"INFO     av node {Path_(t, root)} pos {t.localPosition} rot {t.localEulerAngles} scale {t.localScale} comps [{string.Join(",", t.GetComponents<UnityEngine.Component>().Select(c => c.GetIl2CppType().Name))}]");
+                        log.Msg($"INFO     av node {RelativePath(t, root)} pos {t.localPosition} rot {t.localEulerAngles} scale {t.localScale} comps [{string.Join(",", t.GetComponents<UnityEngine.Component>().Select(c => c.GetIl2CppType().Name))}]");
                     foreach (var mr in root.GetComponentsInChildren<UnityEngine.Renderer>(true))
-                        log.Msg($"INFO     av renderer {Path_(mr.transform, root)} mats {string.Join(",", mr.sharedMaterials.Select(m => m?.name))} min {root.InverseTransformPoint(mr.bounds.min)} max {root.InverseTransformPoint(mr.bounds.max)}");
+                        log.Msg($"INFO     av renderer {RelativePath(mr.transform, root)} mats {string.Join(",", mr.sharedMaterials.Select(m => m?.name))} min {root.InverseTransformPoint(mr.bounds.min)} max {root.InverseTransformPoint(mr.bounds.max)}");
                 }
                 if (eq != null)
                     foreach (var mr in eq.GetComponentsInChildren<UnityEngine.Renderer>(true))
-                        log.Msg($"INFO   eq renderer {Path_(mr.transform, eq.transform)} mats {string.Join(",", mr.sharedMaterials.Select(m => m?.name))} pos {mr.transform.localPosition} scale {mr.transform.lossyScale}");
+                        log.Msg($"INFO   eq renderer {RelativePath(mr.transform, eq.transform)} mats {string.Join(",", mr.sharedMaterials.Select(m => m?.name))} pos {mr.transform.localPosition} scale {mr.transform.lossyScale}");
             }
         }
         // Each remaining section has its own try block, so a failure here logs its message and the
@@ -145,11 +145,11 @@ internal static class SelfTestInfo
                     var si = root.GetComponent<Il2CppScheduleOne.Storage.StoredItem>();
                     log.Msg($"INFO   cuke {kind} '{root.name}' size {(si != null ? $"{si.SizeX}x{si.SizeY}" : "-")}");
                     foreach (var w in root.GetComponentsInChildren<UnityEngine.Transform>(true))
-                        log.Msg($"INFO     node {Path_(w, root.transform)} pos {w.localPosition} rot {w.localEulerAngles} scale {w.localScale} [{string.Join(",", w.GetComponents<UnityEngine.Component>().Select(c => c.GetIl2CppType().Name))}]");
+                        log.Msg($"INFO     node {RelativePath(w, root.transform)} pos {w.localPosition} rot {w.localEulerAngles} scale {w.localScale} [{string.Join(",", w.GetComponents<UnityEngine.Component>().Select(c => c.GetIl2CppType().Name))}]");
                     foreach (var r in root.GetComponentsInChildren<UnityEngine.Renderer>(true))
                     {
                         var mf = r.GetComponent<UnityEngine.MeshFilter>();
-                        log.Msg($"INFO     renderer {Path_(r.transform, root.transform)} mesh bounds {(mf?.sharedMesh != null ? $"{mf.sharedMesh.bounds.size}" : "-")} lossy {r.transform.lossyScale}");
+                        log.Msg($"INFO     renderer {RelativePath(r.transform, root.transform)} mesh bounds {(mf?.sharedMesh != null ? $"{mf.sharedMesh.bounds.size}" : "-")} lossy {r.transform.lossyScale}");
                     }
                 }
             }

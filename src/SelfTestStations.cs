@@ -206,10 +206,10 @@ internal static class SelfTestStations
         int newCap = dryingRack.ItemCapacity;
         Check(newCap == oldCap * 2, $"drying rack capacity {oldCap} -> {newCap}");
 
-        int quick = 100;
-        DryingRackMk2.ScaleMinutes(dryingRack, ref quick);
+        int minutes = 100;
+        DryingRackMk2.ScaleMinutes(dryingRack, ref minutes);
         // 100 minutes coming back as 125 means the rack scales drying time by 1.25.
-        Check(quick == 125, $"drying rack 100 minutes -> {quick}");
+        Check(minutes == 125, $"drying rack 100 minutes -> {minutes}");
 
         _press = Spawn(StationItems.BrickPress, Ground(basePos - right * 2f), rot);
         var brickPress = _press.GetComponent<BrickPress>();
@@ -421,9 +421,9 @@ internal static class SelfTestStations
         BrickPressMk2.OnTimeSkip(120);
         Mod.Log.Msg($"STATIONTEST: sky press output {bp.OutputSlot.Quantity} bricks");
         Reactivate();
-        var spin = _skyPress.transform;
-        var sp = spin.position + Vector3.up * 0.35f;
-        SelfTestBunk.ShootAt(Path.Combine(Folder, "MkIII_press_tray.png"), sp + spin.forward * 1.1f + spin.right * 0.5f + Vector3.up * 0.25f, sp);
+        var tr = _skyPress.transform;
+        var sp = tr.position + Vector3.up * 0.35f;
+        SelfTestBunk.ShootAt(Path.Combine(Folder, "MkIII_press_tray.png"), sp + tr.forward * 1.1f + tr.right * 0.5f + Vector3.up * 0.25f, sp);
 
         var pr2 = _press.GetComponent<BrickPress>();
         Mod.Log.Msg($"STATIONTEST: press output {pr2.OutputSlot.Quantity} x {pr2.OutputSlot.ItemInstance?.Name}, input left {pr2.ProductSlots[0].Quantity}, status '{BrickPressMk2.StatusOf(pr2)}'");
