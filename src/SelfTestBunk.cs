@@ -111,9 +111,8 @@ internal static class SelfTestBunk
         if (_testPlant != null) _testPlant.SetActive(true);
         if (_testPlant == null) return;
         var plant = _testPlant.GetComponent<Plant>();
-        var kind = plant.FinalGrowthStage;
         // Aggregate has no seed, so a final stage with no MeshRenderer throws here.
-        var bounds = kind.GetComponentsInChildren<MeshRenderer>()
+        var bounds = plant.FinalGrowthStage.GetComponentsInChildren<MeshRenderer>()
             .Select(r => r.bounds).Aggregate((x, y) => { x.Encapsulate(y); return x; });
         Mod.Log.Msg($"BUDTEST: plant bounds {bounds.size}");
         var center = bounds.center;

@@ -138,7 +138,7 @@ internal static class SelfTestInfo
                 log.Msg($"INFO cuke type {cuke.GetIl2CppType().FullName} price {cuke.BasePurchasePrice} stack {cuke.StackLimit} rank {cuke.RequiredRank.Rank} {cuke.RequiredRank.Tier} level {cuke.RequiresLevelToPurchase}");
                 var parts = new[] {
                     ("stored", cuke.StoredItem?.gameObject),
-                    ("equip", ((Il2CppScheduleOne.ItemFramework.ItemDefinition)cuke).Equippable?.gameObject) };
+                    ("equip", cuke.Equippable?.gameObject) };
                 foreach (var (kind, root) in parts)
                 {
                     if (root == null) continue;
