@@ -13,7 +13,7 @@ internal static class SelfTestInfo
     /// empty string. If root is never reached, the walk runs to the top of the hierarchy.
     /// </summary>
     private static string RelativePath(UnityEngine.Transform t,
-                                UnityEngine.Transform root)
+                                       UnityEngine.Transform root)
     {
         var parts = new System.Collections.Generic.List<string>();
         while (t != null && t != root) { parts.Add(t.name); t = t.parent; }
