@@ -86,8 +86,8 @@ internal static class MkIIIModel
                 // The indexer is [row, column], so the file stores each matrix row by row, 64
                 // bytes per anchor.
                 var m = default(Matrix4x4);
-                for (int i0 = 0; i0 < 4; i0++)
-                    for (int i1 = 0; i1 < 4; i1++) m[i0, i1] = r.ReadSingle();
+                for (int row = 0; row < 4; row++)
+                    for (int col = 0; col < 4; col++) m[row, col] = r.ReadSingle();
                 // A repeated anchor name overwrites the earlier matrix.
                 Anchors[name] = m;
             }
@@ -240,7 +240,6 @@ internal static class MkIIIModel
         Material transparentBase = FindTransparentLit();
         // Without any Lit material, the MkII's first non-null material becomes the base.
         Material opaqueBase = FindOpaqueLit(transparentBase) ?? gameMats.FirstOrDefault(m => m != null);
-        Material base_ = opaqueBase;
         _shared = new Material[Materials.Count];
         for (int i = 0; i < Materials.Count; i++)
         {
@@ -249,7 +248,7 @@ internal static class MkIIIModel
             if (d.IsGame)
             {
                 // A GameSlot past the end of the MkII's array falls back to the base material.
-                var src = d.GameSlot < gameMats.Length ? gameMats[d.GameSlot] : base_;
+                var src = d.GameSlot < gameMats.Length ? gameMats[d.GameSlot] : opaqueBase;
                 mat = new Material(src) { name = "MkIII " + d.Name };
                 // Only the tint changes: IsGame clones keep the source's maps and ignore this
                 // MatDef's PBR values. _BaseColor is URP's; otherwise color sets _Color.
@@ -265,13 +264,13 @@ internal static class MkIIIModel
             }
             else
             {
-                mat = new Material(base_) { name = "MkIII " + d.Name };
+                mat = new Material(opaqueBase) { name = "MkIII " + d.Name };
                 SetPbr(mat, d);
             }
             mat.hideFlags = HideFlags.DontUnloadUnusedAsset;   // shared by every instance
             _shared[i] = mat;
         }
-        Mod.Log.Msg($"MkIII materials ready (shader '{base_?.shader?.name}', transparent base '{transparentBase?.name ?? "none"}').");
+        Mod.Log.Msg($"MkIII materials ready (shader '{opaqueBase?.shader?.name}', transparent base '{transparentBase?.name ?? "none"}').");
         return _shared;
     }
 

@@ -255,7 +255,7 @@ internal sealed class MkIIIVisual
             var mats = new Il2CppReferenceArray<Material>(def.Submeshes.Count);
             for (var s = 0; s < def.Submeshes.Count; s++)
             {
-                var slot = def.Submeshes[s].Item1;
+                var slot = def.Submeshes[s].mat;
                 var mat = shared[slot];
                 if (slot == MkIIIModel.LampMaterial && mat != null)
                 {
@@ -298,15 +298,15 @@ internal sealed class MkIIIVisual
 
         var model = stationRoot.Find(Mk2ModelPath);
         var main = model?.Find("Main");
-        var main2 = main?.GetComponent<MeshRenderer>();
-        if (model == null || main2 == null)
+        var mainRenderer = main?.GetComponent<MeshRenderer>();
+        if (model == null || mainRenderer == null)
         {
             Mod.Log.Warning("MkIII: Mk2 model hierarchy not found; keeping the Mk2 look.");
             return;
         }
 
         MkIIIModel.BuildMeshes();
-        var shared = MkIIIModel.SharedMaterials(main2);
+        var shared = MkIIIModel.SharedMaterials(mainRenderer);
 
         // Mk2 renderers are hidden rather than destroyed, so the canvas and other children stay in
         // place.
@@ -341,12 +341,12 @@ internal sealed class MkIIIVisual
         box.center = new Vector3(0f, 1.51f, -0.05f); box.size = new Vector3(2f, 0.44f, 0.7f);
 
         // Point light at the lamp anchor; it follows the lamp material's level.
-        if (MkIIIModel.Anchors.TryGetValue("Lamp", out var slot))
+        if (MkIIIModel.Anchors.TryGetValue("Lamp", out var anchor))
         {
             var p = new GameObject("MkIII Status Light") { layer = _root.layer };
             p.transform.SetParent(_root.transform, false);
             // The anchor's translation column, moved 0.08 forward along z.
-            p.transform.localPosition = new Vector3(slot.m03, slot.m13, slot.m23 + 0.08f);
+            p.transform.localPosition = new Vector3(anchor.m03, anchor.m13, anchor.m23 + 0.08f);
             _lampLight = p.AddComponent<Light>();
             _lampLight.type = LightType.Point;
             _lampLight.color = LampOnColor;
@@ -386,15 +386,15 @@ internal sealed class MkIIIVisual
     {
         if (!Valid) return;
 
-        var op = _station.CurrentMixOperation != null && !_station.IsMixingDone;
+        var mixing = _station.CurrentMixOperation != null && !_station.IsMixingDone;
 
         if (_carriage != null)
         {
-            _spin = Mathf.MoveTowards(_spin, op ? MaxSpin : 0f, SpinAccel * dt);
+            _spin = Mathf.MoveTowards(_spin, mixing ? MaxSpin : 0f, SpinAccel * dt);
             // The carriage only starts down once the rotor is past half speed (270°/s, about 0.64
             // s after the start at 420°/s²); when the mix stops it rises at once while the rotor
             // coasts down.
-            var target = op && _spin > MaxSpin * 0.5f ? 1f : 0f;
+            var target = mixing && _spin > MaxSpin * 0.5f ? 1f : 0f;
             // A full lower or raise takes about 1.8 s.
             _lowered = Mathf.MoveTowards(_lowered, target, LowerSpeed * dt);
 
@@ -420,7 +420,7 @@ internal sealed class MkIIIVisual
         }
 
         var before = _lampLevel;
-        if (op)
+        if (mixing)
         {
             _lampOffTimer = 0f;
             // Fades up to full in 0.3 s; the Max lifts the initial -1 to 0 first.
@@ -534,7 +534,7 @@ internal sealed class MkIIIVisual
     {
         // The grey fallback is cached too, so a failed icon is not sampled again.
         if (IconColors.TryGetValue(id, out var cached)) return cached;
-        var price = new Color(0.6f, 0.6f, 0.6f, 1f);
+        var color = new Color(0.6f, 0.6f, 0.6f, 1f);
         try
         {
             var sprite = Registry.ItemExists(id) ? Registry.GetItem(id)?.Icon : null;
@@ -571,12 +571,12 @@ internal sealed class MkIIIVisual
                 }
                 UnityEngine.Object.Destroy(flat);
                 // With no opaque pixels the grey fallback stays.
-                if (n > 0) price = new Color((float)(r / n / 255), (float)(g / n / 255), (float)(b / n / 255), 1f);
+                if (n > 0) color = new Color((float)(r / n / 255), (float)(g / n / 255), (float)(b / n / 255), 1f);
             }
         }
         catch (Exception ex) { Mod.Log.Warning("Icon colour for " + id + " failed: " + ex.Message); }
-        IconColors[id] = price;
-        return price;
+        IconColors[id] = color;
+        return color;
     }
     private void ApplyPose()
     {
