@@ -94,9 +94,9 @@ namespace MixingStationMkIII
             // listed more than once, the last match is used.
             for (int i = 0; i < shop.Listings.Count; i++)
             {
-                var item = shop.Listings[i]?.Item?.ID;
-                if (item == def.ID) return;          // already there
-                if (item == sourceId) source = shop.Listings[i];
+                var id = shop.Listings[i]?.Item?.ID;
+                if (id == def.ID) return;          // already there
+                if (id == sourceId) source = shop.Listings[i];
             }
             // If no listing has sourceId, the item is not added to this shop.
             if (source == null) return;

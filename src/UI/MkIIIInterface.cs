@@ -115,10 +115,10 @@ namespace MixingStationMkIII.UI
 
         private static void AddQuickMoveSlots()
         {
-            Il2CppSystem.Collections.Generic.List<ItemSlot> lib = ItemUIManager.Instance?.SecondarySlots;
-            if (lib == null) return;
+            Il2CppSystem.Collections.Generic.List<ItemSlot> secondarySlots = ItemUIManager.Instance?.SecondarySlots;
+            if (secondarySlots == null) return;
             // Contains prevents the same slot from being added again on every open.
-            foreach (ItemSlot s in _machine.ExtraSlots) { if (!lib.Contains(s)) lib.Add(s); }
+            foreach (ItemSlot s in _machine.ExtraSlots) { if (!secondarySlots.Contains(s)) secondarySlots.Add(s); }
         }
 
         private static void Build(MixingStationInterface iface)
@@ -397,11 +397,11 @@ namespace MixingStationMkIII.UI
         {
             ProductDefinition Def(string id) { return id != null && Registry.ItemExists(id) ? Registry.GetItem(id)?.TryCast<ProductDefinition>() : null; }
             ProductDefinition targetDef = newMix ? null : Def(shown?.TargetId);
-            ProductDefinition base_ = Def(shown?.BaseId);
+            ProductDefinition baseDef = Def(shown?.BaseId);
             // An unknown result needs a base and at least one mixer. It shows the base icon tinted
             // black.
-            bool unknown = targetDef == null && newMix && base_ != null && shown.Mixers.Count > 0;
-            Sprite icon = targetDef != null ? targetDef.Icon : unknown ? base_.Icon : null;
+            bool unknown = targetDef == null && newMix && baseDef != null && shown.Mixers.Count > 0;
+            Sprite icon = targetDef != null ? targetDef.Icon : unknown ? baseDef.Icon : null;
             if (_iface.PreviewIcon != null)
             {
                 _iface.PreviewIcon.sprite = icon;
@@ -417,7 +417,7 @@ namespace MixingStationMkIII.UI
             if (_iface.PreviewPropertiesLabel != null)
             {
                 string propsText = targetDef?.Properties != null ? _iface.GetPropertyListString(targetDef.Properties)
-                                 : unknown ? UnknownPropertiesString(base_, shown.Mixers) : "";
+                                 : unknown ? UnknownPropertiesString(baseDef, shown.Mixers) : "";
                 _iface.PreviewPropertiesLabel.enabled = !string.IsNullOrEmpty(propsText);
                 _iface.PreviewPropertiesLabel.text = propsText;
             }
@@ -488,12 +488,11 @@ namespace MixingStationMkIII.UI
                 text = prefix + "<color=#ff7070>" + p.Selected.Problem + "</color>";
             else
             {
-                string perMix;
-                int qty = machine.GetRunQuantity(p.Chain, out perMix);
+                int qty = machine.GetRunQuantity(p.Chain, out string problem);
                 canStart = qty > 0;
                 string tag = p.IsNewMix ? "<color=#ffd166>NEW MIX</color>  " : (p.KnownResultId != null ? "<color=#7be07b>Known mix</color>  " : prefix);
                 string stages = p.Chain.Stages > 0 ? $"<color=#999>{p.Chain.Stages} {(p.Chain.Stages == 1 ? "mix" : "mixes")} · {Machine.ChainMinutes(p.Chain.Stages)} min</color>" : "";
-                text = !canStart ? tag + perMix + "  " + stages : $"{tag}Ready to mix {qty}x  {stages}";
+                text = !canStart ? tag + problem + "  " + stages : $"{tag}Ready to mix {qty}x  {stages}";
                 ItemSlot output = machine.Station.OutputSlot;
                 // The "Done" line shows only when nothing is loaded. A stale "Done" status is
                 // cleared otherwise, so it does not linger once new inputs are loaded.
