@@ -381,7 +381,7 @@ namespace MixingStationMkIII.UI
         {
             SetText(ui.Rect.Find("Label"), label);
             TextMeshProUGUI tmp = ui.Rect.Find("Label")?.GetComponent<TextMeshProUGUI>();
-            if (tmp != null) ((TMP_Text)tmp).color = ok == true ? new Color(0.55f, 1f, 0.55f) : ok == false ? new Color(1f, 0.45f, 0.45f) : Color.white;
+            if (tmp != null) tmp.color = ok == true ? new Color(0.55f, 1f, 0.55f) : ok == false ? new Color(1f, 0.45f, 0.45f) : Color.white;
             if (Ghosts.TryGetValue(ui.Pointer, out UnityEngine.UI.Image img) && img != null)
             {
                 // The ghost icon shows only in an empty slot that has a known item to suggest.
