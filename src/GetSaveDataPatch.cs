@@ -15,7 +15,7 @@ internal static class GetSaveDataPatch
             if (m == null || __result == null) return;
             // The base entry is saved under the mk2 ID, and the MkIII state goes into its own data
             // key.
-            __result.BaseData = __result.BaseData?.Replace("mixingstationmk3", "mixingstationmk2");
+            __result.BaseData = __result.BaseData?.Replace(MkIIIItem.Id, MkIIIItem.SourceId);
             __result.AddData(SaveKeys.AdditionalDataName, m.ToJson());
         }
         catch (Exception e) { Mod.Log.Error($"MkIII save failed: {e}"); }

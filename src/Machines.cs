@@ -89,7 +89,7 @@ namespace MixingStationMkIII
             // Only registered stations are renamed; vanilla stations keep the game's name.
             if (Machines.Get(__instance) != null)
             {
-                __result = "Mixing Station MkIII";
+                __result = MkIIIItem.DisplayName;
             }
         }
     }

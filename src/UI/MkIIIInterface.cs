@@ -75,7 +75,7 @@ namespace MixingStationMkIII.UI
                 // UIs beyond the machine's extra slot count are given null and stay empty.
                 for (int s = 0; s < ExtraSlotUIs.Count; s++) ExtraSlotUIs[s].AssignSlot(s < _machine.ExtraSlots.Count ? _machine.ExtraSlots[s] : null);
                 AddQuickMoveSlots();
-                if (_title != null) _title.text = "Mixing Station MkIII";
+                if (_title != null) _title.text = MkIIIItem.DisplayName;
                 _prev.gameObject.SetActive(true); _next.gameObject.SetActive(true);
                 Refresh();
             }
