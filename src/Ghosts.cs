@@ -19,7 +19,7 @@ static class GrowLightGhostPatch
         var spec = CustomLights.Get(itemDefinition?.ID);
         if (spec == null || __result == null) return;
         // Errors are logged and swallowed so a failing ghost doesn't break placement.
-        try { CustomLights.ApplyToGhost(__result!.gameObject, spec!); }
+        try { CustomLights.ApplyToGhost(__result.gameObject, spec); }
         catch (Exception e) { Mod.Log.Error($"High-Intensity ghost failed: {e}"); }
     }
 }
@@ -31,7 +31,7 @@ static class GrowLightInitPatch
     {
         // The spec comes from the placed item instance, so only custom lights are changed.
         var spec = CustomLights.Get(instance);
-        if (spec != null) CustomLights.Attach(__instance, spec!);
+        if (spec != null) CustomLights.Attach(__instance, spec);
     }
 }
 

@@ -31,7 +31,7 @@ internal static class GoldenSkateboard
     private static readonly HashSet<IntPtr> Skinned = new();
 
     private static bool IsOffroadMat(Material? m)
-        => m != null && m!.name.StartsWith("offroad skateboard mat");
+        => m != null && m.name.StartsWith("offroad skateboard mat");
 
     /// <summary>The game's off-road skateboard definition, found by its skateboard prefab's name.</summary>
     private static StorableItemDefinition? FindSource()
@@ -45,7 +45,7 @@ internal static class GoldenSkateboard
             // The clone's prefab keeps the source's skateboard prefab name, so without this skip
             // the search could return our own definition.
             if (def.ID == Id) continue;
-            if (board.SkateboardPrefab!.gameObject.name.ToLowerInvariant().Contains("offroad")) return def;
+            if (board.SkateboardPrefab.gameObject.name.ToLowerInvariant().Contains("offroad")) return def;
         }
         return null;
     }
@@ -55,7 +55,7 @@ internal static class GoldenSkateboard
     private static Material? GoldMaterial(GameObject sample)
     {
         // The Il2Cpp material may have been destroyed, so a collected cache is cloned again.
-        if (_mat != null && !_mat!.WasCollected) return _mat;
+        if (_mat != null && !_mat.WasCollected) return _mat;
         Material? source = null;
         foreach (var renderer in sample.GetComponentsInChildren<Renderer>(true))
             foreach (var m in renderer.sharedMaterials)
@@ -64,10 +64,10 @@ internal static class GoldenSkateboard
         if (source == null) return null;
         Material? gold = null;
         foreach (var m in Resources.FindObjectsOfTypeAll<Material>())
-            if (m != null && m!.name == "gold skateboard mat") { gold = m; break; }
+            if (m != null && m.name == "gold skateboard mat") { gold = m; break; }
 
         // DontUnloadUnusedAsset keeps the clone alive while no renderer uses it.
-        var mat = new Material(source!) { name = "golden offroad skateboard mat", hideFlags = HideFlags.DontUnloadUnusedAsset };
+        var mat = new Material(source) { name = "golden offroad skateboard mat", hideFlags = HideFlags.DontUnloadUnusedAsset };
         _mat = mat;
 
         var deckTex = ModIcons.LoadTexture("skate_goldoffroad.png");
@@ -93,9 +93,9 @@ internal static class GoldenSkateboard
     public static void Skin(GameObject? root)
     {
         if (root == null) return;
-        var mat = GoldMaterial(root!);
+        var mat = GoldMaterial(root);
         if (mat == null) return;
-        foreach (var renderer in root!.GetComponentsInChildren<Renderer>(true))
+        foreach (var renderer in root.GetComponentsInChildren<Renderer>(true))
         {
             // sharedMaterials returns a copy, so edits only take effect when the array is assigned
             // back.
@@ -128,7 +128,7 @@ internal static class GoldenSkateboard
                 Mod.Log.Warning("Off-road skateboard not found; Golden Off-Road Skateboard not registered.");
                 return;
             }
-            var def = UnityEngine.Object.Instantiate(src!);
+            var def = UnityEngine.Object.Instantiate(src);
             def.name = "GoldenOffRoadSkateboard";
             def.hideFlags = HideFlags.DontUnloadUnusedAsset;
             def.ID = Id;
@@ -141,25 +141,25 @@ internal static class GoldenSkateboard
 
             // The holder is inactive, so the prefab clones beneath it stay dormant, and it
             // survives scene loads.
-            if (_holder == null || _holder!.WasCollected)
+            if (_holder == null || _holder.WasCollected)
             {
                 _holder = new GameObject("Schedule Maintenance skateboard prefabs");
-                _holder!.SetActive(false);
+                _holder.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(_holder);
             }
 
-            if (src!.Equippable != null)
+            if (src.Equippable != null)
             {
-                var eq = UnityEngine.Object.Instantiate(src!.Equippable!.gameObject, _holder!.transform);
+                var eq = UnityEngine.Object.Instantiate(src.Equippable.gameObject, _holder.transform);
                 // This name must start with Marker; OnEquippableUpdate recognises our boards by
                 // that prefix.
                 eq.name = "SM Golden Off-Road (equipped)";
                 Skin(eq);
                 def.Equippable = eq.GetComponent<Equippable>();
             }
-            if (src!.StoredItem != null)
+            if (src.StoredItem != null)
             {
-                var st = UnityEngine.Object.Instantiate(src!.StoredItem!.gameObject, _holder!.transform);
+                var st = UnityEngine.Object.Instantiate(src.StoredItem.gameObject, _holder.transform);
                 st.name = "SM Golden Off-Road (stored)";
                 Skin(st);
                 def.StoredItem = st.GetComponent<StoredItem>();
@@ -167,7 +167,7 @@ internal static class GoldenSkateboard
 
             registry.AddToRegistry(def);
             _def = def;
-            Mod.Log.Msg($"Registered '{Id}' (cloned from '{src!.ID}'), ${ModConfig.GoldenSkateboardPrice}.");
+            Mod.Log.Msg($"Registered '{Id}' (cloned from '{src.ID}'), ${ModConfig.GoldenSkateboardPrice}.");
         }
         catch (Exception ex) { Mod.Log.Error($"Failed to register the Golden Off-Road Skateboard: {ex}"); }
     }
@@ -184,7 +184,7 @@ internal static class GoldenSkateboard
             {
                 new()
                 {
-                    Name = _def!.Name, Price = ModConfig.GoldenSkateboardPrice, IsAvailable = true,
+                    Name = _def.Name, Price = ModConfig.GoldenSkateboardPrice, IsAvailable = true,
                     NotAvailableReason = "", Item = _def
                 }
             };
@@ -199,28 +199,28 @@ internal static class GoldenSkateboard
             // only show once unlocked.
             var replaced = new HashSet<string> { "boostboard", HoverBoards.Proto.Id, HoverBoards.Advanced.Id };
             if (!nasty)
-                for (int i = options!.Count - 1; i >= 0; i--)
-                    if (options![i]?.Item != null && replaced.Contains(options![i]!.Item!.ID))
-                        options!.RemoveAt(i);
+                for (int i = options.Count - 1; i >= 0; i--)
+                    if (options[i]?.Item != null && replaced.Contains(options[i].Item.ID))
+                        options.RemoveAt(i);
 
             // New boards go after the last stock board whose name contains "off", or at the end if
             // there is none. For example, with [A, Off-Road, B] they go in at index 2.
             int insert = -1;
-            for (int i = 0; i < options!.Count; i++)
-                if (options![i]?.Item?.Name != null && options![i]!.Item!.ID != Id && !replaced.Contains(options![i]!.Item!.ID)
-                    && options![i]!.Item!.Name!.ToLowerInvariant().Contains("off"))
+            for (int i = 0; i < options.Count; i++)
+                if (options[i]?.Item?.Name != null && options[i].Item.ID != Id && !replaced.Contains(options[i].Item.ID)
+                    && options[i].Item.Name.ToLowerInvariant().Contains("off"))
                     insert = i;
-            insert = insert < 0 ? options!.Count : insert + 1;
+            insert = insert < 0 ? options.Count : insert + 1;
             foreach (var opt in newOptions)
             {
                 int placed = -1;
-                for (int i = 0; i < options!.Count; i++)
-                    if (options![i]?.Item?.ID == opt.Item!.ID) placed = i;
+                for (int i = 0; i < options.Count; i++)
+                    if (options[i]?.Item?.ID == opt.Item.ID) placed = i;
                 // Repeat calls add nothing twice, and later new boards follow the one already
                 // listed.
                 if (placed >= 0) { insert = placed + 1; continue; }   // already listed: keep its slot
                 // Clamped because removals or insertions can leave insert past the end.
-                options!.Insert(Math.Min(insert, options.Count), opt);
+                options.Insert(Math.Min(insert, options.Count), opt);
                 insert++;
                 Mod.Log.Msg($"{opt.Name} (${opt.Price}) added to a skateboard seller.");
             }
@@ -231,12 +231,12 @@ internal static class GoldenSkateboard
     public static void OnEquippableUpdate(Skateboard_Equippable? eq)
     {
         // Instantiated copies get "(Clone)" appended, which still matches the prefix.
-        if (eq == null || !eq!.gameObject.name.StartsWith(Marker)) return;   // one name test per equippable per frame
-        var board = eq!.ActiveSkateboard;
+        if (eq == null || !eq.gameObject.name.StartsWith(Marker)) return;   // one name test per equippable per frame
+        var board = eq.ActiveSkateboard;
         // Each active board is skinned once; its pointer stays in the set until Clear.
-        if (board == null || Skinned.Contains(board!.Pointer)) return;
-        Skinned.Add(board!.Pointer);
-        Skin(board!.gameObject);
+        if (board == null || Skinned.Contains(board.Pointer)) return;
+        Skinned.Add(board.Pointer);
+        Skin(board.gameObject);
     }
 
     public static void Clear() => Skinned.Clear();
