@@ -104,7 +104,7 @@ internal static class BoostBoard
                 var equippable = item?.Equippable?.TryCast<Skateboard_Equippable>();
                 if (equippable?.SkateboardPrefab != null
                     && item.ID != Id
-                    && item.ID != "goldenoffroadskateboard"
+                    && item.ID != GoldenSkateboard.Id
                     && equippable.SkateboardPrefab.gameObject.name.ToLowerInvariant().Contains("offroad"))
                     source = item;
             }

@@ -22,9 +22,6 @@ namespace MixingStationMkIII;
 /// </summary>
 internal static partial class CustomSoils
 {
-    /// <summary>
-    /// Must equal the Id of the Chernozem entry in Specs.
-    /// </summary>
     public const string ChernozemId = "luxurychernozemsoil";
 
     public static readonly SoilSpec[] Specs =
@@ -45,7 +42,7 @@ internal static partial class CustomSoils
         },
         new SoilSpec
         {
-            Id = "luxurychernozemsoil",
+            Id = ChernozemId,
             Name = "Luxury Chernozem Soil",
             BagTexture = "soil_chernozem.png",
             Icon = "soil_chernozem_icon.png",

@@ -197,7 +197,7 @@ internal static class GoldenSkateboard
 
             // While locked, hidden boards left by an earlier unlocked call are removed, so they
             // only show once unlocked.
-            var replaced = new HashSet<string> { "boostboard", HoverBoards.Proto.Id, HoverBoards.Advanced.Id };
+            var replaced = new HashSet<string> { BoostBoard.Id, HoverBoards.Proto.Id, HoverBoards.Advanced.Id };
             if (!nasty)
                 for (int i = options.Count - 1; i >= 0; i--)
                     if (options[i]?.Item != null && replaced.Contains(options[i].Item.ID))
