@@ -212,7 +212,7 @@ internal static class BoostBoard
 
             Model.Build(parent);
             // Only models found as "SM Model" under the parent are returned.
-            var model = parent.Find("SM Model");
+            var model = parent.Find(ModelFile.ChildName);
             if (model != null)
                 models.Add(model);
         }

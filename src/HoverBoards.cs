@@ -208,7 +208,7 @@ namespace MixingStationMkIII
                     foreach (var m in mr.sharedMaterials)
                         if (m != null && m.name.EndsWith("PR Rainbow glow") && _rainbowed.Add(m.Pointer))
                             PrismEffects.SetupGlow(m, new global::MixingStationMkIII.Model.MkIIIModel.MatDef { Name = "PR Rainbow glow" });
-                var modelRoot = mount.Find("SM Model");
+                var modelRoot = mount.Find(ModelFile.ChildName);
                 if (modelRoot != null) models.Add(modelRoot);
             }
             return models;
@@ -246,7 +246,7 @@ namespace MixingStationMkIII
             var own = eq.ActiveSkateboard;
             foreach (var t in eq.GetComponentsInChildren<Transform>(true))
             {
-                if (t.name != "SM Model" || t.gameObject.activeSelf == held) continue;
+                if (t.name != ModelFile.ChildName || t.gameObject.activeSelf == held) continue;
                 // Models under the active board are skipped, so the ridden model is never hidden
                 // here.
                 if (own != null && !own.WasCollected && t.IsChildOf(own.transform)) continue;
