@@ -147,7 +147,7 @@ internal static partial class CustomSoils
                 def.Name = spec.Name;
                 def.Description = spec.Description;
                 def.Uses = spec.Uses;
-                def.BasePurchasePrice = (float)spec.Price();
+                def.BasePurchasePrice = spec.Price();
                 def.RequiresLevelToPurchase = true;
                 def.RequiredRank = ModItems.Rank(spec.Rank(), spec.Tier(), spec.FallbackRank);
 

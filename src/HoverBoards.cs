@@ -530,7 +530,7 @@ namespace MixingStationMkIII
             var t0 = ride.Holder != null ? ride.Holder : ride.Board.transform;
             // The ring sits 0.47 behind the model, or ahead of it after reverse input, and faces
             // away from the board.
-            Vector3 drive = -Forward(ride) * (float)ride.DriveDir;
+            Vector3 drive = -Forward(ride) * ride.DriveDir;
             ring.transform.position = t0.position + drive * 0.47f + Vector3.up * 0.02f;
             ring.transform.rotation = Quaternion.LookRotation(drive, Vector3.up);
             Scale(ring, age);
