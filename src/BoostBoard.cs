@@ -37,7 +37,7 @@ internal static class BoostBoard
     private static GameObject _holder;
     private static Material _flameMat;
     private static Material _emberMat;
-    private static bool _ridFlip;
+    private static bool _flipModels;
 
     private static readonly ModelFile Model = new("boostboard.bin", "Boost Board");
     /// <summary>
@@ -247,7 +247,7 @@ internal static class BoostBoard
         // The first built model becomes the holder; the nozzles, light and embers hang from it.
         var holder = ride.Holder = models.FirstOrDefault();
 
-        if (_ridFlip)
+        if (_flipModels)
         {
             foreach (var model in models)
                 model.localRotation = Quaternion.Euler(0f, 180f, 0f);

@@ -51,7 +51,7 @@ internal static class BudSites
                 // Ties in distance are broken by index, so the neighbour order is repeatable.
                 nearby[i] = Enumerable.Range(0, original).Where(index => index != i && sites[index] != null)
                     .OrderBy(index => (sites[index].position - p).sqrMagnitude)
-                    .ThenBy(result => result)
+                    .ThenBy(index => index)
                     .ToArray();
             }
 

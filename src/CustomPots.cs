@@ -255,10 +255,10 @@ internal static class CustomPots
 
         Dictionary<string, MeshRenderer> parts = spec.ModelFile.Build(root);
         Transform model = root.Find("Model");
-        Transform greenery = root.Find(ModelFile.ChildName);
-        // World position is kept, so the plant stays where it was and simply moves with the Model
-        // hierarchy.
-        if (model != null && greenery != null) greenery.SetParent(model, true);
+        Transform built = root.Find(ModelFile.ChildName);
+        // World position is kept, so the built model stays where it was and simply moves with the
+        // Model hierarchy.
+        if (model != null && built != null) built.SetParent(model, true);
         return parts;
     }
 

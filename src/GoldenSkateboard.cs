@@ -188,8 +188,8 @@ internal static class GoldenSkateboard
                     NotAvailableReason = "", Item = _def
                 }
             };
-            var nasty = SecretStock.Unlocked;
-            if (nasty)
+            var unlocked = SecretStock.Unlocked;
+            if (unlocked)
             {
                 var bb = BoostBoard.Option(); if (bb != null) newOptions.Add(bb);
                 newOptions.AddRange(HoverBoards.Options());
@@ -197,17 +197,17 @@ internal static class GoldenSkateboard
 
             // While locked, hidden boards left by an earlier unlocked call are removed, so they
             // only show once unlocked.
-            var replaced = new HashSet<string> { BoostBoard.Id, HoverBoards.Proto.Id, HoverBoards.Advanced.Id };
-            if (!nasty)
+            var hidden = new HashSet<string> { BoostBoard.Id, HoverBoards.Proto.Id, HoverBoards.Advanced.Id };
+            if (!unlocked)
                 for (int i = options.Count - 1; i >= 0; i--)
-                    if (options[i]?.Item != null && replaced.Contains(options[i].Item.ID))
+                    if (options[i]?.Item != null && hidden.Contains(options[i].Item.ID))
                         options.RemoveAt(i);
 
             // New boards go after the last stock board whose name contains "off", or at the end if
             // there is none. For example, with [A, Off-Road, B] they go in at index 2.
             int insert = -1;
             for (int i = 0; i < options.Count; i++)
-                if (options[i]?.Item?.Name != null && options[i].Item.ID != Id && !replaced.Contains(options[i].Item.ID)
+                if (options[i]?.Item?.Name != null && options[i].Item.ID != Id && !hidden.Contains(options[i].Item.ID)
                     && options[i].Item.Name.ToLowerInvariant().Contains("off"))
                     insert = i;
             insert = insert < 0 ? options.Count : insert + 1;

@@ -494,10 +494,10 @@ namespace MixingStationMkIII
 
             if (cam != null)
             {
-                var toCam = cam.transform;
+                var camTransform = cam.transform;
                 // The billboards take the camera's forward rather than the direction to the lamp,
                 // which keeps them parallel to the view plane.
-                Quaternion look = Quaternion.LookRotation(toCam.forward, toCam.up);
+                Quaternion look = Quaternion.LookRotation(camTransform.forward, camTransform.up);
                 // two corona layers breathing and counter-rotating → flower-like kinetic shimmer
                 float breathe = 1f + 0.05f * Mathf.Sin(t * 1.3f + s.Seed) + 0.04f * Mathf.Sin(t * 3.7f + s.Seed);
                 s.Corona1.rotation = look * Quaternion.Euler(0, 0, t * 9f + s.Seed * 10f);
