@@ -88,7 +88,7 @@ namespace MixingStationMkIII
             }
         }
 
-        private const float R = 0.115f;
+        private const float Radius = 0.115f;
         private const int ArcPoints = 18;
         private const float SleepDistance = 30f;
 
@@ -251,9 +251,9 @@ namespace MixingStationMkIII
                     UnityEngine.Object.Destroy(shell.GetComponent<Collider>());
                     shell.transform.SetParent(root.transform, false);
                     shell.transform.localPosition = C;
-                    // The diameter is R * 2.12, giving a radius of 0.1219, just over R, so the
+                    // The diameter is Radius * 2.12, giving a radius of 0.1219, just over Radius, so the
                     // shell covers the disc.
-                    shell.transform.localScale = Vector3.one * (R * 2.12f);
+                    shell.transform.localScale = Vector3.one * (Radius * 2.12f);
                     s.Shell = shell.transform;
                     s.ShellR = shell.GetComponent<MeshRenderer>();
                     s.ShellR.sharedMaterial = _shellMat;
@@ -538,7 +538,7 @@ namespace MixingStationMkIII
                     Vector3 inw = Vector3.Slerp(a.DirA, a.DirB, q);
                     float arch = Mathf.Sin(Mathf.PI * q);
                     float wob = (Mathf.PerlinNoise(q * 3f + a.Seed, t * 1.7f) - 0.5f) * 0.02f * arch;
-                    // 0.11155 is R * 0.97, so both ends of an arc sit just inside the lamp surface
+                    // 0.11155 is Radius * 0.97, so both ends of an arc sit just inside the lamp surface
                     // and only the middle rises, through the arch term, which is 0 at the ends.
                     Vector3 pt = C + inw * (0.11155f + extra * arch + wob) + a.Bulge * extra * arch * Mathf.Sin(t * 1.1f + a.Seed);
                     // Never let a flare dip too far below the sphere into the base block.
@@ -575,10 +575,10 @@ namespace MixingStationMkIII
                         // The second ring runs 15% faster: it reaches full size at p ≈ 0.87 and
                         // then holds there until both hide at p = 1.
                         float pp = Mathf.Clamp01(p * (i == 0 ? 1f : 1.15f));
-                        // The radius eases out from R * 1.05 = 0.12075 to 0.42575. At pp = 0.5 it
+                        // The radius eases out from Radius * 1.05 = 0.12075 to 0.42575. At pp = 0.5 it
                         // is 0.12075 + 0.305 * 0.75 = 0.3495, so the ring spreads fast and then
                         // slows.
-                        float r = (R * 1.05f) + 0.305f * (1f - (1f - pp) * (1f - pp));
+                        float r = (Radius * 1.05f) + 0.305f * (1f - (1f - pp) * (1f - pp));
                         int n = wv.positionCount;
                         for (int k = 0; k < n; k++)
                         {
@@ -614,8 +614,7 @@ namespace MixingStationMkIII
             for (int i = 0; i < count; i++)
             {
                 Vector3 n = new Vector3(R() * 2 - 1, -0.3f - R() * 0.9f, R() * 2 - 1).normalized;  // mostly downward
-                // 0.1173 is R * 1.02, so embers spawn just outside the surface. Inside this method
-                // and NewArc, R() is the local random helper and not the radius constant.
+                // 0.1173 is Radius * 1.02, so embers spawn just outside the surface.
                 Vector3 spawn = C + n * 0.1173f;                            // out of the lamp's face
                 Vector3 vel = n * (burst ? 0.35f + R() * 0.4f : 0.08f + R() * 0.1f) + Vector3.down * (0.12f + R() * 0.18f);
                 Color c = Color.Lerp(Orange, Hot, R() * 0.7f);
