@@ -62,7 +62,7 @@ internal static class BrickPressInitPatch
     private static void Postfix(BrickPress __instance, ItemInstance instance)
     {
         // Only items with exactly this ID become Mk2; every other press stays stock.
-        if (instance?.ID == "brickpressmk2")
+        if (instance?.ID == StationItems.BrickPressId)
             BrickPressMk2.Attach(__instance);
     }
 }

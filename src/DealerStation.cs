@@ -143,7 +143,7 @@ namespace MixingStationMkIII
 
         /// <summary>Who gets the double-width drawer: Capn Cook's drawer is
         /// twice the size of anyone else's.</summary>
-        public static bool HasDoubleDrawer(string id) => id == "capn_cook";
+        public static bool HasDoubleDrawer(string id) => id == CapnCookNpc.NpcId;
 
         /// <summary>The row that extends this one's drawer, or -1.</summary>
         public static int SecondRow(int r) =>

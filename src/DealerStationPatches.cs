@@ -13,7 +13,7 @@ internal static class DealerStationInitPatch
     private static void Postfix(PlaceableStorageEntity __instance, ItemInstance instance)
     {
         // Only storage placed from this item ID gets the dealer-station setup.
-        if (instance?.ID == "dealersupplystation")
+        if (instance?.ID == StationItems.DealerStationId)
         {
             DealerStation.Setup(__instance);
         }

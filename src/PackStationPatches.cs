@@ -12,13 +12,13 @@ internal static class PackStationInitPatch
     /// </summary>
     static void Prefix(S1.ObjectScripts.PackagingStation __instance, S1.ItemFramework.ItemInstance instance)
     {
-        if (instance?.ID == "packagingstationmk3")
+        if (instance?.ID == StationItems.PackStationId)
             PackagingStationMk3.PrepareShape(__instance.gameObject);
     }
 
     static void Postfix(S1.ObjectScripts.PackagingStation __instance, S1.ItemFramework.ItemInstance instance)
     {
-        if (instance?.ID == "packagingstationmk3")
+        if (instance?.ID == StationItems.PackStationId)
             PackagingStationMk3.Attach(__instance);
     }
 }

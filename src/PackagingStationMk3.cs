@@ -44,7 +44,7 @@ namespace MixingStationMkIII
         /// <summary>The ghost is a still picture: the head, baggie and jar are not shown.</summary>
         public static void HideMovingParts(Transform root)
         {
-            var model = root?.Find("SM Model");
+            var model = root?.Find(Model.ModelFile.ChildName);
             if (model == null) return;
             foreach (var r in model.GetComponentsInChildren<MeshRenderer>(true))
                 if (MovingParts.Contains(r.gameObject.name)) r.enabled = false;

@@ -233,7 +233,7 @@ namespace MixingStationMkIII
             if (spec.AlignToBuildPoint)
             {
                 Transform buildPoint = root.Find("BuildPoint");
-                Transform model = root.Find("SM Model");
+                Transform model = root.Find(Model.ModelFile.ChildName);
                 if (buildPoint != null && model != null) model.localPosition = new Vector3(0f, buildPoint.localPosition.y, 0f);
             }
             return parts;
