@@ -435,13 +435,13 @@ namespace MixingStationMkIII
             float y = 0f;
             if (rows.Count == 0)
             {
-                Label(menu, content.transform, "Recruit a dealer to give them a drawer here.", (float)(menu.SubtitleLabel.fontSize),
+                Label(menu, content.transform, "Recruit a dealer to give them a drawer here.", menu.SubtitleLabel.fontSize,
                     new Vector2(0f, y), new Vector2(width, labelHeight), TextAlignmentOptions.Left);
                 y -= rowHeight;
             }
             foreach (var (row, dealer, label) in rows)
             {
-                var lab = Label(menu, content.transform, label, (float)(menu.SubtitleLabel.fontSize),
+                var lab = Label(menu, content.transform, label, menu.SubtitleLabel.fontSize,
                     new Vector2(0f, y), new Vector2(width, labelHeight), TextAlignmentOptions.Left);
                 _rowLabels.Add((row, lab));
                 int col = 0;
@@ -475,7 +475,7 @@ namespace MixingStationMkIII
                 y -= rowHeight + (SecondRow(row) >= 0 ? size + gap : 0f);
             }
 
-            _cashLabel = Label(menu, content.transform, "", (float)(menu.SubtitleLabel.fontSize),
+            _cashLabel = Label(menu, content.transform, "", menu.SubtitleLabel.fontSize,
                 new Vector2(0f, y), new Vector2(width, labelHeight), TextAlignmentOptions.Left);
             int col2 = 0;
             foreach (var slot in st.Cash())

@@ -288,8 +288,8 @@ internal static class StorageRacks
                 // Tiles [1,0] and [0,1] must survive the trim, so a shelf needs at least two
                 // columns. Otherwise that shelf is skipped and no grid is added.
                 if (t00 == null || t10 == null || t01 == null) continue;
-                Vector3 sx = (Vector3)t10.transform.localPosition - (Vector3)t00.transform.localPosition;   // one column over
-                Vector3 sz = (Vector3)t01.transform.localPosition - (Vector3)t00.transform.localPosition;   // one row over
+                Vector3 sx = t10.transform.localPosition - t00.transform.localPosition;   // one column over
+                Vector3 sz = t01.transform.localPosition - t00.transform.localPosition;   // one row over
                 for (int x = 0; x < cols; x++)
                 for (int y = 0; y < GridRows; y++)
                 {
@@ -297,7 +297,7 @@ internal static class StorageRacks
                     if (Tile(x, y) != null) continue;
                     var tile = UnityEngine.Object.Instantiate(t00.gameObject, clone.transform);
                     tile.name = $"Grid [{x},{y}]";
-                    tile.transform.localPosition = (Vector3)t00.transform.localPosition + sx * x + sz * y;
+                    tile.transform.localPosition = t00.transform.localPosition + sx * x + sz * y;
                     var ctile = tile.GetComponent<StorageTile>();
                     // Points the new tile at the cloned grid, not the template's.
                     ctile.x = x; ctile.y = y; ctile.ownerGrid = newGrid;
