@@ -367,8 +367,7 @@ internal static class BunkBed
         if (tex == null) return vanilla;
         // DontUnloadUnusedAsset keeps the shared copy alive through the unloading of unused
         // assets.
-        var m = new Material(vanilla) { name = "Bunk " + tileResource, hideFlags = HideFlags.DontUnloadUnusedAsset };
-        cached = m;
+        cached = new Material(vanilla) { name = "Bunk " + tileResource, hideFlags = HideFlags.DontUnloadUnusedAsset };
         // Covers both texture property names. Scale 1 and offset 0 stop the vanilla tiling from
         // carrying over to the new texture.
         foreach (var prop in new[] { "_BaseMap", "_MainTex" })
