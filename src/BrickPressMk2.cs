@@ -91,13 +91,13 @@ namespace MixingStationMkIII
             if (press == null || !IsMk2(press) || canvas.ProductSlotUIs is not { Length: >= 2 }) return;
             var pslots = press.ProductSlots;
             var slotUi = canvas.ProductSlotUIs[0].GetComponent<RectTransform>();
-            var labelUi = canvas.ProductSlotUIs[1].GetComponent<RectTransform>();
+            var nextSlotUi = canvas.ProductSlotUIs[1].GetComponent<RectTransform>();
             var corners = new Il2CppStructArray<Vector3>(4);
             slotUi.GetWorldCorners(corners);
             // The gap is the distance between slot centres minus the slot width. For example, with
             // 80-wide, 80-tall slots whose centres are 100 apart, the gap is 20 and rowHeight is
             // 80 + max(9.6, 20) = 100.
-            float height = corners[1].y - corners[0].y, gap = Mathf.Abs(labelUi.position.x - slotUi.position.x) - (corners[2].x - corners[1].x);
+            float height = corners[1].y - corners[0].y, gap = Mathf.Abs(nextSlotUi.position.x - slotUi.position.x) - (corners[2].x - corners[1].x);
             float rowHeight = height + Mathf.Max(height * 0.12f, gap);
 
             // Extra product slots go in rows below the stock ones; the output slot and its caption move
@@ -108,18 +108,18 @@ namespace MixingStationMkIII
             {
                 // Each moved element's anchoredPosition is saved before it moves, so RestoreCanvas
                 // can put it back.
-                var outUi = canvas.OutputSlotUI.GetComponent<RectTransform>(); _movedCaptions.Add((outUi, outUi.anchoredPosition));
+                var outUi = canvas.OutputSlotUI.GetComponent<RectTransform>(); _movedRects.Add((outUi, outUi.anchoredPosition));
                 outUi.position -= new Vector3(0f, rowHeight * 0.5f, 0f);
                 // This only moves "Output" captions that sit outside the output slot itself.
-                foreach (var t in canvas.GetComponentsInChildren<TextMeshProUGUI>(true)) if (t != null && t.text != null && t.text.Trim() == "Output" && !t.transform.IsChildOf(outUi)) { var tr = t.GetComponent<RectTransform>(); _movedCaptions.Add((tr, tr.anchoredPosition)); tr.position -= new Vector3(0f, rowHeight * 0.5f, 0f); }
+                foreach (var t in canvas.GetComponentsInChildren<TextMeshProUGUI>(true)) if (t != null && t.text != null && t.text.Trim() == "Output" && !t.transform.IsChildOf(outUi)) { var tr = t.GetComponent<RectTransform>(); _movedRects.Add((tr, tr.anchoredPosition)); tr.position -= new Vector3(0f, rowHeight * 0.5f, 0f); }
             }
 
             // The "Product" heading moves down a row. Restored by RestoreCanvas.
             var heads = new List<(RectTransform tr, Vector3 from)>();
             foreach (var t in canvas.GetComponentsInChildren<TextMeshProUGUI>(true))
-                if (t != null && t.text != null && t.text.Trim() == "Product") { var tr = t.GetComponent<RectTransform>(); heads.Add((tr, tr.position)); _movedCaptions.Add((tr, tr.anchoredPosition)); }
+                if (t != null && t.text != null && t.text.Trim() == "Product") { var tr = t.GetComponent<RectTransform>(); heads.Add((tr, tr.position)); _movedRects.Add((tr, tr.anchoredPosition)); }
 
-            for (int i = 0; i < canvas.ProductSlotUIs.Length; i++) { var tr = canvas.ProductSlotUIs[i].GetComponent<RectTransform>(); _movedCaptions.Add((tr, tr.anchoredPosition)); tr.position = new Vector3(tr.position.x, rowY, tr.position.z); }
+            for (int i = 0; i < canvas.ProductSlotUIs.Length; i++) { var tr = canvas.ProductSlotUIs[i].GetComponent<RectTransform>(); _movedRects.Add((tr, tr.anchoredPosition)); tr.position = new Vector3(tr.position.x, rowY, tr.position.z); }
             for (int i = canvas.ProductSlotUIs.Length; i < pslots.Length; i++)
             {
                 // Extra slots cycle through the stock slot UIs as templates, so slot i lands in
@@ -135,10 +135,10 @@ namespace MixingStationMkIII
                 var tr = go.GetComponent<RectTransform>();
                 {
                     var srcTr = template.GetComponent<RectTransform>();
-                    int rows = canvas.ProductSlotUIs.Length;
+                    int perRow = canvas.ProductSlotUIs.Length;
                     // With two stock slot UIs, slots 2 and 3 sit on extraRowY, and slots 4 and 5
                     // sit one rowHeight lower.
-                    tr.position = new Vector3(srcTr.position.x, extraRowY - (i / rows - 1) * rowHeight, srcTr.position.z);
+                    tr.position = new Vector3(srcTr.position.x, extraRowY - (i / perRow - 1) * rowHeight, srcTr.position.z);
                     // Tracked so that RestoreCanvas destroys it.
                     ui.AssignSlot(pslots[i]); _extraUis.Add(go);
                 }
@@ -331,9 +331,9 @@ namespace MixingStationMkIII
             if (canvas?.BeginButton != null) canvas.BeginButton.gameObject.SetActive(true);
             foreach (var go in _extraUis) DestroySlotUi(go);
             _extraUis.Clear();
-            foreach (var (tr, at) in _movedCaptions)
+            foreach (var (tr, at) in _movedRects)
                 if (tr != null && !tr.WasCollected) tr.anchoredPosition = at;
-            _movedCaptions.Clear();
+            _movedRects.Clear();
         }
 
         public static void Clear() => ByPress.Clear();
@@ -347,7 +347,7 @@ namespace MixingStationMkIII
         /// <summary>
         /// This UI state is shared across all canvases, and RestoreCanvas clears it.
         /// </summary>
-        private static readonly List<(RectTransform, Vector2)> _movedCaptions = new();
+        private static readonly List<(RectTransform, Vector2)> _movedRects = new();
 
         private sealed class Placed
         {
