@@ -126,7 +126,7 @@ namespace MixingStationMkIII
             public PackagingDefinition Pack;
             public ItemSlot PackSlot;
             public ProductItemInstance Product;
-            public ItemSlot Unit;
+            public ItemSlot UnitSlot;
         }
 
         static PackagingDefinition PackagingIn(ItemSlot s) => Has(s) ? s.ItemInstance.Definition?.TryCast<PackagingDefinition>() : null;
@@ -165,7 +165,7 @@ namespace MixingStationMkIII
                     var target = p.Output.FirstOrDefault(o => o.GetCapacityForItem(unit, false) >= 1);
                     if (target == null) { outputFull = true; continue; }
                     status = "Ready";
-                    return new Job { Pack = pack, PackSlot = slot, Product = kind, Unit = target };
+                    return new Job { Pack = pack, PackSlot = slot, Product = kind, UnitSlot = target };
                 }
             }
             status = outputFull ? "Output full - take the packages out" : "Waiting for product (not enough of one kind)";
@@ -184,7 +184,7 @@ namespace MixingStationMkIII
                 bool room = p.Product.Any(s => s.GetCapacityForItem(raw, false) >= raw.Quantity);
                 if (packSlot == null || !room) { status = "No room for the unpacked product or packaging"; return null; }
                 status = "Ready";
-                return new Job { Pack = pack, PackSlot = packSlot, Product = unit, Unit = slot };
+                return new Job { Pack = pack, PackSlot = packSlot, Product = unit, UnitSlot = slot };
             }
             status = "Nothing to unpack";
             return null;
@@ -214,7 +214,7 @@ namespace MixingStationMkIII
                 int need = Math.Max(1, job.Pack.Quantity);
                 if (PackagingIn(job.PackSlot) != job.Pack || Pooled(p, job.Product) < need) return false;
                 var unit = Packaged(job.Product, job.Pack);
-                if (job.Unit.GetCapacityForItem(unit, false) < 1) return false;
+                if (job.UnitSlot.GetCapacityForItem(unit, false) < 1) return false;
                 // Product is drawn from the product slots in order until one package is full.
                 foreach (var s in p.Product)
                 {
@@ -225,16 +225,16 @@ namespace MixingStationMkIII
                     need -= take;
                 }
                 job.PackSlot.ChangeQuantity(-1, false);
-                job.Unit.InsertItem(unit);
+                job.UnitSlot.InsertItem(unit);
                 return true;
             }
-            var packed = Has(job.Unit) ? job.Unit.ItemInstance.TryCast<ProductItemInstance>() : null;
+            var packed = Has(job.UnitSlot) ? job.UnitSlot.ItemInstance.TryCast<ProductItemInstance>() : null;
             if (packed?.AppliedPackaging == null) return false;
             var raw = Unpackaged(packed, packed.AppliedPackaging);
             var productSlot = p.Product.FirstOrDefault(s => s.GetCapacityForItem(raw, false) >= raw.Quantity);
             var packaging = packed.AppliedPackaging.GetDefaultInstance(1);
             if (productSlot == null || job.PackSlot.GetCapacityForItem(packaging, false) < 1) return false;
-            job.Unit.ChangeQuantity(-1, false);
+            job.UnitSlot.ChangeQuantity(-1, false);
             productSlot.InsertItem(raw);
             job.PackSlot.InsertItem(packaging);
             return true;
