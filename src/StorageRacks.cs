@@ -72,7 +72,7 @@ internal static class StorageRacks
     {
         // Before the registry exists nothing is registered, and each spec's Def stays as it was.
         if (Il2CppScheduleOne.DevUtilities.Singleton<Il2CppScheduleOne.Registry>.Instance == null) return;
-        var copy = Il2CppScheduleOne.Registry.GetItem(SourceId)?.TryCast<BuildableItemDefinition>();
+        var source = Il2CppScheduleOne.Registry.GetItem(SourceId)?.TryCast<BuildableItemDefinition>();
         foreach (var spec in All)
         {
             try
@@ -84,8 +84,8 @@ internal static class StorageRacks
                     spec.Def ??= Il2CppScheduleOne.Registry.GetItem(spec.Id)?.TryCast<BuildableItemDefinition>();
                     continue;
                 }
-                if (copy == null) { Mod.Log.Warning($"{spec.Name}: the Huge Storage Closet wasn't found; not registered."); continue; }
-                spec.Def = ModItems.Register(copy, spec.Id, spec.Name, Description(spec), spec.Icon,
+                if (source == null) { Mod.Log.Warning($"{spec.Name}: the Huge Storage Closet wasn't found; not registered."); continue; }
+                spec.Def = ModItems.Register(source, spec.Id, spec.Name, Description(spec), spec.Icon,
                     spec.Price, ModItems.Rank(ModConfig.Str("StorageRackRank"), ModConfig.Int("StorageRackRankTier"), ERank.Shot_Caller));
             }
             catch (Exception e)
