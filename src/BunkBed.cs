@@ -329,17 +329,17 @@ internal static class BunkBed
         Material? Vanilla(string child) =>
             root.Find("singlebed/" + child)?.GetComponent<MeshRenderer>()?.sharedMaterial;
 
-        if (parts.TryGetValue("Static", out var fabrics))
+        if (parts.TryGetValue("Static", out var staticPart))
         {
-            Model.Replace(fabrics, "Static", "SM Bunk sheet",
+            Model.Replace(staticPart, "Static", "SM Bunk sheet",
                 Fabric(Vanilla("Sheet"), "fabric_sheet.png"));
-            Model.Replace(fabrics, "Static", "SM Bunk pillow",
+            Model.Replace(staticPart, "Static", "SM Bunk pillow",
                 Fabric(Vanilla("Pillow"), "fabric_pillow.png"));
-            Model.Replace(fabrics, "Static", "SM Bunk steel",
+            Model.Replace(staticPart, "Static", "SM Bunk steel",
                 GameMaterial("metal_lightgrey_mat"));
-            Model.Replace(fabrics, "Static", "SM Bunk slats",
+            Model.Replace(staticPart, "Static", "SM Bunk slats",
                 GameMaterial("metal_mediumgrey_mat"));
-            Model.Replace(fabrics, "Static", "SM Bunk feet",
+            Model.Replace(staticPart, "Static", "SM Bunk feet",
                 GameMaterial("metal light black"));
         }
 
