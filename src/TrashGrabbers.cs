@@ -76,7 +76,7 @@ namespace MixingStationMkIII
                     clone.ID = spec.Id;
                     clone.Name = spec.Name;
                     clone.Description = spec.Description;
-                    clone.BasePurchasePrice = (float)spec.Price;
+                    clone.BasePurchasePrice = spec.Price;
                     clone.RequiresLevelToPurchase = true;
                     clone.RequiredRank = ModItems.Rank(ModConfig.Str(spec.Key + "Rank"), ModConfig.Int(spec.Key + "RankTier"), spec.FallbackRank);
 
@@ -106,9 +106,7 @@ namespace MixingStationMkIII
                     // asset path prefix.
                     var srcAv = vanilla.Equippable?.TryCast<Equippable_Viewmodel>()?.AvatarEquippable;
                     var dstEq = clone.Equippable?.TryCast<Equippable_Viewmodel>();
-                    // Compared as UnityEngine.Object so Unity's equality applies, which treats
-                    // destroyed objects as null.
-                    if ((UnityEngine.Object)srcAv != (UnityEngine.Object)null && (UnityEngine.Object)dstEq != (UnityEngine.Object)null)
+                    if (srcAv != null && dstEq != null)
                     {
                         // The first vanilla avatar path seen is what BeforeAvatarEquip swaps back
                         // in.
@@ -252,7 +250,7 @@ namespace MixingStationMkIII
                     // Only renderers stay active on the copies. They move solely through
                     // SyncProngs following the vanilla prongs.
                     foreach (var b in c.GetComponentsInChildren<Behaviour>(true))
-                        if ((UnityEngine.Object)b.TryCast<Renderer>() == (UnityEngine.Object)null) b.enabled = false;
+                        if (b.TryCast<Renderer>() == null) b.enabled = false;
                 }
             }
             Darken(eq);
@@ -850,7 +848,7 @@ namespace MixingStationMkIII
                 // A zero emission rate means the only particles are those from EmitDust.
                 try { var em = ps.emission; em.rateOverTime = new ParticleSystem.MinMaxCurve(0f); }
                 catch { ps.Stop(true, ParticleSystemStopBehavior.StopEmitting); } // setter not surfaced via interop
-                var rend = (Renderer)go.GetComponent<ParticleSystemRenderer>();
+                var rend = go.GetComponent<ParticleSystemRenderer>();
                 if (_dustMat == null || _dustMat.WasCollected)
                     _dustMat = PrismEffects.Additive("SM Vacuum Dust", HeliosEffects.Dot());
                 rend.sharedMaterial = _dustMat;
