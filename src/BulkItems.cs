@@ -587,8 +587,7 @@ namespace MixingStationMkIII
             {
                 // The search includes inactive objects, and every interface whose name matches the
                 // form gets the listings.
-                var interfaces = UnityEngine.Object.FindObjectsOfType<ShopInterface>(true);
-                foreach (var shop in interfaces)
+                foreach (var shop in UnityEngine.Object.FindObjectsOfType<ShopInterface>(true))
                 {
                     if (shop.ShopName == ds.MatchingShopInterfaceName)
                     {

@@ -13,8 +13,7 @@ namespace MixingStationMkIII
         {
             // Get gives null for a station that is not an MkIII, and a machine may have no Visual;
             // both make this a no-op.
-            var m = Machines.Get(__instance);
-            m?.Visual?.UpdateClock();
+            Machines.Get(__instance)?.Visual?.UpdateClock();
         }
     }
 }

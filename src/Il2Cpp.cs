@@ -212,9 +212,8 @@ internal static class DryingRackMk2
                 UnityEngine.Object.Destroy(slotUi.ItemContainer.GetChild(i).gameObject);
         foreach (var t in copy.GetComponentsInChildren<TextMeshProUGUI>(true))
             t.gameObject.SetActive(false);
-        var rt2 = copy.GetComponent<RectTransform>();
         // One pitch to the left of the stock input slot.
-        rt2.position = new Vector3(rtIn.position.x - pitch, rtIn.position.y, rtIn.position.z);
+        copy.GetComponent<RectTransform>().position = new Vector3(rtIn.position.x - pitch, rtIn.position.y, rtIn.position.z);
         // The copy is bound to the extra slot, so it shows and edits that slot, not the stock
         // input.
         slotUi.AssignSlot(extra);

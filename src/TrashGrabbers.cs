@@ -497,7 +497,7 @@ namespace MixingStationMkIII
 
         private static void Vacuum(Held h, GrabberSpec spec, float dt)
         {
-            var eq = h.Eq; var inst = eq.trashGrabberInstance;
+            var eq = h.Eq;
             var cam = Camera.main;
             var on = TestHold || (InGameplay() && GameInput.GetButton(GameInput.ButtonCode.SecondaryClick));
             var hasRoom = eq.GetCapacity() > 0;
@@ -676,7 +676,7 @@ namespace MixingStationMkIII
 
         private static Collider PlayerCollider()
         {
-            try { var m = PlayerSingleton<PlayerMovement>.Instance; return m?.Controller; }
+            try { return PlayerSingleton<PlayerMovement>.Instance?.Controller; }
             catch { return null; }
         }
 
