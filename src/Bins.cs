@@ -459,21 +459,21 @@ internal static class TrashBins
                 // FloorY. Large: 0.24 - 0.09 * 0.996 = 0.150.
                 body.localPosition = new UnityEngine.Vector3(spec.CenterX, spec.FloorY - MinY * scaleY, spec.CenterZ);
 
-                UnityEngine.Transform contents = body.Find("Contents/DetectionArea");
-                UnityEngine.SphereCollider detection = contents?.GetComponent<UnityEngine.SphereCollider>();
+                UnityEngine.Transform detectionArea = body.Find("Contents/DetectionArea");
+                UnityEngine.SphereCollider detection = detectionArea?.GetComponent<UnityEngine.SphereCollider>();
                 if (detection != null)
                 {
-                    contents.localPosition = UnityEngine.Vector3.zero;
+                    detectionArea.localPosition = UnityEngine.Vector3.zero;
                     // the local radius is divided by the sphere's largest world scale so the
                     // reach stays the same however the can is stretched
-                    UnityEngine.Vector3 ws = contents.lossyScale;
+                    UnityEngine.Vector3 ws = detectionArea.lossyScale;
                     float worldScale = Math.Max(Math.Abs(ws.x), Math.Max(Math.Abs(ws.y), Math.Abs(ws.z)));
                     // Large: 0.37 + 0.12 = 0.49. If the 1.546 stretch is the only scale, the local
                     // radius becomes 0.317.
-                    float reachX = Math.Min(spec.HalfX, spec.HalfZ) + 0.12f;
+                    float reach = Math.Min(spec.HalfX, spec.HalfZ) + 0.12f;
                     detection.center = UnityEngine.Vector3.zero;
                     // The 0.0001 floor avoids dividing by zero on a collapsed scale.
-                    detection.radius = reachX / Math.Max(0.0001f, worldScale);
+                    detection.radius = reach / Math.Max(0.0001f, worldScale);
                 }
             }
 

@@ -430,8 +430,8 @@ namespace MixingStationMkIII
 
             // The wrapper takes the first source renderer's layer, and every built child is moved
             // onto it at the end. With no renderers it falls back to layer 0.
-            var center = new GameObject("SM Case") { layer = renderers.Length > 0 ? renderers[0].gameObject.layer : 0 };
-            center.transform.SetParent(root, false);
+            var wrapper = new GameObject("SM Case") { layer = renderers.Length > 0 ? renderers[0].gameObject.layer : 0 };
+            wrapper.transform.SetParent(root, false);
 
             float scale = 1f;
             Vector3? grounded = null;
@@ -454,16 +454,16 @@ namespace MixingStationMkIII
                     var flat = width > depth + 0.01f ? Quaternion.Euler(0, 90, 0) : Quaternion.identity;
                     // The quaternions are applied right to left: the case is first tipped 90
                     // degrees about x onto its side, then given the yaw above.
-                    center.transform.localRotation = spec.LieOnSide ? flat * Quaternion.Euler(90, 0, 0) : flat;
-                    center.transform.localPosition = anchor;
+                    wrapper.transform.localRotation = spec.LieOnSide ? flat * Quaternion.Euler(90, 0, 0) : flat;
+                    wrapper.transform.localPosition = anchor;
                     grounded = anchor;
                 }
                 else
                 {
                     bool wide = bounds.size.x > bounds.size.z;
-                    center.transform.localRotation = wide ? Quaternion.Euler(0, 90, 0) : Quaternion.identity;
-                    // The centre sits on the surface, so under it is at the mesh centre's x and z.
-                    center.transform.localPosition = any ? new Vector3(bounds.center.x, bounds.min.y, bounds.center.z) : Vector3.zero;
+                    wrapper.transform.localRotation = wide ? Quaternion.Euler(0, 90, 0) : Quaternion.identity;
+                    // The wrapper sits on the surface, so under it is at the mesh centre's x and z.
+                    wrapper.transform.localPosition = any ? new Vector3(bounds.center.x, bounds.min.y, bounds.center.z) : Vector3.zero;
                 }
             }
             else
@@ -476,15 +476,15 @@ namespace MixingStationMkIII
                 scale = Math.Max(0.05f, longest / 0.44f) * 2f;
                 // The drop of 0.095 is scaled along with the case, so a larger case sits
                 // proportionally lower in the hand.
-                center.transform.localPosition = any ? bounds.center - new Vector3(0, 0.095f * scale, 0) : Vector3.zero;
+                wrapper.transform.localPosition = any ? bounds.center - new Vector3(0, 0.095f * scale, 0) : Vector3.zero;
                 // The held yaw is -90 plus the spec's HeldYaw. A HeldYaw of 180 ends at 90.
-                center.transform.localRotation = Quaternion.Euler(0, -90 + spec.HeldYaw, 0);
+                wrapper.transform.localRotation = Quaternion.Euler(0, -90 + spec.HeldYaw, 0);
             }
 
-            center.transform.localScale = Vector3.one * scale;
+            wrapper.transform.localScale = Vector3.one * scale;
             // The wrapper's rotation and scale are set before the build so that the built meshes
             // inherit them.
-            spec.Model.Build(center.transform);
+            spec.Model.Build(wrapper.transform);
 
             // Rest the built model's bottom on the anchor, centred over it.
             if (grounded.HasValue)
@@ -493,11 +493,11 @@ namespace MixingStationMkIII
                 // and shifts the wrapper so the model's bottom centre lands on the anchor,
                 // whatever the pivot of the built mesh.
                 var g = grounded.Value;
-                var modelBounds = center.GetComponentsInChildren<MeshRenderer>(true);
-                if (modelBounds.Length > 0)
+                var builtRenderers = wrapper.GetComponentsInChildren<MeshRenderer>(true);
+                if (builtRenderers.Length > 0)
                 {
                     Bounds cb = default; bool cAny = false;
-                    foreach (var mr in modelBounds)
+                    foreach (var mr in builtRenderers)
                     {
                         var mf = mr.GetComponent<MeshFilter>();
                         if (mf?.sharedMesh == null) continue;
@@ -512,14 +512,14 @@ namespace MixingStationMkIII
                     }
                     if (cAny)
                     {
-                        center.transform.localPosition += new Vector3(g.x - cb.center.x, g.y - cb.min.y, g.z - cb.center.z);
+                        wrapper.transform.localPosition += new Vector3(g.x - cb.center.x, g.y - cb.min.y, g.z - cb.center.z);
                     }
                 }
             }
 
-            foreach (var t in center.GetComponentsInChildren<Transform>(true))
+            foreach (var t in wrapper.GetComponentsInChildren<Transform>(true))
             {
-                t.gameObject.layer = center.layer;
+                t.gameObject.layer = wrapper.layer;
             }
         }
 

@@ -411,11 +411,11 @@ namespace MixingStationMkIII
             if (spec == Mk2)
             {
                 // The vanilla prongs and the copies that follow them (SyncProngs).
-                var odd = eq.transform.Find("Trash Grabber/trash grabber");
-                if (odd != null)
+                var claw = eq.transform.Find("Trash Grabber/trash grabber");
+                if (claw != null)
                 {
-                    h.Prongs = new[] { odd.Find("GrabberL"), odd.Find("GrabberR") };
-                    h.Copies = new[] { odd.Find("GrabberL MkII"), odd.Find("GrabberR MkII") };
+                    h.Prongs = new[] { claw.Find("GrabberL"), claw.Find("GrabberR") };
+                    h.Copies = new[] { claw.Find("GrabberL MkII"), claw.Find("GrabberR MkII") };
                 }
             }
             else
