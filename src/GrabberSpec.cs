@@ -20,5 +20,5 @@ internal sealed class GrabberSpec
     /// The base of 20 is scaled by a multiplier clamped to 0.1–100, giving at least 1: 2.5 gives
     /// 50, and 0.01 gives 2.
     /// </summary>
-    public int Capacity => Math.Max(1, (int)Math.Round(20f * Math.Clamp(ModConfig.Float(Key + "Capacity"), 0.1f, 100f)));
+    public int Capacity => Math.Max(1, (int)Math.Round(TrashGrabbers.VanillaCapacity * Math.Clamp(ModConfig.Float(Key + "Capacity"), 0.1f, 100f)));
 }

@@ -26,7 +26,7 @@ namespace MixingStationMkIII
     internal static class TrashGrabbers
     {
         public const string SourceId = "trashgrabber";
-        private const int VanillaCapacity = 20;
+        public const int VanillaCapacity = 20;
 
         private static GameObject _holder;
 
