@@ -367,7 +367,7 @@ internal static class TrashBins
         }
 
         spec.Model.Build(root);
-        UnityEngine.Transform holder = root.Find("SM Model");
+        UnityEngine.Transform holder = root.Find(ModelFile.ChildName);
         if (holder != null)
         {
             holder.localPosition = new UnityEngine.Vector3(0f, 0.004f, 0f);

@@ -44,12 +44,12 @@ internal static class GhostPatch
         try
         {
             // The first matching ID wins, and each branch returns.
-            if (itemDefinition.ID == "mixingstationmk3")
+            if (itemDefinition.ID == MkIIIItem.Id)
             {
                 MkIIIVisual.ApplyToGhost(__result.gameObject);
                 return;
             }
-            if (itemDefinition.ID == "bunkbed")
+            if (itemDefinition.ID == BunkBed.Id)
             {
                 BunkBed.ApplyToGhost(__result.gameObject);
                 return;

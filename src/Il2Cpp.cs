@@ -445,7 +445,7 @@ internal static class DryingRackMk2
     public static System.Collections.Generic.List<Transform> AddFans(Transform root, bool spin)
     {
         var fans = new System.Collections.Generic.List<Transform>();
-        var model = root.Find("SM Model");
+        var model = root.Find(Model.ModelFile.ChildName);
         var blades = model?.Find("FanBlades");
         // Without the model or its blade mesh there are no fans, and an empty list is returned.
         if (blades == null) return fans;
