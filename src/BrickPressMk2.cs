@@ -28,8 +28,7 @@ namespace MixingStationMkIII
         /// </summary>
         private const float Down = 0.42f, Slam = 0.5f, Up = 0.82f;
         /// <summary>
-        /// This is the ram's full drop in local units. WidenOutput also uses it as the sideways
-        /// spacing between copied output grids.
+        /// This is the ram's full drop in local units.
         /// </summary>
         private const float RamTravel = 0.13f;
 
@@ -160,13 +159,13 @@ namespace MixingStationMkIII
                 var g = grids[i];
                 if (g == null) continue;
                 all.Add(g);
-                // Columns 1 to 3 are offset along local x by col × RamTravel, giving four grids
+                // Columns 1 to 3 are offset along local x by col × 0.13, giving four grids
                 // per original.
                 for (int col = 1; col < 4; col++)
                 {
                     var go = UnityEngine.Object.Instantiate(g.gameObject, g.transform.parent);
                     go.name = g.gameObject.name + " (SM col " + col + ")";
-                    go.transform.localPosition = g.transform.localPosition + new Vector3(col * RamTravel, 0f, 0f);
+                    go.transform.localPosition = g.transform.localPosition + new Vector3(col * 0.13f, 0f, 0f);
                     go.transform.localRotation = g.transform.localRotation;
                     all.Add(go.GetComponent<StorageGrid>());
                 }

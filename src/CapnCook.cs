@@ -80,10 +80,7 @@ namespace MixingStationMkIII
 		public static Vector3 RvPosition => Spot(Vector3.zero);
 		// Walkable ground just outside the door.
 		public static Vector3 Door => Spot(RvSpot.Active ? new Vector3(2.5f, -0.1f, -3.4f) : new Vector3(2.5f, -0.1f, -2.7f));
-		/// <summary>
-		/// The x offset reads Cut, so changing Cut also moves this point inside the RV.
-		/// </summary>
-		public static Vector3 Inside => Spot(new Vector3(Cut, 0.9f, 0f));
+		public static Vector3 Inside => Spot(new Vector3(0.1f, 0.9f, 0f));
 		// Next to the door at chest height, where the knock box sits.
 		private static Vector3 KnockPoint => Spot(new Vector3(2.53f, 1.4f, -1.7f));
 
@@ -345,9 +342,8 @@ namespace MixingStationMkIII
 			// plain move.
 			if (!_outside)
 			{
-				// Speed doubles as the drift tolerance: he is warped back only when more than 1.5
-				// units from Inside, so changing Speed changes this too.
-				if (Vector3.Distance(npc.transform.position, Inside) > Speed)
+				// He is warped back only when more than 1.5 units from Inside.
+				if (Vector3.Distance(npc.transform.position, Inside) > 1.5f)
 					npc.Movement.Warp(Inside);
 				npc.Movement.Stop();
 				SetVisible(npc, false);
@@ -520,7 +516,7 @@ namespace MixingStationMkIII
 					}
 					else
 					{
-						if (Vector3.Distance(npc.transform.position, Inside) > Speed)
+						if (Vector3.Distance(npc.transform.position, Inside) > 1.5f)
 							npc.Movement.Warp(Inside);
 						npc.Movement.Stop();
 						SetVisible(npc, false);
@@ -926,7 +922,7 @@ namespace MixingStationMkIII
 
 		// His trade screen lays the slots out in rows of ten and moves the
 		// close button down by one row; the old layout is restored after.
-		public const int DealerSlots = 10;
+		public const int TradeColumns = 10;
 
 		private static (Constraint, int)? _savedGrid;
 		private static Vector2? _savedClose;
@@ -943,7 +939,7 @@ namespace MixingStationMkIII
 					_savedGrid = (layout.constraint, layout.constraintCount);
 				layout.constraint = Constraint.FixedColumnCount;
 				// Ten columns put his 20 slots in two rows.
-				layout.constraintCount = DealerSlots;
+				layout.constraintCount = TradeColumns;
 				var ct = menu.CloseButtonContainer;
 				if (ct != null && _savedClose == null)
 				{

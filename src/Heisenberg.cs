@@ -202,7 +202,7 @@ internal static partial class Heisenberg
     private static Vector3 Ground(Vector3 p)
     {
         // Drop from just above the spot so he stands on whatever floor is there
-        if (Physics.Raycast(p + Vector3.up * Speed, Vector3.down, out RaycastHit hit, 6f))
+        if (Physics.Raycast(p + Vector3.up * 1.5f, Vector3.down, out RaycastHit hit, 6f))
             return hit.point;
         return p;
     }

@@ -348,7 +348,7 @@ internal static class PrismEffects
         // Sun materials: a slow luminance pulse and a slow texture crawl.
         float pulse = 1.45f + 0.30f * UnityEngine.Mathf.Sin(t * 1.3f) + 0.12f * UnityEngine.Mathf.Sin(t * 3.1f);
         // U wraps about every 28.6 s (1/0.035) and V about every 83 s.
-        var sunDrift = new UnityEngine.Vector2(UnityEngine.Mathf.Repeat(t * HueSpeed, 1f), UnityEngine.Mathf.Repeat(t * 0.012f, 1f));
+        var sunDrift = new UnityEngine.Vector2(UnityEngine.Mathf.Repeat(t * 0.035f, 1f), UnityEngine.Mathf.Repeat(t * 0.012f, 1f));
         for (int i = Suns.Count - 1; i >= 0; i--)
         {
             var m = Suns[i];

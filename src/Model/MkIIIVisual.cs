@@ -407,7 +407,7 @@ internal sealed class MkIIIVisual
         if (_binTimer <= 0f)
         {
             // Targets refresh every 0.25 s.
-            _binTimer = Bay;
+            _binTimer = 0.25f;
             UpdateBins();
         }
         AnimateBins(dt);
@@ -415,7 +415,7 @@ internal sealed class MkIIIVisual
         _clockTimer -= dt;
         if (_clockTimer <= 0f)
         {
-            _clockTimer = Bay;
+            _clockTimer = 0.25f;
             UpdateClock();
         }
 
@@ -600,7 +600,7 @@ internal sealed class MkIIIVisual
 
         if (_lampLight != null)
         {
-            _lampLight.intensity = LampFade * level;
+            _lampLight.intensity = 1.5f * level;
             // The light is switched off below 1% rather than left at near-zero intensity.
             _lampLight.enabled = level > 0.01f;
         }
