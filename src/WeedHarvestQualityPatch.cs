@@ -1,21 +1,8 @@
 using HarmonyLib;
-using Il2CppScheduleOne.Trash;
 using Il2CppScheduleOne.Growing;
 
 namespace MixingStationMkIII
 {
-    [HarmonyPatch(typeof(TrashContainerVisuals), nameof(TrashContainerVisuals.UpdateVisuals))]
-    internal static class TrashPileVisualsPatch
-    {
-        /// <summary>
-        /// Runs after the game's redraw, so this sizing wins.
-        /// </summary>
-        static void Postfix(TrashContainerVisuals __instance)
-        {
-            TrashBins.FitPile(__instance);
-        }
-    }
-
     [HarmonyPatch(typeof(WeedPlant), nameof(WeedPlant.GetHarvestedProduct))]
     internal static class WeedHarvestQualityPatch
     {
