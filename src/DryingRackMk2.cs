@@ -43,7 +43,7 @@ internal static class DryingRackInitPatch
     {
         // Racks loaded from a save come through here too, with their GUID, so their extra slots
         // can be restored.
-        if (instance?.ID == DryingRackMk2.ItemId)
+        if (instance?.ID == StationItems.DryingRackId)
         {
             DryingRackMk2.Attach(__instance, GUID);
         }
@@ -98,8 +98,6 @@ internal static class DryingRackSlotCapacityPatch
 /// drained into. The extra slots are kept in a file of their own.</summary>
 internal static class DryingRackMk2
 {
-    public const string ItemId = "dryingrackmk2";
-
     private sealed class Placed
     {
         public DryingRack Rack;
